@@ -187,7 +187,7 @@ namespace Lanvevex.Sim
     {
         public byte Weapon;
         public bool TwoHand;
-        public Moveset(int weapon, bool twoHand) { Weapon = (byte)weapon; TwoHand = twoHand; }
+        public Moveset(int weapon, bool twoHand = false) { Weapon = (byte)weapon; TwoHand = twoHand; }
         public ActionDef Attack(AttackKind kind) => ErData.Attack(Weapon, TwoHand, kind);
         public bool Has(AttackKind kind) => Attack(kind) != null;
         public AirAttackDef Air(bool heavy) => ErData.Air(Weapon, TwoHand, heavy ? 1 : 0);
@@ -277,7 +277,7 @@ namespace Lanvevex.Sim
             ActionTag.LandStrafeWalk => ErData.WALK_SPEED,
             ActionTag.LandStrafe => A switch
             {
-                (byte)Dir.Forward => ErData.RUN_SPEED,
+                (byte)Dir.Front => ErData.RUN_SPEED,
                 (byte)Dir.Back => ErData.RUN_BACK_SPEED,
                 _ => ErData.RUN_SIDE_SPEED,
             },

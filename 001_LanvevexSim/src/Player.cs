@@ -831,6 +831,7 @@ namespace Lanvevex.Sim
             _peak = F.Max(_peak, newY);
             if (newY <= ground && newY <= Pos.Y)
             {
+                Air.Vel = step / DT;
                 Land(ground, inp, jumped: true, locked);
                 return;
             }
@@ -878,6 +879,7 @@ namespace Lanvevex.Sim
             // Still airborne while rising or above the ground; landing needs both to stop.
             if (a.Vel.Y > 0 || Pos.Y > ground) { State = StateKind.Air; Air = a; return; }
 
+            Air = a;
             Land(ground, inp, a.Jumped && !a.Falling, locked, a.Thrown);
         }
 
