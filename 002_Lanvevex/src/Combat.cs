@@ -256,13 +256,13 @@ namespace Lanvevex
         /// bullet may fire from the early frame on while the blade tip is near the ground. See
         /// BulletDue.
         /// </summary>
-        public static readonly (string, AttackKind, float, float)[] FrameBullets =
+        public static readonly (string skill, AttackKind kind, float frame, float early)[] FrameBullets =
         {
-            ("Lightning Slash", AttackKind.Skill, 59f, 47f),
-            ("Poisonous Mist", AttackKind.Skill, 52f, 52f),
-            ("Chilling Mist", AttackKind.Skill, 52f, 52f),
-            ("Blinkbolt: Long-hafted Axe", AttackKind.SkillHeavy, 30f, 30f),
-            ("Black Flame Tornado", AttackKind.SkillFollowUp, QuickTornadoFrame, QuickTornadoFrame),
+            ("Lightning Slash", AttackKind.Skill1, 59f, 47f),
+            ("Poisonous Mist", AttackKind.Skill1, 52f, 52f),
+            ("Chilling Mist", AttackKind.Skill1, 52f, 52f),
+            ("Blinkbolt: Long-hafted Axe", AttackKind.Skill2, 30f, 30f),
+            ("Black Flame Tornado", AttackKind.SkillHeavy, QuickTornadoFrame, QuickTornadoFrame),
         };
         private static readonly int TerrainMask = LayerMask.GetMask("terrain", "static_solid");
         /// <summary>
@@ -315,21 +315,21 @@ namespace Lanvevex
         public static Swinging WhichHand(Sim.Player p)
         {
             // A two-handed grip always swings the right hand's weapon.
-            if (p.Grip == Grip.TwoHanded) return Swinging.Right;
+            if (p.Grip != Grip.OneHand) return Swinging.Right;
             if (p.AirAttackState is AirAttack air) return air.Paired ? Swinging.Both : Swinging.Right;
-            if (p.State != StateKind.ActiveAction) return Swinging.Right;
+            if (p.State != StateKind.Act) return Swinging.Right;
             return HandFor(p, p.Act.Id);
         }
 
         /// <summary>The hand whose weapon swings the blade currently driving an action.</summary>
         public static Swinging HandFor(Sim.Player p, ActionId id)
         {
-            if (p.Grip == Grip.TwoHanded || !id.IsAttack) return Swinging.Right;
-            // This relies on the AttackKind order. Left pre-blade kinds lie between LeftLwPreBlade
-            // and LeftHvPreBlade, and paired kinds between PairedFirst and PairedLast. Reordering
+            if (p.Grip != Grip.OneHand || !id.IsAttack) return Swinging.Right;
+            // This relies on the AttackKind order. Left-hand kinds lie between LeftLight1 and
+            // LeftLight6, and paired kinds between PairedLight1 and PairedJumpLandShort. Reordering
             // the enum changes which hand swings.
-            if (id.Kind >= AttackKind.LeftLwPreBlade && id.Kind <= AttackKind.LeftHvPreBlade) return Swinging.Left;
-            if (id.Kind >= AttackKind.PairedFirst && id.Kind <= AttackKind.PairedLast) return Swinging.Both;
+            if (id.Kind >= AttackKind.LeftLight1 && id.Kind <= AttackKind.LeftLight6) return Swinging.Left;
+            if (id.Kind >= AttackKind.PairedLight1 && id.Kind <= AttackKind.PairedJumpLandShort) return Swinging.Both;
             return Swinging.Right;
         }
 
@@ -380,7 +380,7 @@ namespace Lanvevex
                     if (_airCarried && _struck.TryGetValue(idx, out var hit)) carried.UnionWith(hit);
                 _airCarried = false;
                 _struck.Clear();
-                if (carried.Count > 0 && p.State == StateKind.ActiveAction)
+                if (carried.Count > 0 && p.State == StateKind.Act)
                     for (var i = 0; i < p.Act.Id.Def().Hits.Length; i++) _struck[i] = new HashSet<GameObject>(carried);
                 _owners.Clear();
                 _terrainEffectDone = false;
@@ -429,7 +429,7 @@ namespace Lanvevex
                 return;
             }
 
-            if (p.State != StateKind.ActiveAction || !p.Act.Id.IsAttack) return;
+            if (p.State != StateKind.Act || !p.Act.Id.IsAttack) return;
             var hits = p.Act.Id.Def().Hits;
             var n = hits.Length;
             // Max keeps an attack with no hits from dividing by zero.
@@ -446,7 +446,7 @@ namespace Lanvevex
                 if (hits[i].Throw == 3) { SkillBullet(vp, p, hit, i, hand == Swinging.Left ? left : right, log); continue; }
                 // The Twinaxe heavy skill deals 0.9 of each window's motion value. Every other
                 // field is copied unchanged.
-                if (SkillName(p) == "Blinkbolt: Twinaxe" && Sim.Player.AsFirst(p.Act.Id.Kind) == AttackKind.SkillHeavy)
+                if (SkillName(p) == "Blinkbolt: Twinaxe" && Sim.Player.AsFirst(p.Act.Id.Kind) == AttackKind.Skill2)
                     hit = new ActiveHit { Attack = hit.Attack, Mv = hit.Mv * TwinaxeSpin, GuardDamage = hit.GuardDamage, Stop = hit.Stop, Radius = hit.Radius, SweepA = hit.SweepA, SweepB = hit.SweepB };
                 // Strike records the shockwave point (_slamAt) only from these ground windows. The
                 // finally clears the flag even if a strike throws.
@@ -515,7 +515,7 @@ namespace Lanvevex
             // and 2 the left.
             if (p.AirAttackState is AirAttack air)
                 return (index == 0 || index == 15 || index == 16) && air.Def.Throw != 0;
-            var hits = p.State == StateKind.ActiveAction && p.Act.Id.IsAttack ? p.Act.Id.Def().Hits : null;
+            var hits = p.State == StateKind.Act && p.Act.Id.IsAttack ? p.Act.Id.Def().Hits : null;
             // Throw 3 is a skill bullet and never throws the weapon here.
             return hits != null && index < hits.Length && (hits[index].Throw == 1 || hits[index].Throw == 2);
         }
@@ -523,7 +523,7 @@ namespace Lanvevex
         private static bool Throws(Sim.Player p)
         {
             if (p.AirAttackState is AirAttack air) return air.Def.Throw != 0;
-            return p.State == StateKind.ActiveAction && p.Act.Id.IsAttack
+            return p.State == StateKind.Act && p.Act.Id.IsAttack
                    && p.Act.Id.Def().Hits.Any(h => h.Throw == 1 || h.Throw == 2);
         }
 
@@ -537,7 +537,7 @@ namespace Lanvevex
                 var away = air.Def.Throw != 0 && air.F >= air.Def.From && air.F < air.Def.From + ThrowReturnFrames;
                 return (away && air.Def.Throw == 1, away && air.Def.Throw == 2);
             }
-            if (p.State != StateKind.ActiveAction || !p.Act.Id.IsAttack) return (false, false);
+            if (p.State != StateKind.Act || !p.Act.Id.IsAttack) return (false, false);
             var right = false;
             var left = false;
             var skill = SkillName(p);
@@ -876,7 +876,7 @@ namespace Lanvevex
         public static string SkillName(Sim.Player p)
         {
             // null for anything but an active action with a skill index inside ErData.Skills.
-            if (p == null || p.State != StateKind.ActiveAction || p.Act.Id.Skill < 0 || p.Act.Id.Skill >= ErData.Skills.Length) return null;
+            if (p == null || p.State != StateKind.Act || p.Act.Id.Skill < 0 || p.Act.Id.Skill >= ErData.Skills.Length) return null;
             return ErData.Skills[p.Act.Id.Skill].Name;
         }
 
@@ -921,7 +921,7 @@ namespace Lanvevex
             // The first point a window strike reaches becomes the shockwave point. This includes
             // terrain, since it is set before the destructible check.
             if (thrown == null && _windowStrike
-                    && (p.State != StateKind.ActiveAction || !Sim.Player.IsSkill(p.Act.Id) || SlamSkill(p)))
+                    && (p.State != StateKind.Act || !Sim.Player.IsSkill(p.Act.Id) || SlamSkill(p)))
                 _slamAt = _slamAt ?? point;
 
             // An area weapon that is not slamming plays its impact sounds once per action, at the
@@ -1041,7 +1041,7 @@ namespace Lanvevex
             // A launching tornado throws each character up once. Otherwise Launch's own skill
             // check decides.
             if (!_launching || _thrownUp.Add(character)) Launch(p, character, _launching, _launching ? TornadoThrow : 3f);
-            if (p.State == StateKind.ActiveAction && Sim.Player.IsSkill(p.Act.Id)) LastSkillBlow = Time.time;
+            if (p.State == StateKind.Act && Sim.Player.IsSkill(p.Act.Id)) LastSkillBlow = Time.time;
             // The finally restores the player's own attack even if damage throws.
             try { destructible.Damage(data); }
             finally
@@ -1074,7 +1074,7 @@ namespace Lanvevex
             if (character != null && Settings.HitStop.Value) character.FreezeFrame(stop);
 
             LastHit = $"{struck.name} x{factor:0.00} ({data.GetTotalDamage():0})";
-            CombatLog.Dealt($"{(p.State == StateKind.ActiveAction ? p.Act.Id.ToString() : "air attack")} → {struck.name.Replace("(Clone)", "")} ({weapon.m_shared.m_name}, x{factor:0.00})",
+            CombatLog.Dealt($"{(p.State == StateKind.Act ? p.Act.Id.ToString() : "air attack")} → {struck.name.Replace("(Clone)", "")} ({weapon.m_shared.m_name}, x{factor:0.00})",
                 data.GetTotalDamage());
             log.Add("Hit " + LastHit);
             return true;
@@ -1083,13 +1083,13 @@ namespace Lanvevex
         private void Adrenaline(Player vp, Sim.Player p, ItemDrop.ItemData weapon)
         {
             // Skills give no adrenaline.
-            if (weapon == null || p.State == StateKind.ActiveAction && Sim.Player.IsSkill(p.Act.Id)) return;
+            if (weapon == null || p.State == StateKind.Act && Sim.Player.IsSkill(p.Act.Id)) return;
             var gain = Mathf.Max(weapon.m_shared.m_attack?.m_attackAdrenaline ?? 1f, weapon.m_shared.m_secondaryAttack?.m_attackAdrenaline ?? 0f);
             var kind = p.AirAttackState is AirAttack air ? Sim.Player.LandingOf(air)
-                : p.State == StateKind.ActiveAction ? p.Act.Id.Kind : default(AttackKind);
-            // Charged and BothThrust hits count fully, other heavy hits 0.7 and light hits 0.4.
-            var weight = Charged(p) || kind == AttackKind.BothThrust ? 1f : Heavy(p) ? 0.7f : 0.4f;
-            CombatLog.AdrenalineReason = (p.State == StateKind.ActiveAction ? p.Act.Id.ToString() : "air attack") + " hit (" + weapon.m_shared.m_name + ")";
+                : p.State == StateKind.Act ? p.Act.Id.Kind : default(AttackKind);
+            // Charged and guard counter hits count fully, other heavy hits 0.7 and light hits 0.4.
+            var weight = Charged(p) || kind == AttackKind.GuardCounter ? 1f : Heavy(p) ? 0.7f : 0.4f;
+            CombatLog.AdrenalineReason = (p.State == StateKind.Act ? p.Act.Id.ToString() : "air attack") + " hit (" + weapon.m_shared.m_name + ")";
             var fists = weapon.m_shared.m_skillType == Skills.SkillType.Unarmed ? FistAdrenaline : 1f;
             // Rounded to 0.1 before the multipliers. Example: gain 1 × 0.4 × fists 2 gives 0.8,
             // then × multiplier × share.
@@ -1205,7 +1205,7 @@ namespace Lanvevex
 
         private void FrameBulletsDue(Player vp, Sim.Player p, Blade blade, List<string> log)
         {
-            var attacking = p.State == StateKind.ActiveAction && p.Act.Id.IsAttack;
+            var attacking = p.State == StateKind.Act && p.Act.Id.IsAttack;
             // The previous frame counts only for the same action with time not gone back.
             // Otherwise -1 lets any frame past the threshold fire.
             var from = attacking && p.Act.Id.Equals(_bulletAct) && p.Act.F >= _bulletF ? _bulletF : -1f;
@@ -1304,7 +1304,7 @@ namespace Lanvevex
         {
             // A charged blast goes further ahead and is wider: 1.2 m ahead and 1.8 m wide instead
             // of 0.8 m and 1 m.
-            var charged = kind == AttackKind.SkillChargedFirst || kind == AttackKind.SkillChargedSecond;
+            var charged = kind == AttackKind.SkillHeavy || kind == AttackKind.SkillHeavyWeak;
             var at = palm != null && palm.Valid ? palm.B : body.position + Vector3.up * 1.2f + body.forward * 0.3f;
             centre = at + body.forward * (charged ? 1.2f : 0.8f);
             radius = charged ? 1.8f : 1f;
@@ -1533,7 +1533,7 @@ namespace Lanvevex
         {
             var hits = p.Act.Id.Def().Hits;
             // Only the plain skill kind spins, and only from its first bullet window.
-            return p.Act.Id.Kind == AttackKind.Skill
+            return p.Act.Id.Kind == AttackKind.Skill1
                    && Array.FindIndex(hits, h => h.Throw == 3) == index
                    && hits.Count(h => h.Throw == 3) > 1;
         }
@@ -1602,7 +1602,7 @@ namespace Lanvevex
             // from the last window.
             return i == hits.Length - 1 && Sim.Player.FullSkill(p.Act.Id)
                    && (SkillName(p) == "Earthshaker" && Sim.Player.ChainPart(p.Act.Id) == 1
-                       || SkillName(p) == "Ground Slam" && p.Act.Id.Kind == AttackKind.SkillFollowUp);
+                       || SkillName(p) == "Ground Slam" && p.Act.Id.Kind == AttackKind.SkillHeavy);
         }
 
         private void QuakeAt(Player vp, Sim.Player p, ActiveHit hit, int index, Blade blade, List<string> log)
@@ -1647,7 +1647,7 @@ namespace Lanvevex
             if (skill == null || !Sim.Player.FullSkill(p.Act.Id)) return false;
             var kind = p.Act.Id.Kind;
             return skill == "Impaling Thrust" || skill == "Piercing Fang"
-                   || skill == "Square Off" && (kind == AttackKind.SkillAltFirst || kind == AttackKind.SkillAltSecond);
+                   || skill == "Square Off" && (kind == AttackKind.SkillLight || kind == AttackKind.SkillHeavy);
         }
 
         /// <summary>Throws a light enough, locally owned character up to the given height.</summary>
@@ -1658,7 +1658,7 @@ namespace Lanvevex
             // the full Giant Hunt and the charged first Stamp.
             if (character == null || character.IsPlayer()
                 || !force && (!Sim.Player.FullSkill(p.Act.Id)
-                              || skill != "Giant Hunt" && (skill != "Stamp" || p.Act.Id.Kind != AttackKind.SkillChargedFirst)))
+                              || skill != "Giant Hunt" && (skill != "Stamp" || p.Act.Id.Kind != AttackKind.SkillHeavy)))
                 return;
             var body = character.GetComponent<Rigidbody>();
             // Only the owner can move the body. Kinematic bodies cannot be thrown.
@@ -1807,7 +1807,7 @@ namespace Lanvevex
                 return;
             }
             // A coat applies only to the weapon it was put on, and never during skills.
-            if (Coat != Element.None && weapon == _coatItem && (p.State != StateKind.ActiveAction || !Sim.Player.IsSkill(p.Act.Id)))
+            if (Coat != Element.None && weapon == _coatItem && (p.State != StateKind.Act || !Sim.Player.IsSkill(p.Act.Id)))
             {
                 var fire = _coat == Element.Fire;
                 Split(ref data, _coat, physical, fire ? FireKeep : ElementKeep, fire ? FireAdd : ElementAdd);
@@ -2078,19 +2078,19 @@ namespace Lanvevex
         {
             return SlamSkill(p)
                    || Heavy(p) && (!Settings.SledgeAoeChargedOnly.Value || Charged(p)
-                                   || p.State == StateKind.ActiveAction && p.Act.Id.IsAttack && p.Act.Id.Kind == AttackKind.BothThrust);
+                                   || p.State == StateKind.Act && p.Act.Id.IsAttack && p.Act.Id.Kind == AttackKind.GuardCounter);
         }
 
         private static bool Charged(Sim.Player p)
         {
-            return p.State == StateKind.ActiveAction && p.Act.Id.IsAttack
-                   && (p.Act.Id.Kind == AttackKind.RightHvFirst || p.Act.Id.Kind == AttackKind.RightHvSecond);
+            return p.State == StateKind.Act && p.Act.Id.IsAttack
+                   && (p.Act.Id.Kind == AttackKind.Heavy1Charge || p.Act.Id.Kind == AttackKind.Heavy2Charge);
         }
 
         /// <summary>The special attack a held charged weapon runs, if any.</summary>
         private static Attack SpecialOf(Sim.Player p, ItemDrop.ItemData weapon)
         {
-            if (p.AirAttackState is not null || p.State != StateKind.ActiveAction || !Heavy(p) || Throws(p) || !HasSpecial(weapon))
+            if (p.AirAttackState is not null || p.State != StateKind.Act || !Heavy(p) || Throws(p) || !HasSpecial(weapon))
                 return null;
             var special = weapon.m_shared.m_secondaryAttack;
             // A special that spawns, throws or starts an area effect runs only on a charged
@@ -2139,7 +2139,7 @@ namespace Lanvevex
             special.m_triggerEffect.Create(t.position, t.rotation, t, 1f, -1, vp.GetZDOID());
             special.m_trailStartEffect.Create(t.position, t.rotation, t, 1f, -1, vp.GetZDOID());
             // A charged swing fires the effect events of the special's own clip.
-            var anim = Charged(p) || p.Act.Id.Kind == AttackKind.BothThrust ? vp.GetComponentInChildren<global::AnimationEffect>() : null;
+            var anim = Charged(p) || p.Act.Id.Kind == AttackKind.GuardCounter ? vp.GetComponentInChildren<global::AnimationEffect>() : null;
             foreach (var fx in anim != null ? ClipEffects(special.m_attackAnimation) : new AnimationEvent[0])
             {
                 anim.Effect(fx);
@@ -2160,11 +2160,11 @@ namespace Lanvevex
         {
             // An air attack counts by the attack it lands into.
             var kind = p.AirAttackState is AirAttack air ? Sim.Player.LandingOf(air)
-                     : p.State == StateKind.ActiveAction && p.Act.Id.IsAttack ? p.Act.Id.Kind : default(AttackKind);
-            return kind == AttackKind.LeftHvFirst || kind == AttackKind.RightHvFirst || kind == AttackKind.LeftHvSecond
-                   || kind == AttackKind.RightHvSecond || kind == AttackKind.RightHvJumped
-                   || kind == AttackKind.SlamFar || kind == AttackKind.SlamFarLong
-                   || kind == AttackKind.BothThrust;
+                     : p.State == StateKind.Act && p.Act.Id.IsAttack ? p.Act.Id.Kind : default(AttackKind);
+            return kind == AttackKind.Heavy1 || kind == AttackKind.Heavy1Charge || kind == AttackKind.Heavy2
+                   || kind == AttackKind.Heavy2Charge || kind == AttackKind.RunHeavy
+                   || kind == AttackKind.JumpHeavyLandShort || kind == AttackKind.JumpHeavyLand
+                   || kind == AttackKind.GuardCounter;
         }
 
         /// <summary>An area weapon's shockwave at a point on the ground, striking all around it.</summary>
@@ -2218,14 +2218,14 @@ namespace Lanvevex
         {
             // Motion is relative to the moveset's first light combo. Example: its hits sum to 1.5
             // Mv, so a 3 Mv hit scales by 2.
-            var stock = SwingMoveset(p).Attack(AttackKind.RightLwFirst);
+            var stock = SwingMoveset(p).Attack(AttackKind.Light1);
             var total = stock?.Hits.Sum(h => h.Mv) ?? 0f;
             return total > 0f ? hit.Mv / total : 1f;
         }
 
         private static float GuardScale(Sim.Player p, ActiveHit hit)
         {
-            var src = SwingMoveset(p).Attack(AttackKind.RightLwFirst)?.FirstHit;
+            var src = SwingMoveset(p).Attack(AttackKind.Light1)?.FirstHit;
             // Stagger is relative to the first light attack's first hit. 1 when that hit has no
             // guard damage.
             return src != null && src.GuardDamage > 0f ? hit.GuardDamage / src.GuardDamage : 1f;
@@ -2238,8 +2238,8 @@ namespace Lanvevex
         public static Moveset SwingMoveset(Sim.Player p)
         {
             if (p.AirAttackState is AirAttack air) return air.Moveset;
-            return p.State == StateKind.ActiveAction && p.Act.Id.IsAttack
-                ? (p.Act.Id.Moveset.Has(AttackKind.RightLwFirst) ? p.Act.Id.Moveset : new Moveset((int)p.Act.Id.Moveset.Weapon, false))
+            return p.State == StateKind.Act && p.Act.Id.IsAttack
+                ? (p.Act.Id.Moveset.Has(AttackKind.Light1) ? p.Act.Id.Moveset : new Moveset((int)p.Act.Id.Moveset.Weapon, false))
                 : p.Moveset();
         }
 
@@ -2248,7 +2248,7 @@ namespace Lanvevex
         {
             _kicking = Kicking(p);
             var air = p.AirAttackState.HasValue;
-            var active = p.State == StateKind.ActiveAction;
+            var active = p.State == StateKind.Act;
             var act = active ? p.Act.Id : default;
             var f = air ? p.AirAttackState.Value.F : active ? p.Act.F : -1f;
             // The same action continues while air or ground matches, the action matches and its
@@ -2319,7 +2319,7 @@ namespace Lanvevex
             if (from != null)
             {
                 var charged = !air && act.IsAttack
-                    && (act.Kind == AttackKind.RightHvFirst || act.Kind == AttackKind.RightHvSecond || Sim.Player.FullSkill(act));
+                    && (act.Kind == AttackKind.Heavy1Charge || act.Kind == AttackKind.Heavy2Charge || Sim.Player.FullSkill(act));
                 // On a charged attack or full skill, nothing sounds before the charge ends.
                 var earliest = charged && act.Def().HasCharge ? act.Def().ChargeTo : 0f;
                 var hits = !air && active && act.IsAttack ? act.Def().Hits : null;

@@ -10,7 +10,6 @@ using UnityEngine.Rendering;
 using Valheim.UI;
 using Lanvevex.Anim;
 using Lanvevex.Sim;
-using Localization = global::Localization;
 using Object = UnityEngine.Object;
 
 namespace Lanvevex
@@ -89,7 +88,7 @@ namespace Lanvevex
                 if (Time.unscaledDeltaTime > 0.05f)
                 {
                     var s = Controller.Local?.Sim;
-                    Plugin.Report($"frames: slow {Time.unscaledDeltaTime * 1000:0} ms at {Time.time:0.00}, gc {System.GC.CollectionCount(0)} heap {System.GC.GetTotalMemory(false) / 1048576} MB, {(s == null || s.State != StateKind.Attack ? s?.State.ToString() : $"{s.Act.Id} f={s.Act.F:0}")}");
+                    Plugin.Report($"frames: slow {Time.unscaledDeltaTime * 1000:0} ms at {Time.time:0.00}, gc {System.GC.CollectionCount(0)} heap {System.GC.GetTotalMemory(false) / 1048576} MB, {(s == null || s.State != StateKind.Act ? s?.State.ToString() : $"{s.Act.Id} f={s.Act.F:0}")}");
                 }
                 // Particles are counted on every 10th frame only, since the count scans every
                 // particle system in the scene. The peak is the largest of those samples.
@@ -116,7 +115,7 @@ namespace Lanvevex
                     var body = Player.m_localPlayer.transform.position;
                     // 57.29578 is degrees per radian; the sim's angles are converted for the
                     // trace.
-                    _ytrace.Add($"{Time.time:0.000} body {body.x:0.00},{body.y:0.000},{body.z:0.00} sim y {s.Pos.Y:0.000} simx {s.Pos.X:0.000} {s.State} {(s.State == StateKind.Attack ? s.Act.Id.ToString() : "")} speed {s.Speed:0.0} slip {c.Level?.Slippage:0.00} n.y {c.Level?.GroundNormal.y:0.00} miss {c.LastMiss.x:0.000},{c.LastMiss.y:0.000},{c.LastMiss.z:0.000} hips {c.HipsY:0.000} drawn {c.DrawnHipsY:0.000} aim {s.AimPitch * 57.29578f:0} shown {c.AimShown * 57.29578f:0.00} chest {c.ChestPitch:0.00} yaw {s.Yaw * 57.29578f:0} cam {GameCamera.instance?.transform.eulerAngles.y:0} look {Quaternion.LookRotation(Player.m_localPlayer.GetLookDir()).eulerAngles.y:0} radial {Hud.InRadial()} head {c.HeadDebug} clip {c.ShownClip} {c.FeetDebug} {c.HandDebug} rot {Player.m_localPlayer.transform.eulerAngles.y:0.0} weight {c.PoseWeight:0.00} vstate {VState()}");
+                    _ytrace.Add($"{Time.time:0.000} body {body.x:0.00},{body.y:0.000},{body.z:0.00} sim y {s.Pos.Y:0.000} simx {s.Pos.X:0.000} {s.State} {(s.State == StateKind.Act ? s.Act.Id.ToString() : "")} speed {s.Speed:0.0} slip {c.Level?.Slippage:0.00} n.y {c.Level?.GroundNormal.y:0.00} miss {c.LastMiss.x:0.000},{c.LastMiss.y:0.000},{c.LastMiss.z:0.000} hips {c.HipsY:0.000} drawn {c.DrawnHipsY:0.000} aim {s.AimPitch * 57.29578f:0} shown {c.AimShown * 57.29578f:0.00} chest {c.ChestPitch:0.00} yaw {s.Yaw * 57.29578f:0} cam {GameCamera.instance?.transform.eulerAngles.y:0} look {Quaternion.LookRotation(Player.m_localPlayer.GetLookDir()).eulerAngles.y:0} radial {Hud.InRadial()} head {c.HeadDebug} clip {c.ShownClip} {c.FeetDebug} {c.HandDebug} rot {Player.m_localPlayer.transform.eulerAngles.y:0.0} weight {c.PoseWeight:0.00} vstate {VState()}");
                 }
             }
             // A zero deltaTime, as with a zero timescale, is skipped to avoid dividing by it. The
@@ -431,7 +430,7 @@ namespace Lanvevex
                 case "landings":
                 {
                     var mv = local.Sim.Moveset();
-                    foreach (var k in new[] { AttackKind.SwordLight, AttackKind.SwordHeavy, AttackKind.AxeLight, AttackKind.AxeHeavy, AttackKind.ClubLight, AttackKind.ClubHeavy })
+                    foreach (var k in new[] { AttackKind.JumpLightLand, AttackKind.JumpHeavyLand, AttackKind.JumpLightLandShort, AttackKind.JumpHeavyLandShort, AttackKind.PairedJumpLand, AttackKind.PairedJumpLandShort })
                     {
                         var at = mv.Attack(k);
                         Plugin.Report(at == null ? $"landings: {k} none" : $"landings: {k} total {at.Total:0} move {at.CancelMove:0} light {at.CancelLight:0} hits {string.Join(" ", at.Hits.Select(h => $"{h.From:0}-{h.To:0}"))} src {at.Source}");
@@ -1158,7 +1157,7 @@ namespace Lanvevex
             // A frame with no cloth points at all is neither counted nor recorded.
             if (worst == float.MinValue) return;
             var ctl = Controller.Local;
-            var action = ctl?.Sim == null ? "?" : ctl.Sim.State == StateKind.Attack ? $"{ctl.Sim.Act.Id} f{ctl.Sim.Act.F:0}" : ctl.Sim.State.ToString();
+            var action = ctl?.Sim == null ? "?" : ctl.Sim.State == StateKind.Act ? $"{ctl.Sim.Act.Id} f{ctl.Sim.Act.F:0}" : ctl.Sim.State.ToString();
             _capeFrames++;
             if (worst > 0.1f) _capeOver++;
             // The worst value is kept per action; an attack's label includes its frame, so each
@@ -1259,7 +1258,7 @@ namespace Lanvevex
             var ai = local.Sim;
             // Each attack frame is its own key, right-aligned to three digits, so the table keeps
             // the worst depth per frame of each action.
-            var action = ai.State == StateKind.Attack ? $"{ErData.Action(ai.Act.Id)?.Name ?? ai.Act.Id.ToString()} F{(int)ai.Act.F,3}" : ai.State.ToString();
+            var action = ai.State == StateKind.Act ? $"{ErData.Action(ai.Act.Id)?.Name ?? ai.Act.Id.ToString()} F{(int)ai.Act.F,3}" : ai.State.ToString();
             if (!_probe.TryGetValue(action, out var kv) || worst > kv.worst) _probe[action] = (worst, worstWhere);
             // A screenshot is taken only when the depth beats the last shot by over 0.5 cm, which
             // keeps a slowly growing depth from shooting every frame. Each shot overwrites the

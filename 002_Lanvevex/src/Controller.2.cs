@@ -11,20 +11,6 @@ namespace Lanvevex;
 
 public partial class Controller : MonoBehaviour
 {
-    sealed class PairSplit
-    {
-        public GameObject Instance;
-        public Vector3[] R0, L0;
-        public float[] DriftR, DriftL;
-        public float Next;
-    }
-    struct SkinnedPair
-    {
-        public Vector3 AxisRight, AxisLeft, OffsetRight, OffsetLeft;
-        public Vector2 RangeRight, RangeLeft;
-        public float RadiusRight, RadiusLeft;
-    }
-
     /// <summary>
     /// Fits a blade's axis to a set of points in its attach's space: the balance point of the points reaching at
     /// least 60% of the farthest one. Also gives the centreline's offset, the reach along the axis and the widest
@@ -227,20 +213,20 @@ public partial class Controller : MonoBehaviour
         if (_vis == null || _retarget == null) return;
         var rightForm = RightInstance(_vis);
         var leftForm = LeftInstance(_vis);
-        // In the right-knuckle grip the right form is hidden and the left form moves onto the
+        // In the TwoHandLeft grip the right form is hidden and the left form moves onto the
         // right wrist.
-        var rightHidden = p.Grip == Grip.RightKnuckle;
+        var rightHidden = p.Grip == Grip.TwoHandLeft;
         var (throwRight, throwLeft) = Combat.ThrownHands(p);
         if (leftForm != null && _retarget.LeftAttach != null && _retarget.RightAttach != null)
         {
-            var sheatheLeft = (p.Grip == Grip.LeftKnuckle && !SkillSheathesLeft(p)) || rightHidden;
+            var sheatheLeft = (p.Grip == Grip.OneHand && !SkillSheathesLeft(p)) || rightHidden;
             var hand = rightHidden ? _retarget.RightAttach : _retarget.LeftAttach;
             if (leftForm.transform.parent != hand) leftForm.transform.SetParent(hand, false);
             // The throw checked is the one for the wrist the left form now rides.
-            Show(leftForm, sheatheLeft && !(rightHidden ? throwRight : throwLeft) && SwapHiding() != SwapKind.LiftWide);
+            Show(leftForm, sheatheLeft && !(rightHidden ? throwRight : throwLeft) && SwapHiding() != SwapKind.NextLeft);
         }
         if (rightForm != null)
-            Show(rightForm, !rightHidden && SwapHiding() != SwapKind.Wide && !(_pairHands is { Length: > 0 } ? throwRight && throwLeft : throwRight));
+            Show(rightForm, !rightHidden && SwapHiding() != SwapKind.NextWeapon && !(_pairHands is { Length: > 0 } ? throwRight && throwLeft : throwRight));
         SheatheIdleHand(p);
         var twin = TwinBlade(p, rightHidden ? leftForm : rightForm, throwLeft);
         var remade = false;
@@ -318,7 +304,7 @@ public partial class Controller : MonoBehaviour
     /// </summary>
     bool TwinBlade(Sim.Player p, GameObject knife, bool thrownLeft)
     {
-        var want = p.Grip != Grip.LeftKnuckle
+        var want = p.Grip != Grip.OneHand
             && knife != null && _retarget.LeftAttach != null
             && !Hands.IsPair(Right) && ErData.Weapons[(int)p.Moveset().Weapon].Category == 53;
         var changed = false;
@@ -336,7 +322,7 @@ public partial class Controller : MonoBehaviour
         if (_twin != null)
         {
             // Which swap kind hides the twin depends on the grip.
-            var shown = !thrownLeft && SwapHiding() != (p.Grip == Grip.RightKnuckle ? SwapKind.LiftWide : SwapKind.Wide);
+            var shown = !thrownLeft && SwapHiding() != (p.Grip == Grip.TwoHandLeft ? SwapKind.NextLeft : SwapKind.NextWeapon);
             foreach (var r in _twin.GetComponentsInChildren<Renderer>(true)) r.enabled = shown;
         }
         return changed;

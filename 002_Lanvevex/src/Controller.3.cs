@@ -156,7 +156,7 @@ namespace Lanvevex
         // A skill cast in the main grip sheathes a distinct left weapon that is not
         // part of a pair.
         bool SkillSheathesLeft(Lanvevex.Sim.Player p) {
-            return p.Grip == Grip.Main && p.State == StateKind.Skill && Lanvevex.Sim.Player.IsSkill(p.Act.Id)
+            return p.Grip == Grip.OneHand && p.State == StateKind.Act && Lanvevex.Sim.Player.IsSkill(p.Act.Id)
                 && Right != null && Left != null && Left != Right && !Hands.IsPair(Left);
         }
 
@@ -164,10 +164,10 @@ namespace Lanvevex
         // simulated. A pair in the right hand sheathes nothing. A grip change with
         // the same weapons in hand plays the equip effect for the weapon that moved.
         void SheatheIdleHand(Lanvevex.Sim.Player p) {
-            // The || binds before ?:, so the left grip or a sheathing skill picks Left. The main
+            // The || binds before ?:, so TwoHandRight or a sheathing skill picks Left. The main
             // grip otherwise hangs nothing.
-            ItemDrop.ItemData want = p.Grip == Grip.Left || SkillSheathesLeft(p) ? Left
-                : p.Grip == Grip.Right ? Right : null;
+            ItemDrop.ItemData want = p.Grip == Grip.TwoHandRight || SkillSheathesLeft(p) ? Left
+                : p.Grip == Grip.TwoHandLeft ? Right : null;
             if (Hands.IsPair(Right)) {
                 want = null;
             }
@@ -338,7 +338,7 @@ namespace Lanvevex
         void SkillWind(Lanvevex.Sim.Player p) {
             int hit = -1;
             Hit[] hits = null;
-            bool swinging = p != null && p.State == StateKind.Skill;
+            bool swinging = p != null && p.State == StateKind.Act;
             float shaped = 0f;
             if (swinging && Lanvevex.Sim.Player.FullSkill(p.Act.Id)) {
                 string act = ErData.Skills[p.Act.Id.Skill].Name;
@@ -535,9 +535,9 @@ namespace Lanvevex
             }
             SplitPair();
             bool pair = Hands.IsPair(Right) && !_skinnedBlades;
-            // Grip.Right hangs Right on the back, as in SheatheIdleHand, so the right hand swings
+            // Grip.TwoHandLeft hangs Right on the back, as in SheatheIdleHand, so the right hand swings
             // Left.
-            ItemDrop.ItemData swung = Sim.Grip == Grip.Right ? Left : Right;
+            ItemDrop.ItemData swung = Sim.Grip == Grip.TwoHandLeft ? Left : Right;
             if (swung == null || pair) {
                 TrackFist(_rightBlade, "RightHand", "RightHandMiddle1");
             } else {
@@ -549,13 +549,13 @@ namespace Lanvevex
                 _leftBlade.Instance = _rightBlade.Instance;
                 Track(_leftBlade, _retarget.LeftAttach, _bladeLeft, _rangeLeft, _offsetLeft);
                 _leftBlade.Radius = _radiusLeft;
-            } else if (pair || (Sim.Grip == Grip.Main ? Left == null : swung == null)) {
+            } else if (pair || (Sim.Grip == Grip.OneHand ? Left == null : swung == null)) {
                 _leftBlade.Item = pair ? Right : null;
                 if (!pair) {
                     _leftBlade.Instance = null;
                 }
                 TrackFist(_leftBlade, "LeftHand", "LeftHandMiddle1");
-            } else if (Sim.Grip != Grip.Main) {
+            } else if (Sim.Grip != Grip.OneHand) {
                 _leftBlade.Clear();
             } else {
                 // Unlike the skinned case, the left hand here gets no offset.
@@ -652,7 +652,7 @@ namespace Lanvevex
         bool PhantomPose(float frame, Quaternion[] local, out Vector3 hips, out Quaternion right, out Quaternion left) {
             hips = Vector3.zero;
             right = left = Quaternion.identity;
-            Clip held = Sim != null && Sim.State == StateKind.Skill && Clips != null
+            Clip held = Sim != null && Sim.State == StateKind.Act && Lanvevex.Sim.Player.IsSkill(Sim.Act.Id) && Clips != null
                 ? Clips.Get(Sim.Act.Id.Def().Source) : null;
             if (held == null || _retarget == null || local.Length != _retarget.Bones.Count) {
                 return false;

@@ -84,8 +84,8 @@ public partial class Controller : MonoBehaviour
 
         SyncEquipment(false);
         SkillWheel.WarmUp();
-        Sim.Skill = SkillFor(Sim.Grip == Grip.Left ? Left : Right, false);
-        _combat.BoostHeld(Sim.Grip == Grip.Left ? Left : Right);
+        Sim.Skill = SkillFor(Sim.Grip == Grip.TwoHandLeft ? Left : Right, false);
+        _combat.BoostHeld(Sim.Grip == Grip.TwoHandLeft ? Left : Right);
         if (_playerController == null) _playerController = _vp.GetComponent<PlayerController>();
         bool takesInput = TakeInput != null && _playerController != null && TakeInput(_playerController, false);
         bool menuOpen = InventoryGui.IsVisible() || Minimap.IsOpen() || StoreGui.IsVisible() || Hud.IsPieceSelectionVisible();
@@ -184,7 +184,7 @@ public partial class Controller : MonoBehaviour
             _stepFrame = Time.frameCount;
             return;
         }
-        if (!Active || Sim == null || Sim.State != StateKind.Attack && !Sim.AirAttackState.HasValue) return;
+        if (!Active || Sim == null || Sim.State != StateKind.Act && !Sim.AirAttackState.HasValue) return;
         float dt = Time.fixedDeltaTime;
         // The blend passed here is (_acc + fixedDeltaTime) in 1/60 s units. With _acc 0.010 and dt
         // 0.02, that is 1.8 ticks.

@@ -17,7 +17,7 @@ namespace Lanvevex {
     void Tick(Input inp) {
       // Input clears any emote: a move, a wish, a roll, or an attack, blocked or not.
       var wish = default(Vec3);
-      if (inp.Wish(ref wish) || inp.Dodge.Pressed || inp.Jump.Pressed || inp.Light.Pressed ||
+      if (inp.Wish(out wish) || inp.Dodge.Pressed || inp.Jump.Pressed || inp.Light.Pressed ||
           inp.Heavy.Pressed || inp.Guard.Pressed || inp.Skill.Pressed || inp.Crouch) {
         if (_vp.InEmote()) StopEmote(_vp);
       }
@@ -88,7 +88,7 @@ namespace Lanvevex {
       Character target = LockTarget != null ? LockTarget : AutoTarget(inp);
       Vec3? toward = target != null ? Space.ToSim(target.transform.position) : ThrowFacing() ?? GuardFacing(inp);
       Sim.AimPitch = FreeAim(target);
-      bool wasWindup = Sim.State == StateKind.Attack;
+      bool wasWindup = Sim.State == StateKind.Act;
       ActionId inFlight = Sim.Act.Id;
       float windupF = Sim.Act.F;
       bool wasGliding = Sim.AirAttackState.HasValue;
@@ -102,7 +102,7 @@ namespace Lanvevex {
 
       // A skill of the off-hand weapon is used with the left hand.
       if (inp.Skill.Pressed && OffHandSkill()) {
-        Sim.Grip = Grip.LeftHand;
+        Sim.Grip = Grip.TwoHandLeft;
         Sim.Skill = SkillFor(Left, false);
         _skillFromLeft = true;
         _quietSheathUntil = Time.time + 0.3f;
@@ -111,11 +111,11 @@ namespace Lanvevex {
       // discarded -- say it finished and handed the controller to a light the player had already
       // held -- leaves the grip where they put it.
       Sim.Step(inp, _level, toward, InCombat());
-      if (_skillFromLeft && (Sim.State != StateKind.Attack || !SimPlayer.IsSkill(Sim.Act.Id)) &&
-          Sim.Buffer != Req.SkillStart) {
+      if (_skillFromLeft && (Sim.State != StateKind.Act || !SimPlayer.IsSkill(Sim.Act.Id)) &&
+          Sim.Buffer != Req.Skill) {
         _skillFromLeft = false;
-        if (Sim.Grip == Grip.LeftHand && !Sim.SwapState.HasValue) {
-          Sim.Grip = Grip.OneHanded;
+        if (Sim.Grip == Grip.TwoHandLeft && !Sim.SwapState.HasValue) {
+          Sim.Grip = Grip.OneHand;
           _quietSheathUntil = Time.time + 0.3f;
         }
       }
@@ -146,7 +146,7 @@ namespace Lanvevex {
           break;
       }
       // This charges one tick's drain at 60 Hz.
-      if (Sim.Sprinting && Sim.State == StateKind.Locomotion) RunStamina(1f / 60f);
+      if (Sim.Sprinting && Sim.State == StateKind.Ground) RunStamina(1f / 60f);
       // The previous frame is passed only while the same attack carries on and its frame has not
       // gone back. Otherwise -1 charges every hit up to the current frame as a new attack.
       ChargeAttacks(wasWindup && inFlight.Equals(Sim.Act.Id) && Sim.Act.F >= windupF ? windupF : -1f, wasGliding);
@@ -158,9 +158,9 @@ namespace Lanvevex {
     /// Regeneration pauses while the sim isn't regenerating or a guard, skill or jump is
     /// buffered -- but not in a jump strike without hits. A held stance regenerates on its own.
     void PauseRegen() {
-      bool everywhere = Sim.Buffer == Req.Guard || Sim.Buffer == Req.Skill ||
+      bool everywhere = Sim.Buffer == Req.Left || Sim.Buffer == Req.Skill ||
         Sim.Buffer == Req.Jump;
-      bool paused = Sim.State == StateKind.Attack && Sim.Act.Id.Kind == AttackKind.JumpStrike &&
+      bool paused = Sim.State == StateKind.Act && SimPlayer.IsJumpLanding(Sim.Act.Id.Kind) &&
         Sim.Act.Id.Def().Hits.Length == 0;
       if ((!Sim.Regenerating || everywhere) && !paused) {
         // The timer is only ever raised here, never lowered.
@@ -170,9 +170,9 @@ namespace Lanvevex {
     }
 
     bool Holding() =>
-      Sim.State == StateKind.Attack && Sim.Act.Id.Skill >= 0 && (
-        Sim.Act.Id.Kind == AttackKind.Block || Sim.Act.Id.Kind == AttackKind.Guard ||
-        Sim.Act.Id.Kind == AttackKind.Jump) && Sim.Act.Id.Def().Hits.Length == 0;
+      Sim.State == StateKind.Act && Sim.Act.Id.Skill >= 0 && (
+        Sim.Act.Id.Kind == AttackKind.SkillStance || Sim.Act.Id.Kind == AttackKind.SkillLoop ||
+        Sim.Act.Id.Kind == AttackKind.SkillLoopWeak) && Sim.Act.Id.Def().Hits.Length == 0;
 
     /// While a stance is held, stamina regenerates at 80% of Valheim's own rate.
     void StanceRegen() {
@@ -200,7 +200,7 @@ namespace Lanvevex {
       if (!_exhausted) return;
       // && binds tighter than ||, so either a running attack action or any air attack keeps the
       // bar empty.
-      if (Sim.State == StateKind.Attack && Sim.Act.Id.IsAttack || Sim.AirAttackState.HasValue) {
+      if (Sim.State == StateKind.Act && Sim.Act.Id.IsAttack || Sim.AirAttackState.HasValue) {
         StaminaField(_vp) = 0f; Hud.instance?.StaminaBarEmptyFlash(); return;
       }
       _exhausted = false;
@@ -224,7 +224,7 @@ namespace Lanvevex {
         // When encumbered without stamina the character is held still. With stamina it moves at
         // Valheim's crouch speed.
         slow *= _vp.HaveStamina() ? _vp.m_crouchSpeed / ErData.RUN_SPEED : 0f;
-        if (Sim.State == StateKind.Locomotion && Sim.Speed > SwordGuard)
+        if (Sim.State == StateKind.Ground && Sim.Speed > SwordGuard)
           _vp.UseStamina(_vp.m_encumberedStaminaDrain * (1f / 60f));
       }
       Sim.SprintScale = SprintScale() * slow;
@@ -308,9 +308,9 @@ namespace Lanvevex {
       // This is the horizontal velocity the step produced, per second.
       var credited = new Vector3(rose.x, 0f, rose.z) / (1f / 60f);
       var ground = _level.GroundCollider;
-      if (Sim.Airborne() || Sim.State == StateKind.Gliding ||
+      if (Sim.Airborne() || Sim.AirAttackState.HasValue ||
           ground == null || ground.material == null || ground.material.dynamicFriction > 0f ||
-          IceShoes(_vp) || (SlipperyMask & ground.gameObject.layer) == 0) {
+          IceShoes(_vp) || (SlipperyMask & (1 << ground.gameObject.layer)) == 0) {
         // Off slippery ground the carried velocity follows the step exactly, so nothing slides on
         // the first icy tick.
         _iceVel = credited;
@@ -381,7 +381,7 @@ namespace Lanvevex {
     }
 
     public bool Sneaking => Active && Sim != null && Sim.Crouching &&
-      Sim.State == StateKind.Locomotion && Sim.Speed > SwordGuard;
+      Sim.State == StateKind.Ground && Sim.Speed > SwordGuard;
 
     /// Marks the character as flung, so Valheim's own movement carries it until it moves on its own.
     public void Catapulted() => _catapulted = true;
@@ -451,7 +451,7 @@ namespace Lanvevex {
     ItemDrop.ItemData AttackItem(ActionId id, int hit) {
       var hand = Combat.HandFor(Sim, id);
       // A left-hand grip casts with the left item whichever hand the move names.
-      if (hand == Combat.Swinging.Left || Sim.Grip == Grip.LeftHand) return Left ?? Unarmed;
+      if (hand == Combat.Swinging.Left || Sim.Grip == Grip.TwoHandLeft) return Left ?? Unarmed;
       if (hand == Combat.Swinging.Both && hit >= 0 && Sim.WindowHit(hit) is ActiveHit live)
         return Combat.Nearer(_rightBlade, _leftBlade, (
           (Space.ToUnity(live.SweepA[4]) + Space.ToUnity(live.SweepB[4])) * 0.5f))?.Item ?? Right ?? Unarmed;
@@ -472,7 +472,7 @@ namespace Lanvevex {
         if (new Moveset((int)id.Moveset.Weapon, !id.Moveset.TwoHand).Attack(id.Kind) is ActionDef atStance && atStance.Hits.Length > 0)
           chainHeavy = atStance.Hits.Max(h => h.Stamina);
       if (chainHeavy <= 0)
-        if (id.Moveset.Attack(AttackKind.Light) is ActionDef atLight && atLight.Hits.Length > 0)
+        if (id.Moveset.Attack(AttackKind.Light1) is ActionDef atLight && atLight.Hits.Length > 0)
           chainHeavy = atLight.Hits[0].Stamina;
       return chainHeavy;
     }
@@ -480,8 +480,8 @@ namespace Lanvevex {
     /// The cost on Valheim's scale: the weapon's own stamina in proportion to the light attack's
     /// total, or else scaled by the maximum stamina.
     float AttackCost(Moveset m, ItemDrop.ItemData item, float erStamina) {
-      var el = m.Has(AttackKind.Light) ? m : new Moveset((int)m.Weapon, false);
-      var erLight = el.Attack(AttackKind.Light);
+      var el = m.Has(AttackKind.Light1) ? m : new Moveset((int)m.Weapon, false);
+      var erLight = el.Attack(AttackKind.Light1);
       float hyStamina = erLight != null ? erLight.Hits.Sum(h => h.Stamina) : 0f;
       float hyTotal = WeaponStamina(item);
       // The cost is taken in proportion to the light attack. If the light hits sum to 20, the
@@ -496,7 +496,7 @@ namespace Lanvevex {
     void ChargeAttacks(float fromF, bool wasAir) {
       if (Sim.AirAttackState is AirAttack gliding) {
         if (!wasAir && !gliding.Resumed) {
-          var item = (Sim.Grip == Grip.LeftHand ? Left : Right) ?? Unarmed;
+          var item = (Sim.Grip == Grip.TwoHandLeft ? Left : Right) ?? Unarmed;
           // This is charged once, on the tick the air attack first appears, and not when it
           // resumes.
           UseAttack($"jump attack ({item?.m_shared.m_name})", AttackCost(gliding.Moveset, item, gliding.Def.Stamina));
@@ -507,11 +507,11 @@ namespace Lanvevex {
         if (fist >= 0)
           for (int i = fist; i < afterFirst.Hits.Length; i++)
             if (afterFirst.Hits[i].From > _wasAirF && afterFirst.Hits[i].From <= air.F) {
-              var item = (Sim.Grip == Grip.LeftHand ? Left : Right) ?? Unarmed;
+              var item = (Sim.Grip == Grip.TwoHandLeft ? Left : Right) ?? Unarmed;
               UseAttack($"jump attack blow {i + 1} ({item?.m_shared.m_name})", AttackCost(air.Moveset, item, afterFirst.Hits[i].Stamina));
             }
       }
-      if (Sim.State != StateKind.Attack || !Sim.Act.Id.IsAttack) return;
+      if (Sim.State != StateKind.Act || !Sim.Act.Id.IsAttack) return;
       // After an air attack only a new strike pays, from its current frame.
       if (wasAir) {
         if (!Sim.Act.NewStrike) return;

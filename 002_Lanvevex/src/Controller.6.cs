@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Space = Lanvevex.Sim.Space;
+using Space = Lanvevex.Space;
 using ErData = Lanvevex.Sim.ErData;
 
 namespace Lanvevex;
@@ -48,7 +48,7 @@ public partial class Controller : MonoBehaviour
             && ErData.Skills[id.Skill].Name == "Flaming Strike" && Lanvevex.Sim.Player.ChainPart(id) == 2
             && Lanvevex.Sim.Player.FullSkill(id))
             _combat.CoatWith(Combat.Element.Fire,
-                Sim.Grip == Lanvevex.Sim.Grip.Left ? Left : Right, 40f);
+                Sim.Grip == Lanvevex.Sim.Grip.TwoHandLeft ? Left : Right, 40f);
         // Unlike skill, this ignores the chain part, so Flame Spear coats on any part.
         string cast = id.Skill >= 0 && id.Skill < ErData.Skills.Length
             ? ErData.Skills[id.Skill].Name : null;
@@ -56,13 +56,13 @@ public partial class Controller : MonoBehaviour
         {
             if (Lanvevex.Sim.Player.FullSkill(id))
                 _combat.CoatWith(Combat.Element.Fire,
-                    Sim.Grip == Lanvevex.Sim.Grip.Left ? Left : Right, Combat.CoatSeconds(cast));
+                    Sim.Grip == Lanvevex.Sim.Grip.TwoHandLeft ? Left : Right, Combat.CoatSeconds(cast));
         }
         if (skill == "Determination" || skill == "Royal Knight's Resolve")
         {
             if (Lanvevex.Sim.Player.FullSkill(id))
                 _combat.Boost(skill == "Determination" ? 1.5f : 1.8f,
-                    Sim.Grip == Lanvevex.Sim.Grip.Left ? Left : Right);
+                    Sim.Grip == Lanvevex.Sim.Grip.TwoHandLeft ? Left : Right);
         }
         return true;
     }
@@ -79,21 +79,21 @@ public partial class Controller : MonoBehaviour
         float cost;
         switch (id.Kind)
         {
-            case Lanvevex.Sim.AttackKind.SkillStrongCharging:
-            case Lanvevex.Sim.AttackKind.SkillStrongCharged:
+            case Lanvevex.Sim.AttackKind.SkillHeavy:
+            case Lanvevex.Sim.AttackKind.SkillHeavyWeak:
                 // A negative entry marks a blank column. If both are blank, the clamp in the
                 // return makes the cost 0.
                 cost = fp[2] >= 0f ? fp[2] : fp[3];
                 break;
-            case Lanvevex.Sim.AttackKind.SkillHoldStart:
-            case Lanvevex.Sim.AttackKind.SkillHoldCast:
+            case Lanvevex.Sim.AttackKind.SkillStance:
+            case Lanvevex.Sim.AttackKind.SkillStanceEnd:
                 cost = 0f; // holds cost nothing
                 break;
-            case Lanvevex.Sim.AttackKind.SkillWeakCharging:
-            case Lanvevex.Sim.AttackKind.SkillWeakCharged:
+            case Lanvevex.Sim.AttackKind.SkillLight:
+            case Lanvevex.Sim.AttackKind.SkillLightWeak:
                 cost = ErData.Skills[id.Skill].Name == "Palm Blast" ? 0f : fp[3];
                 break;
-            case Lanvevex.Sim.AttackKind.SkillOneHanded:
+            case Lanvevex.Sim.AttackKind.Skill1:
                 cost = fp[1];
                 break;
             default:
@@ -122,7 +122,7 @@ public partial class Controller : MonoBehaviour
         ItemDrop.ItemData other = item == Right ? Left : Right;
         // Borrowing needs the bare grip, or no sim yet. The same item in both hands never borrows
         // from itself.
-        return (Sim != null && Sim.Grip != Lanvevex.Sim.Grip.Bare) || other == null || other == item
+        return (Sim != null && Sim.Grip != Lanvevex.Sim.Grip.OneHand) || other == null || other == item
             ? -1 : OwnSkill(other);
     }
 
@@ -136,8 +136,8 @@ public partial class Controller : MonoBehaviour
         // empty.
         if (item == null)
             return Right == null && Left == null
-                || (Sim != null && ((Sim.Grip == Lanvevex.Sim.Grip.Right && Right == null)
-                    || (Sim.Grip == Lanvevex.Sim.Grip.Left && Left == null)))
+                || (Sim != null && ((Sim.Grip == Lanvevex.Sim.Grip.TwoHandRight && Right == null)
+                    || (Sim.Grip == Lanvevex.Sim.Grip.TwoHandLeft && Left == null)))
                 ? BareSkill(false) : -1;
         string key = MovesetKey(item, IsTwoHanded(item), Hands.IsPair(item));
         string pick = Settings.PerWeaponSkills.Value ? Settings.ItemChoice(item, "lanvevex.skill") : null;
@@ -163,7 +163,7 @@ public partial class Controller : MonoBehaviour
 
     private bool OffHandSkill()
     {
-        if (Sim.Grip != Lanvevex.Sim.Grip.Bare || _skillFromLeft || Left == null || Left == Right
+        if (Sim.Grip != Lanvevex.Sim.Grip.OneHand || _skillFromLeft || Left == null || Left == Right
             || (Right != null && Hands.IsPair(Right))) return false;
         if (Left.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) return false;
         return SkillFor(Right, true) < 0 && SkillFor(Left, true) >= 0;
@@ -180,7 +180,7 @@ public partial class Controller : MonoBehaviour
     /// <summary>Hand whose skill is shown: the left one while the left
     /// grip is in use, else the right one.</summary>
     public ItemDrop.ItemData SkillItem =>
-        Sim == null || Sim.Grip != Lanvevex.Sim.Grip.Left ? Right : Left;
+        Sim == null || Sim.Grip != Lanvevex.Sim.Grip.TwoHandLeft ? Right : Left;
 
     public string SkillKey()
     {
@@ -236,7 +236,7 @@ public partial class Controller : MonoBehaviour
     private bool CanAffordAir(Lanvevex.Sim.Moveset m, Lanvevex.Sim.AirAttackDef def)
     {
         if (Settings.NegativeStamina.Value) return true;
-        ItemDrop.ItemData item = (Sim.Grip == Lanvevex.Sim.Grip.Left ? Left : Right) ?? Unarmed;
+        ItemDrop.ItemData item = (Sim.Grip == Lanvevex.Sim.Grip.TwoHandLeft ? Left : Right) ?? Unarmed;
         if (_vp.HaveStamina(AttackCost(m, item, def.Stamina) + 0.1f)) return true;
         Hud.instance?.StaminaBarEmptyFlash();
         return false;
@@ -256,7 +256,7 @@ public partial class Controller : MonoBehaviour
 
     private void GuardCounterSound(float late = 0f)
     {
-        bool counter = Sim.State == Lanvevex.Sim.StateKind.Acting && Sim.Act.Id.IsAttack
+        bool counter = Sim.State == Lanvevex.Sim.StateKind.Act && Sim.Act.Id.IsAttack
             && Sim.Act.Id.Kind == Lanvevex.Sim.AttackKind.GuardCounter;
         // Edge-triggered: the sound plays once when a counter starts, and the flag follows every
         // call so the next counter plays again.
@@ -271,8 +271,8 @@ public partial class Controller : MonoBehaviour
     private void RemoteSounds()
     {
         // Frames run at 30 per second, so a remote counter seen at frame 15 plays 0.5 s late.
-        GuardCounterSound(Sim.State == Lanvevex.Sim.StateKind.Acting ? Sim.Act.F / 30f : 0f);
-        bool broken = Sim.State == Lanvevex.Sim.StateKind.Acting
+        GuardCounterSound(Sim.State == Lanvevex.Sim.StateKind.Act ? Sim.Act.F / 30f : 0f);
+        bool broken = Sim.State == Lanvevex.Sim.StateKind.Act
             && Sim.Act.Id == Lanvevex.Sim.ActionId.GuardBreak;
         if (broken && !_breakSounded) ErSounds.PlayGuardBreak(_vp);
         _breakSounded = broken;
@@ -296,12 +296,12 @@ public partial class Controller : MonoBehaviour
         // The legs-only message shows only when the whole body is not invincible.
         if (Sim?.Invincible() != true && LegsClear())
             return "in the air: legs invincible (hits below the hips)";
-        if (Sim == null || Sim.State != Lanvevex.Sim.StateKind.Acting)
+        if (Sim == null || Sim.State != Lanvevex.Sim.StateKind.Act)
             return Sim != null && Sim.Invincible() ? "invincible" : "";
         Lanvevex.Sim.ActionDef def = Sim.Act.Id.Def();
         Lanvevex.Sim.ActionTag tag = Sim.Act.Id.Tag;
         string frames = (tag == Lanvevex.Sim.ActionTag.Roll || tag == Lanvevex.Sim.ActionTag.Backstep
-                || tag == Lanvevex.Sim.ActionTag.Dodge) && Sim.DodgeIframes > 0f
+                || tag == Lanvevex.Sim.ActionTag.CrouchRoll) && Sim.DodgeIframes > 0f
             ? $"0-{Sim.DodgeIframes:0.#} (Valheim's)"
             : def.IframesTo > def.IframesFrom
                 ? $"{def.IframesFrom:0}-{def.IframesTo:0} (Elden Ring's)"
@@ -367,7 +367,7 @@ public partial class Controller : MonoBehaviour
     private void NoiseFor(Lanvevex.Sim.Player p)
     {
         // Crouching halves the noise, so a crouched sprint gives 10.
-        float noise = p.State == Lanvevex.Sim.StateKind.Acting ? 15f
+        float noise = p.State == Lanvevex.Sim.StateKind.Act ? 15f
             : p.Sprinting ? 20f
             : p.Speed > ErData.WALK_SPEED + 0.5f ? 10f
             : p.Speed > 0.1f ? 5f : 0f;
@@ -431,7 +431,7 @@ public partial class Controller : MonoBehaviour
     // and keeps it while the attack's hits are still to come.
     private Character AutoTarget(Lanvevex.Sim.Input inp)
     {
-        bool attacking = Sim.State == Lanvevex.Sim.StateKind.Acting && Sim.Act.Id.IsAttack;
+        bool attacking = Sim.State == Lanvevex.Sim.StateKind.Act && Sim.Act.Id.IsAttack;
         Lanvevex.Sim.Hit[] hits = attacking ? Sim.Act.Id.Def().Hits : null;
         bool swinging = attacking && hits.Length != 0 && Sim.Act.F < hits[hits.Length - 1].To;
         // The pick is cleared unless an attack is still before its last hit or an attack is
@@ -449,7 +449,7 @@ public partial class Controller : MonoBehaviour
             Lanvevex.Sim.Vec3 wish = default;
             // The direction comes from the input wish, or the facing when there is none, taken as
             // the difference of two converted points.
-            Vector3 aim = Space.ToUnity(Sim.Pos + (inp.Wish(ref wish) ? wish : Sim.Facing()))
+            Vector3 aim = Space.ToUnity(Sim.Pos + (inp.Wish(out wish) ? wish : Sim.Facing()))
                 - Space.ToUnity(Sim.Pos);
             aim.y = 0f;
             float bestScore = float.MaxValue;
@@ -479,7 +479,7 @@ public partial class Controller : MonoBehaviour
         if (Sim.AirAttackState is Lanvevex.Sim.AirAttack air)
             throwing = air.Def.Throw != 0 && air.F < air.Def.To;
         else
-            throwing = Sim.State == Lanvevex.Sim.StateKind.Acting && Sim.Act.Id.IsAttack
+            throwing = Sim.State == Lanvevex.Sim.StateKind.Act && Sim.Act.Id.IsAttack
                 && Sim.Act.Id.Def().Hits.Any(h => (h.Throw == 1 || h.Throw == 2) && Sim.Act.F < h.To);
         if (!throwing || GameCamera.instance == null) return null;
         Vector3 forward = GameCamera.instance.transform.forward;
@@ -492,7 +492,7 @@ public partial class Controller : MonoBehaviour
     private Lanvevex.Sim.Vec3? GuardFacing(Lanvevex.Sim.Input inp)
     {
         if (!Settings.GuardTowardCamera.Value || !inp.Guard.Held || !Sim.Guarding
-            || Sim.State != Lanvevex.Sim.StateKind.Free || GameCamera.instance == null) return null;
+            || Sim.State != Lanvevex.Sim.StateKind.Ground || GameCamera.instance == null) return null;
         Vector3 forward = GameCamera.instance.transform.forward;
         forward.y = 0f;
         if (forward.sqrMagnitude <= 0.0001f) return null;
@@ -501,7 +501,7 @@ public partial class Controller : MonoBehaviour
 
     private float FreeAim(Character aim)
     {
-        if (!(Sim.State == Lanvevex.Sim.StateKind.Acting && Sim.Act.Id.IsAttack
+        if (!(Sim.State == Lanvevex.Sim.StateKind.Act && Sim.Act.Id.IsAttack
               && !Lanvevex.Sim.Player.IsJumpLanding(Sim.Act.Id.Kind) && !Sim.AirAttackState.HasValue)
             || aim != null) return 0f;
         float limit = Settings.FreeAimVertical.Value * Mathf.Deg2Rad;

@@ -166,7 +166,7 @@ public partial class Controller : MonoBehaviour
     /// </summary>
     private static readonly Dictionary<string, SkinnedPair> SkinnedCache = new();
 
-    /// <summary>The last frame of one trail mesh.</summary>
+    /// <summary>Progress of the motion split of a skinned pair; see SplitPair.</summary>
     private sealed class PairSplit
     {
         public GameObject Instance;

@@ -198,7 +198,7 @@ public partial class Controller : MonoBehaviour
     public ItemDrop.ItemData Right => Remote ? _remoteRight : RightItem(_vp);
     public ItemDrop.ItemData Left => Remote ? _remoteLeft : LeftItem(_vp);
 
-    public bool Attacking => Active && Sim != null && ((Sim.State == StateKind.Action && Sim.Act.Id.IsAttack)
+    public bool Attacking => Active && Sim != null && ((Sim.State == StateKind.Act && Sim.Act.Id.IsAttack)
         || Sim.AirAttackState != null);
 
     void Publish(bool on)
@@ -337,7 +337,7 @@ public partial class Controller : MonoBehaviour
         // A coat item that matches neither held weapon gets no element, so the coat is not drawn
         // on the wrong weapon.
         Fx.Coat = item != 0 && Fx.CoatItem == null ? Combat.Element.None : (Combat.Element)zdo.GetInt(CoatKey);
-        Fx.Update(Sim, _rightBlade, _leftBlade);
+        Fx.Update(Sim, _rightBlade, _leftBlade, false, null, null, null);
         _combat.RemoteTrails(_vp, Sim, _rightBlade, _leftBlade);
         RemoteSounds();
         Log.Clear();
@@ -543,7 +543,7 @@ public partial class Controller : MonoBehaviour
     bool _leftShield, _skinnedBlades;
     Renderer[] _pairHands;
 
-    struct PairSplit { public Vector3 axis, normal; public Vector2 range, normalRange; }
+    struct PairSplitPlane { public Vector3 axis, normal; public Vector2 range, normalRange; }
     string _pairKey;
     PairSplit _pairSplit;
     int _lastMovesets;
@@ -553,7 +553,7 @@ public partial class Controller : MonoBehaviour
         ItemDrop.ItemData right = Right, left = Left;
         // Skips unless forced, an item changed, or the moveset settings were edited.
         if (!force && right == _lastRight && left == _lastLeft && Settings.MovesetVersion == _lastMovesets) return;
-        // drawn picks Equip over Unequip for the swap. rebound makes a settings change apply at
+        // drawn picks NextWeapon over NextLeft for the swap. rebound makes a settings change apply at
         // once.
         bool drawn = right != _lastRight, rebound = Settings.MovesetVersion != _lastMovesets;
         _lastMovesets = Settings.MovesetVersion;
@@ -569,7 +569,7 @@ public partial class Controller : MonoBehaviour
 
         // Only a real change made in play animates a swap. Forced, rebound, instant or dead syncs
         // apply at once.
-        bool swap = !force && !rebound && !_syncInstantly && Sim.State != StateKind.Death
+        bool swap = !force && !rebound && !_syncInstantly && Sim.State != StateKind.Dead
             && (weapon != Sim.Weapon || other != Sim.Left || grip != Sim.Grip);
         // SyncInstantly covers just the next sync.
         _syncInstantly = false;
@@ -577,7 +577,7 @@ public partial class Controller : MonoBehaviour
         {
             Sim.SwapState = new()
             {
-                Kind = drawn ? SwapKind.Equip : SwapKind.Unequip, F = 0, Grip = grip, Weapon = weapon, Left = other,
+                Kind = drawn ? SwapKind.NextWeapon : SwapKind.NextLeft, F = 0, Grip = grip, Weapon = weapon, Left = other,
                 Applied = false
             };
             // Weapon, left and grip are packed here and applied by FinishSwap once the sim clears

@@ -334,8 +334,9 @@ public class Shot : MonoBehaviour
         _range -= _speed * dt;
         // Ground in the way ends the shot where it lands; the first tenth of a second is left
         // out so the shot can clear the caster's footing
+        RaycastHit hit = default;
         bool hitGround = _age > 0.1f &&
-            Physics.Linecast(from, to, out var hit, Solid, QueryTriggerInteraction.Ignore);
+            Physics.Linecast(from, to, out hit, Solid, QueryTriggerInteraction.Ignore);
         // Landing snaps the shot to the ground point, so the end effect and the ribbon meet the
         // surface.
         transform.position = hitGround ? hit.point : to;

@@ -15,178 +15,178 @@ public class SkillFx
     // each may ring.
     static readonly (string skill, Lanvevex.Sim.AttackKind kind, float frame, int id, float delay)[] ErSkillSounds =
     {
-        ("Determination", Lanvevex.Sim.AttackKind.Pray, 12f, 440011, 1.5f),
-        ("Royal Knight's Resolve", Lanvevex.Sim.AttackKind.Pray, 7f, 440001, 1.5f),
-        ("Royal Knight's Resolve", Lanvevex.Sim.AttackKind.Pray, 12f, 4512, 3f),
-        ("Vacuum Slice", Lanvevex.Sim.AttackKind.Pray, 16f, 440561, 3f),
-        ("Vacuum Slice", Lanvevex.Sim.AttackKind.Pray, 16f, 440562, 2.6f),
-        ("Vacuum Slice", Lanvevex.Sim.AttackKind.Pray, 19f, 440560, .8f),
-        ("Vacuum Slice", Lanvevex.Sim.AttackKind.Pray, 45f, 440563, .7f),
-        ("Gravitas", Lanvevex.Sim.AttackKind.Pray, 28f, 440070, 3.2f),
-        ("Gravitas", Lanvevex.Sim.AttackKind.Pray, 51f, 440071, 1.2f),
-        ("Waves of Darkness", Lanvevex.Sim.AttackKind.Pray, 13f, 440630, 2.6f),
-        ("Waves of Darkness", Lanvevex.Sim.AttackKind.Pray, 39f, 440634, 1.2f),
-        ("Ground Slam", Lanvevex.Sim.AttackKind.Heavy, 3f, 440470, 2.6f),
-        ("Phantom Slash", Lanvevex.Sim.AttackKind.Pray, 1f, 440400, 3.5f),
-        ("Phantom Slash", Lanvevex.Sim.AttackKind.Sorcery, 1f, 440402, 3.5f),
-        ("Loretta's Slash", Lanvevex.Sim.AttackKind.Pray, 15f, 4500, 2f),
-        ("Loretta's Slash", Lanvevex.Sim.AttackKind.Pray, 41f, 4912, 3f),
-        ("Loretta's Slash", Lanvevex.Sim.AttackKind.Pray, 41f, 4500, 2f),
-        ("Loretta's Slash", Lanvevex.Sim.AttackKind.Pray, 41f, -103863100, 3f),
-        ("Loretta's Slash", Lanvevex.Sim.AttackKind.Pray, 46f, -103861100, 3f),
-        ("Repeating Thrust", Lanvevex.Sim.AttackKind.Pray, 0f, -102363100, 2f),
-        ("Repeating Thrust", Lanvevex.Sim.AttackKind.Pray, 0f, -102760900, 2f),
-        ("Impaling Thrust", Lanvevex.Sim.AttackKind.Pray, 20f, -102763000, 2f),
-        ("Impaling Thrust", Lanvevex.Sim.AttackKind.Pray, 29f, 6400, 1.5f),
-        ("Piercing Fang", Lanvevex.Sim.AttackKind.Pray, 30f, -102963100, 2f),
-        ("Piercing Fang", Lanvevex.Sim.AttackKind.Pray, 38f, -102962000, 2f),
-        ("Flaming Strike", Lanvevex.Sim.AttackKind.Pray, 2f, 440670, 2f),
-        ("Flaming Strike", Lanvevex.Sim.AttackKind.Pray, 3f, 440671, 2f),
-        ("Flaming Strike", Lanvevex.Sim.AttackKind.Pray, 16f, 440672, 2f),
-        ("Flaming Strike", Lanvevex.Sim.AttackKind.Sorcery, 15f, -103763100, 2.5f),
-        ("Flaming Strike", Lanvevex.Sim.AttackKind.Sorcery, 18f, 440672, 2f),
-        ("Lightning Slash", Lanvevex.Sim.AttackKind.Pray, 23f, 440696, 2f),
-        ("Lightning Slash", Lanvevex.Sim.AttackKind.Pray, 23f, 440690, 2f),
-        ("Lightning Slash", Lanvevex.Sim.AttackKind.Pray, 47f, 440695, 2f),
-        ("Lightning Slash", Lanvevex.Sim.AttackKind.Pray, 47f, -102960200, 2f),
-        ("Lightning Slash", Lanvevex.Sim.AttackKind.Pray, 59f, 440693, 2.5f),
-        ("Poisonous Mist", Lanvevex.Sim.AttackKind.Pray, 15f, 440663, 2f),
-        ("Poisonous Mist", Lanvevex.Sim.AttackKind.Pray, 49f, 440662, 2f),
-        ("Poisonous Mist", Lanvevex.Sim.AttackKind.Pray, 49f, -102360100, 2f),
-        ("Poisonous Mist", Lanvevex.Sim.AttackKind.Pray, 52f, 440661, 3f),
-        ("Chilling Mist", Lanvevex.Sim.AttackKind.Pray, 15f, 440653, 2f),
-        ("Chilling Mist", Lanvevex.Sim.AttackKind.Pray, 49f, 440652, 2f),
-        ("Chilling Mist", Lanvevex.Sim.AttackKind.Pray, 49f, -102360100, 2f),
-        ("Chilling Mist", Lanvevex.Sim.AttackKind.Pray, 52f, 440651, 3f),
-        ("Bloody Slash", Lanvevex.Sim.AttackKind.Pray, 13f, 440540, 2f),
-        ("Bloody Slash", Lanvevex.Sim.AttackKind.Pray, 25f, -102963100, 2f),
-        ("Bloody Slash", Lanvevex.Sim.AttackKind.Pray, 28f, 440541, 2f),
-        ("Earthshaker", Lanvevex.Sim.AttackKind.Pray, 50f, 440150, 2.5f),
-        ("Earthshaker", Lanvevex.Sim.AttackKind.Pray, 53f, 440101, 2.5f),
-        ("Earthshaker", Lanvevex.Sim.AttackKind.Pray, 53f, 440151, 2f),
-        ("Stormcaller", Lanvevex.Sim.AttackKind.Pray, 23f, 440180, 1.2f),
-        ("Stormcaller", Lanvevex.Sim.AttackKind.Pray, 23f, 440183, 2.4f),
-        ("Stormcaller", Lanvevex.Sim.AttackKind.Pray, 46f, 440183, 2.4f),
-        ("Stormcaller", Lanvevex.Sim.AttackKind.Pray, 71f, 440183, 2.4f),
-        ("Stormcaller", Lanvevex.Sim.AttackKind.Pray, 26f, 440181, 1f),
-        ("Stormcaller", Lanvevex.Sim.AttackKind.Pray, 49f, 440181, 1f),
-        ("Stormcaller", Lanvevex.Sim.AttackKind.Pray, 74f, 440182, 2.2f),
-        ("Stormcaller", Lanvevex.Sim.AttackKind.Sorcery, 0f, 440180, 1.2f),
-        ("Stormcaller", Lanvevex.Sim.AttackKind.Sorcery, 37f, 440183, 2.4f),
-        ("Stormcaller", Lanvevex.Sim.AttackKind.Sorcery, 27f, 440181, 1f),
-        ("Stormcaller", Lanvevex.Sim.AttackKind.Sorcery, 41f, 440182, 2.2f),
-        ("Storm Stomp", Lanvevex.Sim.AttackKind.Pray, 15f, 440150, 2.5f),
-        ("Storm Stomp", Lanvevex.Sim.AttackKind.Pray, 22f, 449990, 1.5f),
-        ("Storm Assault", Lanvevex.Sim.AttackKind.Pray, 4f, 440183, 2.4f),
-        ("Storm Assault", Lanvevex.Sim.AttackKind.Pray, 4f, 440180, 1.2f),
-        ("Storm Assault", Lanvevex.Sim.AttackKind.Pray, 20f, 440181, 1f),
-        ("Storm Assault", Lanvevex.Sim.AttackKind.Pray, 53f, 440182, 2.2f),
-        ("Storm Assault", Lanvevex.Sim.AttackKind.Pray, 53f, 440183, 2.4f),
-        ("Palm Blast", Lanvevex.Sim.AttackKind.Pray, 0f, 451100, .68f),
-        ("Palm Blast", Lanvevex.Sim.AttackKind.Pray, 16f, 451103, 1.9f),
-        ("Palm Blast", Lanvevex.Sim.AttackKind.Charged, 9f, 451100, 1.6f),
-        ("Palm Blast", Lanvevex.Sim.AttackKind.Charged, 69f, 451101, 1.9f),
-        ("Blinkbolt", Lanvevex.Sim.AttackKind.Pray, 5f, 441052, 1.5f),
-        ("Blinkbolt", Lanvevex.Sim.AttackKind.Pray, 16f, 441050, 2f),
-        ("Blinkbolt", Lanvevex.Sim.AttackKind.Pray, 18f, 441051, 2f),
-        ("Blinkbolt: Twinaxe", Lanvevex.Sim.AttackKind.Pray, 5f, 441052, 1.5f),
-        ("Blinkbolt: Twinaxe", Lanvevex.Sim.AttackKind.Pray, 16f, 441050, 2f),
-        ("Blinkbolt: Twinaxe", Lanvevex.Sim.AttackKind.Pray, 18f, 441051, 2f),
-        ("Blinkbolt: Long-hafted Axe", Lanvevex.Sim.AttackKind.Pray, 5f, 441052, 1.5f),
-        ("Blinkbolt: Long-hafted Axe", Lanvevex.Sim.AttackKind.Pray, 16f, 441050, 2f),
-        ("Blinkbolt: Long-hafted Axe", Lanvevex.Sim.AttackKind.Pray, 18f, 441051, 2f),
-        ("Blinkbolt: Twinaxe", Lanvevex.Sim.AttackKind.Sorcery, 5f, 451060, 2f),
-        ("Blinkbolt: Twinaxe", Lanvevex.Sim.AttackKind.Sorcery, 11f, 440060, 2f),
-        ("Blinkbolt: Twinaxe", Lanvevex.Sim.AttackKind.Sorcery, 15f, 450584, 1.5f),
-        ("Blinkbolt: Twinaxe", Lanvevex.Sim.AttackKind.Sorcery, 23f, 450584, 1.5f),
-        ("Blinkbolt: Twinaxe", Lanvevex.Sim.AttackKind.Sorcery, 30f, 450584, 1.5f),
-        ("Blinkbolt: Long-hafted Axe", Lanvevex.Sim.AttackKind.Sorcery, 4f, -102563100, 2f),
-        ("Blinkbolt: Long-hafted Axe", Lanvevex.Sim.AttackKind.Sorcery, 9f, 451140, 2.5f),
-        ("Blinkbolt: Long-hafted Axe", Lanvevex.Sim.AttackKind.Sorcery, 24f, 450584, 2f),
-        ("Weed Cutter", Lanvevex.Sim.AttackKind.Pray, 15f, -6800, 1.5f),
-        ("Weed Cutter", Lanvevex.Sim.AttackKind.Pray, 24f, -106160900, 1.5f),
-        ("Weed Cutter", Lanvevex.Sim.AttackKind.Pray, 26f, -106163100, 1.5f),
-        ("Weed Cutter", Lanvevex.Sim.AttackKind.Pray, 50f, -6800, 1.5f),
-        ("Weed Cutter", Lanvevex.Sim.AttackKind.Sorcery, 7f, -106163100, 1.5f),
-        ("Weed Cutter", Lanvevex.Sim.AttackKind.Sorcery, 7f, -106160900, 1.5f),
-        ("Weed Cutter", Lanvevex.Sim.AttackKind.Dodge, 7f, -106163100, 1.5f),
-        ("Weed Cutter", Lanvevex.Sim.AttackKind.Dodge, 7f, -106160900, 1.5f),
-        ("Weed Cutter", Lanvevex.Sim.AttackKind.Dodge, 32f, -6800, 1.5f),
-        ("Dynastic Sickleplay", Lanvevex.Sim.AttackKind.Pray, 0f, 440310, 1.5f),
-        ("Dynastic Sickleplay", Lanvevex.Sim.AttackKind.Pray, 12f, -105060900, 1.5f),
-        ("Dynastic Sickleplay", Lanvevex.Sim.AttackKind.Sorcery, 6f, -105063100, 1.5f),
-        ("Dynastic Sickleplay", Lanvevex.Sim.AttackKind.Sorcery, 15f, -105061000, 1.5f),
-        ("Dynastic Sickleplay", Lanvevex.Sim.AttackKind.Dodge, 9f, -105063100, 1.5f),
-        ("Dynastic Sickleplay", Lanvevex.Sim.AttackKind.Dodge, 15f, -105061000, 1.5f),
-        ("Dynastic Sickleplay", Lanvevex.Sim.AttackKind.Dodge, 28f, -105061000, 1.5f),
-        ("Dynastic Sickleplay", Lanvevex.Sim.AttackKind.Dodge, 52f, -105061000, 1.5f),
-        ("Raptor of the Mists", Lanvevex.Sim.AttackKind.Pray, 6f, 440705, 1.5f),
-        ("Raptor of the Mists", Lanvevex.Sim.AttackKind.Sorcery, 6f, 440700, 2f),
-        ("Raptor of the Mists", Lanvevex.Sim.AttackKind.Sorcery, 6f, -102563100, 2f),
-        ("Piercing Throw", Lanvevex.Sim.AttackKind.Pray, 7f, 451400, 2f),
-        ("Piercing Throw", Lanvevex.Sim.AttackKind.Pray, 32f, -102061000, 1.5f),
-        ("Scattershot Throw", Lanvevex.Sim.AttackKind.Pray, 8f, 451135, 2f),
-        ("Scattershot Throw", Lanvevex.Sim.AttackKind.Pray, 10f, 451130, 2f),
-        ("Scattershot Throw", Lanvevex.Sim.AttackKind.Pray, 23f, -102061100, 1.5f),
-        ("Scattershot Throw", Lanvevex.Sim.AttackKind.Sorcery, 0f, 451135, 2f),
-        ("Scattershot Throw", Lanvevex.Sim.AttackKind.Sorcery, 0f, 451130, 2f),
-        ("Scattershot Throw", Lanvevex.Sim.AttackKind.Sorcery, 24f, -102061100, 1.5f),
-        ("Flame of the Redmanes", Lanvevex.Sim.AttackKind.Pray, 10f, 440170, 2f),
-        ("Flame of the Redmanes", Lanvevex.Sim.AttackKind.Pray, 26f, 440172, 2.5f),
-        ("Black Flame Tornado", Lanvevex.Sim.AttackKind.Pray, 39f, 440683, 2.2f),
-        ("Black Flame Tornado", Lanvevex.Sim.AttackKind.Pray, 39f, 440680, 2.2f),
-        ("Black Flame Tornado", Lanvevex.Sim.AttackKind.Pray, 126f, 440681, 2f),
-        ("Black Flame Tornado", Lanvevex.Sim.AttackKind.Pray, 130f, 440682, 3f),
-        ("Black Flame Tornado", Lanvevex.Sim.AttackKind.Heavy, 0f, 440683, 1.5f),
-        ("Black Flame Tornado", Lanvevex.Sim.AttackKind.Heavy, 24f, 440680, 1.5f),
-        ("Black Flame Tornado", Lanvevex.Sim.AttackKind.Heavy, 29f, 440681, 2f),
-        ("Black Flame Tornado", Lanvevex.Sim.AttackKind.Heavy, 33f, 440682, 3f),
-        ("Ice Spear", Lanvevex.Sim.AttackKind.Pray, 6f, -103760900, .6f),
-        ("Ice Spear", Lanvevex.Sim.AttackKind.Pray, 12f, -103760900, .6f),
-        ("Ice Spear", Lanvevex.Sim.AttackKind.Pray, 18f, -103760900, .6f),
-        ("Ice Spear", Lanvevex.Sim.AttackKind.Pray, 10f, 440530, 2f),
-        ("Ice Spear", Lanvevex.Sim.AttackKind.Pray, 27f, 440533, 2f),
-        ("Ice Spear", Lanvevex.Sim.AttackKind.Pray, 32f, 440532, 2f),
-        ("Hoarfrost Stomp", Lanvevex.Sim.AttackKind.Pray, 15f, 440150, 2.5f),
-        ("Hoarfrost Stomp", Lanvevex.Sim.AttackKind.Pray, 21f, -6800, 2f),
-        ("Thunderbolt", Lanvevex.Sim.AttackKind.Pray, 12f, 450040, 2f),
-        ("Thunderbolt", Lanvevex.Sim.AttackKind.Pray, 26f, 450041, 2.5f),
-        ("Thunderbolt", Lanvevex.Sim.AttackKind.Pray, 29f, -103660101, 2f),
-        ("Thunderbolt", Lanvevex.Sim.AttackKind.Sorcery, 0f, 450040, 2f),
-        ("Thunderbolt", Lanvevex.Sim.AttackKind.Sorcery, 11f, 450041, 2.5f),
-        ("Thunderbolt", Lanvevex.Sim.AttackKind.Sorcery, 14f, -103660101, 2f),
-        ("Raging Beast", Lanvevex.Sim.AttackKind.Pray, 4f, 440310, 1.5f),
-        ("Raging Beast", Lanvevex.Sim.AttackKind.Pray, 13f, -106261302, 1.5f),
-        ("Raging Beast", Lanvevex.Sim.AttackKind.Pray, 26f, -106261102, 1.5f),
-        ("Raging Beast", Lanvevex.Sim.AttackKind.Sorcery, 4f, 440310, 1.5f),
-        ("Raging Beast", Lanvevex.Sim.AttackKind.Sorcery, 22f, -106260302, 1.5f),
-        ("Raging Beast", Lanvevex.Sim.AttackKind.Sorcery, 35f, -106261102, 1.5f),
-        ("Savage Claws", Lanvevex.Sim.AttackKind.Pray, 16f, -106261100, 1f),
-        ("Savage Claws", Lanvevex.Sim.AttackKind.Pray, 22f, -106261100, 1f),
-        ("Savage Claws", Lanvevex.Sim.AttackKind.Pray, 31f, -106261100, 1f),
-        ("Savage Claws", Lanvevex.Sim.AttackKind.Pray, 39f, -106261100, 1f),
-        ("Savage Claws", Lanvevex.Sim.AttackKind.Pray, 49f, -106261100, 1f),
-        ("Savage Claws", Lanvevex.Sim.AttackKind.Pray, 68f, -106261100, 1f),
-        ("Flame Skewer", Lanvevex.Sim.AttackKind.Pray, 4f, 451041, 2f),
-        ("Flame Skewer", Lanvevex.Sim.AttackKind.Pray, 5f, 451045, 2f),
-        ("Flame Skewer", Lanvevex.Sim.AttackKind.Pray, 25f, 451041, 2f),
-        ("Flame Skewer", Lanvevex.Sim.AttackKind.Pray, 25f, -103962000, 1.5f),
-        ("Flame Skewer", Lanvevex.Sim.AttackKind.Pray, 30f, 451044, 2f),
-        ("Flame Skewer", Lanvevex.Sim.AttackKind.Sorcery, 1f, 451040, 2f),
-        ("Flame Skewer", Lanvevex.Sim.AttackKind.Sorcery, 1f, 451043, 2f),
-        ("Flame Skewer", Lanvevex.Sim.AttackKind.Sorcery, 14f, 451041, 2f),
-        ("Flame Skewer", Lanvevex.Sim.AttackKind.Sorcery, 19f, 451042, 2f),
-        ("Flame Spear", Lanvevex.Sim.AttackKind.Pray, 6f, 441149, 2f),
-        ("Flame Spear", Lanvevex.Sim.AttackKind.Pray, 6f, 524030, 2f),
-        ("Flame Spear", Lanvevex.Sim.AttackKind.Pray, 7f, 441144, 2f),
-        ("Flame Spear", Lanvevex.Sim.AttackKind.Pray, 34f, 524035, 2f),
-        ("Flame Spear", Lanvevex.Sim.AttackKind.Pray, 44f, -102763000, 2f),
-        ("Flame Spear", Lanvevex.Sim.AttackKind.Pray, 51f, 440672, 2f),
-        ("Flame Spear", Lanvevex.Sim.AttackKind.Pray, 52f, -102762000, 2f),
-        ("Flame Spear", Lanvevex.Sim.AttackKind.Heavy, 0f, 441149, 2f),
-        ("Flame Spear", Lanvevex.Sim.AttackKind.Heavy, 1f, -102763000, 2f),
-        ("Flame Spear", Lanvevex.Sim.AttackKind.Heavy, 8f, 440672, 2f),
-        ("Flame Spear", Lanvevex.Sim.AttackKind.Heavy, 9f, -102762000, 2f),
+        ("Determination", Lanvevex.Sim.AttackKind.Skill1, 12f, 440011, 1.5f),
+        ("Royal Knight's Resolve", Lanvevex.Sim.AttackKind.Skill1, 7f, 440001, 1.5f),
+        ("Royal Knight's Resolve", Lanvevex.Sim.AttackKind.Skill1, 12f, 4512, 3f),
+        ("Vacuum Slice", Lanvevex.Sim.AttackKind.Skill1, 16f, 440561, 3f),
+        ("Vacuum Slice", Lanvevex.Sim.AttackKind.Skill1, 16f, 440562, 2.6f),
+        ("Vacuum Slice", Lanvevex.Sim.AttackKind.Skill1, 19f, 440560, .8f),
+        ("Vacuum Slice", Lanvevex.Sim.AttackKind.Skill1, 45f, 440563, .7f),
+        ("Gravitas", Lanvevex.Sim.AttackKind.Skill1, 28f, 440070, 3.2f),
+        ("Gravitas", Lanvevex.Sim.AttackKind.Skill1, 51f, 440071, 1.2f),
+        ("Waves of Darkness", Lanvevex.Sim.AttackKind.Skill1, 13f, 440630, 2.6f),
+        ("Waves of Darkness", Lanvevex.Sim.AttackKind.Skill1, 39f, 440634, 1.2f),
+        ("Ground Slam", Lanvevex.Sim.AttackKind.SkillHeavy, 3f, 440470, 2.6f),
+        ("Phantom Slash", Lanvevex.Sim.AttackKind.Skill1, 1f, 440400, 3.5f),
+        ("Phantom Slash", Lanvevex.Sim.AttackKind.Skill2, 1f, 440402, 3.5f),
+        ("Loretta's Slash", Lanvevex.Sim.AttackKind.Skill1, 15f, 4500, 2f),
+        ("Loretta's Slash", Lanvevex.Sim.AttackKind.Skill1, 41f, 4912, 3f),
+        ("Loretta's Slash", Lanvevex.Sim.AttackKind.Skill1, 41f, 4500, 2f),
+        ("Loretta's Slash", Lanvevex.Sim.AttackKind.Skill1, 41f, -103863100, 3f),
+        ("Loretta's Slash", Lanvevex.Sim.AttackKind.Skill1, 46f, -103861100, 3f),
+        ("Repeating Thrust", Lanvevex.Sim.AttackKind.Skill1, 0f, -102363100, 2f),
+        ("Repeating Thrust", Lanvevex.Sim.AttackKind.Skill1, 0f, -102760900, 2f),
+        ("Impaling Thrust", Lanvevex.Sim.AttackKind.Skill1, 20f, -102763000, 2f),
+        ("Impaling Thrust", Lanvevex.Sim.AttackKind.Skill1, 29f, 6400, 1.5f),
+        ("Piercing Fang", Lanvevex.Sim.AttackKind.Skill1, 30f, -102963100, 2f),
+        ("Piercing Fang", Lanvevex.Sim.AttackKind.Skill1, 38f, -102962000, 2f),
+        ("Flaming Strike", Lanvevex.Sim.AttackKind.Skill1, 2f, 440670, 2f),
+        ("Flaming Strike", Lanvevex.Sim.AttackKind.Skill1, 3f, 440671, 2f),
+        ("Flaming Strike", Lanvevex.Sim.AttackKind.Skill1, 16f, 440672, 2f),
+        ("Flaming Strike", Lanvevex.Sim.AttackKind.Skill2, 15f, -103763100, 2.5f),
+        ("Flaming Strike", Lanvevex.Sim.AttackKind.Skill2, 18f, 440672, 2f),
+        ("Lightning Slash", Lanvevex.Sim.AttackKind.Skill1, 23f, 440696, 2f),
+        ("Lightning Slash", Lanvevex.Sim.AttackKind.Skill1, 23f, 440690, 2f),
+        ("Lightning Slash", Lanvevex.Sim.AttackKind.Skill1, 47f, 440695, 2f),
+        ("Lightning Slash", Lanvevex.Sim.AttackKind.Skill1, 47f, -102960200, 2f),
+        ("Lightning Slash", Lanvevex.Sim.AttackKind.Skill1, 59f, 440693, 2.5f),
+        ("Poisonous Mist", Lanvevex.Sim.AttackKind.Skill1, 15f, 440663, 2f),
+        ("Poisonous Mist", Lanvevex.Sim.AttackKind.Skill1, 49f, 440662, 2f),
+        ("Poisonous Mist", Lanvevex.Sim.AttackKind.Skill1, 49f, -102360100, 2f),
+        ("Poisonous Mist", Lanvevex.Sim.AttackKind.Skill1, 52f, 440661, 3f),
+        ("Chilling Mist", Lanvevex.Sim.AttackKind.Skill1, 15f, 440653, 2f),
+        ("Chilling Mist", Lanvevex.Sim.AttackKind.Skill1, 49f, 440652, 2f),
+        ("Chilling Mist", Lanvevex.Sim.AttackKind.Skill1, 49f, -102360100, 2f),
+        ("Chilling Mist", Lanvevex.Sim.AttackKind.Skill1, 52f, 440651, 3f),
+        ("Bloody Slash", Lanvevex.Sim.AttackKind.Skill1, 13f, 440540, 2f),
+        ("Bloody Slash", Lanvevex.Sim.AttackKind.Skill1, 25f, -102963100, 2f),
+        ("Bloody Slash", Lanvevex.Sim.AttackKind.Skill1, 28f, 440541, 2f),
+        ("Earthshaker", Lanvevex.Sim.AttackKind.Skill1, 50f, 440150, 2.5f),
+        ("Earthshaker", Lanvevex.Sim.AttackKind.Skill1, 53f, 440101, 2.5f),
+        ("Earthshaker", Lanvevex.Sim.AttackKind.Skill1, 53f, 440151, 2f),
+        ("Stormcaller", Lanvevex.Sim.AttackKind.Skill1, 23f, 440180, 1.2f),
+        ("Stormcaller", Lanvevex.Sim.AttackKind.Skill1, 23f, 440183, 2.4f),
+        ("Stormcaller", Lanvevex.Sim.AttackKind.Skill1, 46f, 440183, 2.4f),
+        ("Stormcaller", Lanvevex.Sim.AttackKind.Skill1, 71f, 440183, 2.4f),
+        ("Stormcaller", Lanvevex.Sim.AttackKind.Skill1, 26f, 440181, 1f),
+        ("Stormcaller", Lanvevex.Sim.AttackKind.Skill1, 49f, 440181, 1f),
+        ("Stormcaller", Lanvevex.Sim.AttackKind.Skill1, 74f, 440182, 2.2f),
+        ("Stormcaller", Lanvevex.Sim.AttackKind.Skill2, 0f, 440180, 1.2f),
+        ("Stormcaller", Lanvevex.Sim.AttackKind.Skill2, 37f, 440183, 2.4f),
+        ("Stormcaller", Lanvevex.Sim.AttackKind.Skill2, 27f, 440181, 1f),
+        ("Stormcaller", Lanvevex.Sim.AttackKind.Skill2, 41f, 440182, 2.2f),
+        ("Storm Stomp", Lanvevex.Sim.AttackKind.Skill1, 15f, 440150, 2.5f),
+        ("Storm Stomp", Lanvevex.Sim.AttackKind.Skill1, 22f, 449990, 1.5f),
+        ("Storm Assault", Lanvevex.Sim.AttackKind.Skill1, 4f, 440183, 2.4f),
+        ("Storm Assault", Lanvevex.Sim.AttackKind.Skill1, 4f, 440180, 1.2f),
+        ("Storm Assault", Lanvevex.Sim.AttackKind.Skill1, 20f, 440181, 1f),
+        ("Storm Assault", Lanvevex.Sim.AttackKind.Skill1, 53f, 440182, 2.2f),
+        ("Storm Assault", Lanvevex.Sim.AttackKind.Skill1, 53f, 440183, 2.4f),
+        ("Palm Blast", Lanvevex.Sim.AttackKind.Skill1, 0f, 451100, .68f),
+        ("Palm Blast", Lanvevex.Sim.AttackKind.Skill1, 16f, 451103, 1.9f),
+        ("Palm Blast", Lanvevex.Sim.AttackKind.SkillHeavy, 9f, 451100, 1.6f),
+        ("Palm Blast", Lanvevex.Sim.AttackKind.SkillHeavy, 69f, 451101, 1.9f),
+        ("Blinkbolt", Lanvevex.Sim.AttackKind.Skill1, 5f, 441052, 1.5f),
+        ("Blinkbolt", Lanvevex.Sim.AttackKind.Skill1, 16f, 441050, 2f),
+        ("Blinkbolt", Lanvevex.Sim.AttackKind.Skill1, 18f, 441051, 2f),
+        ("Blinkbolt: Twinaxe", Lanvevex.Sim.AttackKind.Skill1, 5f, 441052, 1.5f),
+        ("Blinkbolt: Twinaxe", Lanvevex.Sim.AttackKind.Skill1, 16f, 441050, 2f),
+        ("Blinkbolt: Twinaxe", Lanvevex.Sim.AttackKind.Skill1, 18f, 441051, 2f),
+        ("Blinkbolt: Long-hafted Axe", Lanvevex.Sim.AttackKind.Skill1, 5f, 441052, 1.5f),
+        ("Blinkbolt: Long-hafted Axe", Lanvevex.Sim.AttackKind.Skill1, 16f, 441050, 2f),
+        ("Blinkbolt: Long-hafted Axe", Lanvevex.Sim.AttackKind.Skill1, 18f, 441051, 2f),
+        ("Blinkbolt: Twinaxe", Lanvevex.Sim.AttackKind.Skill2, 5f, 451060, 2f),
+        ("Blinkbolt: Twinaxe", Lanvevex.Sim.AttackKind.Skill2, 11f, 440060, 2f),
+        ("Blinkbolt: Twinaxe", Lanvevex.Sim.AttackKind.Skill2, 15f, 450584, 1.5f),
+        ("Blinkbolt: Twinaxe", Lanvevex.Sim.AttackKind.Skill2, 23f, 450584, 1.5f),
+        ("Blinkbolt: Twinaxe", Lanvevex.Sim.AttackKind.Skill2, 30f, 450584, 1.5f),
+        ("Blinkbolt: Long-hafted Axe", Lanvevex.Sim.AttackKind.Skill2, 4f, -102563100, 2f),
+        ("Blinkbolt: Long-hafted Axe", Lanvevex.Sim.AttackKind.Skill2, 9f, 451140, 2.5f),
+        ("Blinkbolt: Long-hafted Axe", Lanvevex.Sim.AttackKind.Skill2, 24f, 450584, 2f),
+        ("Weed Cutter", Lanvevex.Sim.AttackKind.Skill1, 15f, -6800, 1.5f),
+        ("Weed Cutter", Lanvevex.Sim.AttackKind.Skill1, 24f, -106160900, 1.5f),
+        ("Weed Cutter", Lanvevex.Sim.AttackKind.Skill1, 26f, -106163100, 1.5f),
+        ("Weed Cutter", Lanvevex.Sim.AttackKind.Skill1, 50f, -6800, 1.5f),
+        ("Weed Cutter", Lanvevex.Sim.AttackKind.Skill2, 7f, -106163100, 1.5f),
+        ("Weed Cutter", Lanvevex.Sim.AttackKind.Skill2, 7f, -106160900, 1.5f),
+        ("Weed Cutter", Lanvevex.Sim.AttackKind.Skill3, 7f, -106163100, 1.5f),
+        ("Weed Cutter", Lanvevex.Sim.AttackKind.Skill3, 7f, -106160900, 1.5f),
+        ("Weed Cutter", Lanvevex.Sim.AttackKind.Skill3, 32f, -6800, 1.5f),
+        ("Dynastic Sickleplay", Lanvevex.Sim.AttackKind.Skill1, 0f, 440310, 1.5f),
+        ("Dynastic Sickleplay", Lanvevex.Sim.AttackKind.Skill1, 12f, -105060900, 1.5f),
+        ("Dynastic Sickleplay", Lanvevex.Sim.AttackKind.Skill2, 6f, -105063100, 1.5f),
+        ("Dynastic Sickleplay", Lanvevex.Sim.AttackKind.Skill2, 15f, -105061000, 1.5f),
+        ("Dynastic Sickleplay", Lanvevex.Sim.AttackKind.Skill3, 9f, -105063100, 1.5f),
+        ("Dynastic Sickleplay", Lanvevex.Sim.AttackKind.Skill3, 15f, -105061000, 1.5f),
+        ("Dynastic Sickleplay", Lanvevex.Sim.AttackKind.Skill3, 28f, -105061000, 1.5f),
+        ("Dynastic Sickleplay", Lanvevex.Sim.AttackKind.Skill3, 52f, -105061000, 1.5f),
+        ("Raptor of the Mists", Lanvevex.Sim.AttackKind.Skill1, 6f, 440705, 1.5f),
+        ("Raptor of the Mists", Lanvevex.Sim.AttackKind.Skill2, 6f, 440700, 2f),
+        ("Raptor of the Mists", Lanvevex.Sim.AttackKind.Skill2, 6f, -102563100, 2f),
+        ("Piercing Throw", Lanvevex.Sim.AttackKind.Skill1, 7f, 451400, 2f),
+        ("Piercing Throw", Lanvevex.Sim.AttackKind.Skill1, 32f, -102061000, 1.5f),
+        ("Scattershot Throw", Lanvevex.Sim.AttackKind.Skill1, 8f, 451135, 2f),
+        ("Scattershot Throw", Lanvevex.Sim.AttackKind.Skill1, 10f, 451130, 2f),
+        ("Scattershot Throw", Lanvevex.Sim.AttackKind.Skill1, 23f, -102061100, 1.5f),
+        ("Scattershot Throw", Lanvevex.Sim.AttackKind.Skill2, 0f, 451135, 2f),
+        ("Scattershot Throw", Lanvevex.Sim.AttackKind.Skill2, 0f, 451130, 2f),
+        ("Scattershot Throw", Lanvevex.Sim.AttackKind.Skill2, 24f, -102061100, 1.5f),
+        ("Flame of the Redmanes", Lanvevex.Sim.AttackKind.Skill1, 10f, 440170, 2f),
+        ("Flame of the Redmanes", Lanvevex.Sim.AttackKind.Skill1, 26f, 440172, 2.5f),
+        ("Black Flame Tornado", Lanvevex.Sim.AttackKind.Skill1, 39f, 440683, 2.2f),
+        ("Black Flame Tornado", Lanvevex.Sim.AttackKind.Skill1, 39f, 440680, 2.2f),
+        ("Black Flame Tornado", Lanvevex.Sim.AttackKind.Skill1, 126f, 440681, 2f),
+        ("Black Flame Tornado", Lanvevex.Sim.AttackKind.Skill1, 130f, 440682, 3f),
+        ("Black Flame Tornado", Lanvevex.Sim.AttackKind.SkillHeavy, 0f, 440683, 1.5f),
+        ("Black Flame Tornado", Lanvevex.Sim.AttackKind.SkillHeavy, 24f, 440680, 1.5f),
+        ("Black Flame Tornado", Lanvevex.Sim.AttackKind.SkillHeavy, 29f, 440681, 2f),
+        ("Black Flame Tornado", Lanvevex.Sim.AttackKind.SkillHeavy, 33f, 440682, 3f),
+        ("Ice Spear", Lanvevex.Sim.AttackKind.Skill1, 6f, -103760900, .6f),
+        ("Ice Spear", Lanvevex.Sim.AttackKind.Skill1, 12f, -103760900, .6f),
+        ("Ice Spear", Lanvevex.Sim.AttackKind.Skill1, 18f, -103760900, .6f),
+        ("Ice Spear", Lanvevex.Sim.AttackKind.Skill1, 10f, 440530, 2f),
+        ("Ice Spear", Lanvevex.Sim.AttackKind.Skill1, 27f, 440533, 2f),
+        ("Ice Spear", Lanvevex.Sim.AttackKind.Skill1, 32f, 440532, 2f),
+        ("Hoarfrost Stomp", Lanvevex.Sim.AttackKind.Skill1, 15f, 440150, 2.5f),
+        ("Hoarfrost Stomp", Lanvevex.Sim.AttackKind.Skill1, 21f, -6800, 2f),
+        ("Thunderbolt", Lanvevex.Sim.AttackKind.Skill1, 12f, 450040, 2f),
+        ("Thunderbolt", Lanvevex.Sim.AttackKind.Skill1, 26f, 450041, 2.5f),
+        ("Thunderbolt", Lanvevex.Sim.AttackKind.Skill1, 29f, -103660101, 2f),
+        ("Thunderbolt", Lanvevex.Sim.AttackKind.Skill2, 0f, 450040, 2f),
+        ("Thunderbolt", Lanvevex.Sim.AttackKind.Skill2, 11f, 450041, 2.5f),
+        ("Thunderbolt", Lanvevex.Sim.AttackKind.Skill2, 14f, -103660101, 2f),
+        ("Raging Beast", Lanvevex.Sim.AttackKind.Skill1, 4f, 440310, 1.5f),
+        ("Raging Beast", Lanvevex.Sim.AttackKind.Skill1, 13f, -106261302, 1.5f),
+        ("Raging Beast", Lanvevex.Sim.AttackKind.Skill1, 26f, -106261102, 1.5f),
+        ("Raging Beast", Lanvevex.Sim.AttackKind.Skill2, 4f, 440310, 1.5f),
+        ("Raging Beast", Lanvevex.Sim.AttackKind.Skill2, 22f, -106260302, 1.5f),
+        ("Raging Beast", Lanvevex.Sim.AttackKind.Skill2, 35f, -106261102, 1.5f),
+        ("Savage Claws", Lanvevex.Sim.AttackKind.Skill1, 16f, -106261100, 1f),
+        ("Savage Claws", Lanvevex.Sim.AttackKind.Skill1, 22f, -106261100, 1f),
+        ("Savage Claws", Lanvevex.Sim.AttackKind.Skill1, 31f, -106261100, 1f),
+        ("Savage Claws", Lanvevex.Sim.AttackKind.Skill1, 39f, -106261100, 1f),
+        ("Savage Claws", Lanvevex.Sim.AttackKind.Skill1, 49f, -106261100, 1f),
+        ("Savage Claws", Lanvevex.Sim.AttackKind.Skill1, 68f, -106261100, 1f),
+        ("Flame Skewer", Lanvevex.Sim.AttackKind.Skill1, 4f, 451041, 2f),
+        ("Flame Skewer", Lanvevex.Sim.AttackKind.Skill1, 5f, 451045, 2f),
+        ("Flame Skewer", Lanvevex.Sim.AttackKind.Skill1, 25f, 451041, 2f),
+        ("Flame Skewer", Lanvevex.Sim.AttackKind.Skill1, 25f, -103962000, 1.5f),
+        ("Flame Skewer", Lanvevex.Sim.AttackKind.Skill1, 30f, 451044, 2f),
+        ("Flame Skewer", Lanvevex.Sim.AttackKind.Skill2, 1f, 451040, 2f),
+        ("Flame Skewer", Lanvevex.Sim.AttackKind.Skill2, 1f, 451043, 2f),
+        ("Flame Skewer", Lanvevex.Sim.AttackKind.Skill2, 14f, 451041, 2f),
+        ("Flame Skewer", Lanvevex.Sim.AttackKind.Skill2, 19f, 451042, 2f),
+        ("Flame Spear", Lanvevex.Sim.AttackKind.Skill1, 6f, 441149, 2f),
+        ("Flame Spear", Lanvevex.Sim.AttackKind.Skill1, 6f, 524030, 2f),
+        ("Flame Spear", Lanvevex.Sim.AttackKind.Skill1, 7f, 441144, 2f),
+        ("Flame Spear", Lanvevex.Sim.AttackKind.Skill1, 34f, 524035, 2f),
+        ("Flame Spear", Lanvevex.Sim.AttackKind.Skill1, 44f, -102763000, 2f),
+        ("Flame Spear", Lanvevex.Sim.AttackKind.Skill1, 51f, 440672, 2f),
+        ("Flame Spear", Lanvevex.Sim.AttackKind.Skill1, 52f, -102762000, 2f),
+        ("Flame Spear", Lanvevex.Sim.AttackKind.SkillHeavy, 0f, 441149, 2f),
+        ("Flame Spear", Lanvevex.Sim.AttackKind.SkillHeavy, 1f, -102763000, 2f),
+        ("Flame Spear", Lanvevex.Sim.AttackKind.SkillHeavy, 8f, 440672, 2f),
+        ("Flame Spear", Lanvevex.Sim.AttackKind.SkillHeavy, 9f, -102762000, 2f),
     };
 
     /// <summary>
@@ -337,7 +337,7 @@ public class SkillFx
         Vector3? aim
     )
     {
-        var acting = p?.State == Lanvevex.Sim.StateKind.Action && p.Act.Id.IsAttack;
+        var acting = p?.State == Lanvevex.Sim.StateKind.Act && p.Act.Id.IsAttack;
         // A pass counts as new when the action starts, its id changes, or its frame goes
         // backwards. Any of these sets from to -1 below, so a window at frame 0 still fires,
         // because -1 < 0.
@@ -356,9 +356,9 @@ public class SkillFx
         DamageTaken = 1f;
         var skill = acting ? SkillOf(p!.Act.Id) : null;
         var full = acting && Lanvevex.Sim.Player.FullSkill(p!.Act.Id);
-        if (fresh && full && skill == "Stamp" && p!.Act.Id.Kind == Lanvevex.Sim.AttackKind.Pray)
+        if (fresh && full && skill == "Stamp" && p!.Act.Id.Kind == Lanvevex.Sim.AttackKind.Skill1)
         {
-            // The brace window is set once, when a full Stamp prayer starts, and is turned into
+            // The brace window is set once, when a full Stamp first part starts, and is turned into
             // wall-clock times from the frame it starts on. _f already holds that frame here. For
             // a start at frame 0 the span is now + 6/30 to now + 30/30, so .2 s to 1 s. For a
             // start at frame 3 it is .1 s to .9 s.
@@ -452,11 +452,11 @@ public class SkillFx
                     }
                 }
 
-            // Lightning Slash's prayer calls its bolt down onto the blade tip when frame 25 is
+            // Lightning Slash's first part calls its bolt down onto the blade tip when frame 25 is
             // passed, and only when the right blade is valid.
             if (
                 skill == "Lightning Slash"
-                && p.Act.Id.Kind == Lanvevex.Sim.AttackKind.Pray
+                && p.Act.Id.Kind == Lanvevex.Sim.AttackKind.Skill1
                 && from < RaiseBolt
                 && f >= RaiseBolt
                 && right is { Valid: true }
@@ -495,14 +495,14 @@ public class SkillFx
         var strength = GlowStrength(p, skill, full, fresh, boost);
         var coat = Coat;
         var coating = CoatItem;
-        // Blinkbolt variants in their Sorcery form, the Thunderbolt, and Black Flame Tornado force
+        // Blinkbolt variants in their second part, the Thunderbolt, and Black Flame Tornado force
         // their own coat onto the right weapon. They replace any coat set from outside.
         var blin = full && (skill?.StartsWith("Blinkbolt:") ?? false)
-            && p!.Act.Id.Kind == Lanvevex.Sim.AttackKind.Sorcery;
-        // The Black Flame Tornado prayer takes on the black fire only from frame 33. Its other
+            && p!.Act.Id.Kind == Lanvevex.Sim.AttackKind.Skill2;
+        // The Black Flame Tornado first part takes on the black fire only from frame 33. Its other
         // kinds carry it throughout.
         var tornado = full && skill == "Black Flame Tornado"
-            && (p!.Act.Id.Kind != Lanvevex.Sim.AttackKind.Pray || f >= BlackFlameFrom);
+            && (p!.Act.Id.Kind != Lanvevex.Sim.AttackKind.Skill1 || f >= BlackFlameFrom);
         if (((full && skill == "Thunderbolt") || tornado || blin) && right?.Item != null)
         {
             coat = tornado ? Combat.Element.BlackFire : Combat.Element.Lightning;
@@ -520,7 +520,7 @@ public class SkillFx
         }
 
         var blinkPair = full && skill == "Blinkbolt: Twinaxe"
-            && Lanvevex.Sim.Player.AsFirst(p!.Act.Id.Kind) == Lanvevex.Sim.AttackKind.Sorcery;
+            && Lanvevex.Sim.Player.AsFirst(p!.Act.Id.Kind) == Lanvevex.Sim.AttackKind.Skill2;
         // No copy is made when Hands.IsPair holds for the right item.
         throwing = (throwing || blinkPair) && !Hands.IsPair(right?.Item);
         // LeftCopy must run before CopyBlade, which reads the copy made or removed here in the
@@ -576,7 +576,7 @@ public class SkillFx
         var raising = -1f;
         if (
             full && skill == "Vacuum Slice"
-            && p!.Act.Id.Kind == Lanvevex.Sim.AttackKind.Pray
+            && p!.Act.Id.Kind == Lanvevex.Sim.AttackKind.Skill1
             && right is { Valid: true }
         )
         {
@@ -639,7 +639,7 @@ public class SkillFx
         // The left hand's fire: around Flaming Strike's raise, and across
         // Flame Skewer's flurry
         var flame = false;
-        if (full && skill == "Flaming Strike" && p!.Act.Id.Kind == Lanvevex.Sim.AttackKind.Pray)
+        if (full && skill == "Flaming Strike" && p!.Act.Id.Kind == Lanvevex.Sim.AttackKind.Skill1)
         {
             var hits = p.Act.Id.Def().Hits;
             var raise = Array.FindIndex(hits, h => h.Throw == 3);
@@ -647,7 +647,7 @@ public class SkillFx
             // With the raise at frame 18, the fire shows from frame 10 to frame 30.
             flame = f >= due - FlameBefore && f <= due + FlameAfter;
         }
-        if (full && skill == "Flame Skewer" && p!.Act.Id.Kind == Lanvevex.Sim.AttackKind.Sorcery)
+        if (full && skill == "Flame Skewer" && p!.Act.Id.Kind == Lanvevex.Sim.AttackKind.Skill2)
         {
             var hits = p.Act.Id.Def().Hits.Where(h => h.Throw == 3).ToArray();
             // The fire covers the first throw hit from 4 frames before to 10 frames after the last
@@ -1431,7 +1431,7 @@ public class SkillFx
         // gives 0. So 1.3 gives .5.
         if (boost.HasValue)
             return boost.Value > 1.6f ? 1f : boost.Value > 1f ? .5f : 0f;
-        var acting = p?.State == Lanvevex.Sim.StateKind.Action && p.Act.Id.IsAttack;
+        var acting = p?.State == Lanvevex.Sim.StateKind.Act && p.Act.Id.IsAttack;
         // Only the first chain part starts the glow: full for Royal Knight's Resolve, half for
         // Determination, for 10 s.
         if (
@@ -1944,10 +1944,10 @@ public class SkillFx
                 Sound(at, 2f, "sfx_frozenking_attackmelee_double_whoosh_lead",
                     "sfx_battleaxe_swing_wosh");
                 break;
-            case "Lightning Ram" when id.Kind == Lanvevex.Sim.AttackKind.Pray:
+            case "Lightning Ram" when id.Kind == Lanvevex.Sim.AttackKind.Skill1:
                 Sound(at, 2f, "sfx_boar_alerted", "sfx_boar_idle");
                 break;
-            case "Stamp" when id.Kind == Lanvevex.Sim.AttackKind.Pray:
+            case "Stamp" when id.Kind == Lanvevex.Sim.AttackKind.Skill1:
                 ErSounds.PlayAll(_body.GetComponent<Character>(), "a607_040000", 40f);
                 break;
             case "Phantom Slash":
@@ -2014,7 +2014,7 @@ public class SkillFx
                 int[] ringSound = [440631, 440632, 440633];
                 for (var ring = 0; ring < 3; ring++)
                 {
-                    GroundRing.Make(off, ringReach[ring], Purple, ringAt[ring], .9f);
+                    GroundRing.Make(off, ringReach[ring], Purple, ringAt[ring], .9f, false);
                     ErSounds.PlayEffect(dark, ringSound[ring], ringAt[ring], 3f, off);
                 }
                 break;
@@ -2082,7 +2082,7 @@ public class SkillFx
             {
                 var from = _body.position + Vector3.up * 1.2f + _body.forward * 1f;
                 Shot.FireSpear(from, AimFrom(from, aim),
-                    p.Act.Id.Kind == Lanvevex.Sim.AttackKind.Pray ? 14f : 8f, shoot?.Invoke(h, 1f));
+                    p.Act.Id.Kind == Lanvevex.Sim.AttackKind.Skill1 ? 14f : 8f, shoot?.Invoke(h, 1f));
                 break;
             }
             case "Flame of the Redmanes":
@@ -2094,7 +2094,7 @@ public class SkillFx
             case "Black Flame Tornado":
             {
                 // The heavy's hit at frame 2 makes a small tornado that carries the body.
-                var buddy = p.Act.Id.Kind == Lanvevex.Sim.AttackKind.Heavy && h.From == 2f;
+                var buddy = p.Act.Id.Kind == Lanvevex.Sim.AttackKind.SkillHeavy && h.From == 2f;
                 var grab = !buddy && Combat.Spinning(p, i);
                 var reach = Combat.TornadoRadius(right?.Item);
                 // A spinning hit holds the body for the hit's span divided by 30, e.g. 1.5 for 45

@@ -80,16 +80,16 @@ public class Steps
     public Started AfterTick(Sim.Player p)
     {
         var started = Started.None;
-        bool body = p.State == StateKind.Body;
-        // An action starts on entering Body, on a new action id, or when the frame goes back,
+        bool body = p.State == StateKind.Act;
+        // An action starts on entering Act, on a new action id, or when the frame goes back,
         // which means the same action began again.
-        if (body && (_lastState != StateKind.Body || !p.Act.Id.Equals(_lastAct) || p.Act.F < _lastF))
+        if (body && (_lastState != StateKind.Act || !p.Act.Id.Equals(_lastAct) || p.Act.F < _lastF))
         {
             switch (p.Act.Id.Tag)
             {
-                case ActionTag.Dodge:
+                case ActionTag.Roll:
                 case ActionTag.Backstep:
-                case ActionTag.BerserkDodge:
+                case ActionTag.CrouchRoll:
                     _vp.m_dodgeEffects.Create(
                         _vp.transform.position,
                         Quaternion.identity,
@@ -118,7 +118,7 @@ public class Steps
         _lastState = p.State;
         if (body)
         {
-            // These are kept only from Body ticks; on the way back in, the state check alone
+            // These are kept only from Act ticks; on the way back in, the state check alone
             // starts the action.
             _lastAct = p.Act.Id;
             _lastF = p.Act.F;
@@ -130,8 +130,8 @@ public class Steps
     {
         bool grounded =
             !p.Airborne()
-            && p.State !=StateKind.Rolling
-            && p.State !=StateKind.Backstepping;
+            && !(p.State == StateKind.Act && p.Act.Id.IsRollLike)
+            && !(p.State == StateKind.Act && p.Act.Id.Tag == ActionTag.Backstep);
         for (int s = 0; s < 2; s++)
         {
             if (_erFeet[s] < 0)

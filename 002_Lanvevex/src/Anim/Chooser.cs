@@ -160,7 +160,7 @@ namespace Lanvevex.Anim
 
         private bool ShieldGuards(Player p)
         {
-            return p.Grip == Grip.OneHanded && p.Left == ErData.SHIELD && !p.GuardsWithRight();
+            return p.Grip == Grip.OneHand && p.Left == ErData.SHIELD && !p.GuardsWithRight();
         }
 
         /// <summary>
@@ -169,7 +169,7 @@ namespace Lanvevex.Anim
         /// </summary>
         internal static bool GuardsTwoHanded(Player p)
         {
-            return p.GuardsWithRight() && p.Left != p.Weapon && (p.Guarding || p.State == StateKind.Action && p.Act.Id == ActionId.GuardHit);
+            return p.GuardsWithRight() && p.Left != p.Weapon && (p.Guarding || p.State == StateKind.Act && p.Act.Id == ActionId.GuardHit);
         }
 
         public bool Resting;
@@ -212,7 +212,7 @@ namespace Lanvevex.Anim
             if (_restEnd < 0f) return false;
             _restEnd += 30f * dt;
             Clip end = _clips.Get(REST_END);
-            if (end == null || _restEnd >= end.Frames - 1 || p.State != StateKind.Normal || p.Speed >= 0.05f)
+            if (end == null || _restEnd >= end.Frames - 1 || p.State != StateKind.Ground || p.Speed >= 0.05f)
             {
                 _restEnd = -1f;
                 return false;
@@ -237,7 +237,7 @@ namespace Lanvevex.Anim
                 return;
             }
             if (RestClip(p, dt, out name, out frame, out looped)) return;
-            if (PickupAt >= 0f && p.State == StateKind.Normal && p.Speed < 0.05f)
+            if (PickupAt >= 0f && p.State == StateKind.Ground && p.Speed < 0.05f)
             {
                 float f = PickupAt;
                 name = PICKUP;
@@ -246,7 +246,7 @@ namespace Lanvevex.Anim
                 return;
             }
             int w = Stance(p);
-            bool onGround = p.State == StateKind.Normal;
+            bool onGround = p.State == StateKind.Ground;
             bool still = onGround && p.Speed < 0.05f;
             // The speed midway between walk and run. _ran counts seconds since the player was last
             // on the ground above it.
@@ -266,7 +266,7 @@ namespace Lanvevex.Anim
                 else
                 {
                     // One-handed grip always uses the category 0 stop clips.
-                    int s = p.Grip == Grip.OneHanded ? 0 : w;
+                    int s = p.Grip == Grip.OneHand ? 0 : w;
                     stops = new[] { ClipName(s, RUN_STOP + _ranDir), ClipName(s, RUN_STOP) };
                 }
                 // If no candidate clip exists, no transition plays.
@@ -332,7 +332,7 @@ namespace Lanvevex.Anim
                     frame = time * 30f;
                     looped = true;
                     return;
-                case StateKind.Action:
+                case StateKind.Act:
                     name = p.Act.Id.Def().Source;
                     if (ShieldGuards(p)) name = ShieldClip(name, ShieldStyle);
                     frame = p.Act.F + ahead * p.Act.Id.Def().SpeedAt(p.Act.F);
@@ -384,7 +384,7 @@ namespace Lanvevex.Anim
                     name = ClipName(w, id);
                     // One-handed grip and crouching always use category 0. A missing stance clip
                     // falls back to category 0 too.
-                    if (p.Grip == Grip.OneHanded || p.Crouching || _clips.Get(name) == null) name = ClipName(0, id);
+                    if (p.Grip == Grip.OneHand || p.Crouching || _clips.Get(name) == null) name = ClipName(0, id);
                     Clip moveClip = _clips.Get(name);
                     float span = moveClip != null ? moveClip.Frames - 1 : 1f;
                     // The rate scales with p.Speed/speed, so the step cycle matches ground speed.
