@@ -1,6 +1,6 @@
 // Stand-in for Unity's Input System package (UnityEngine.InputSystem, .Controls): devices, controls, control paths and
 // binding overrides. No device exists until a host adds one (InputSystem.AddDevice<T>()) and presses its controls
-// (ButtonControl.Press/Release, StickControl.Set); InputSystem.Update() applies them once per frame. Plain; not Unity's code.
+// (ButtonControl.Press/Release, Vector2Control.Set); they take effect on the next frame. Plain; not Unity's code.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -31,9 +31,9 @@ namespace UnityEngine.InputSystem
         public string path => parent == null ? "/" + name : parent.path + "/" + name;
         public override string ToString() => $"{GetType().Name}:{path}";
 
-        internal T Add<T>(string childName, bool isSynthetic = false) where T : InputControl, new()
+        internal T Add<T>(string childName) where T : InputControl, new()
         {
-            var c = new T { name = childName, parent = this, synthetic = isSynthetic };
+            var c = new T { name = childName, parent = this };
             m_children.Add(c);
             return c;
         }
@@ -165,6 +165,7 @@ namespace UnityEngine.InputSystem
     public static class InputSystem
     {
         static readonly List<InputDevice> s_devices = new List<InputDevice>();
+        static int s_frame = -1;
 
         /// <summary>Adds a device of the layout named by its class; it becomes that layout's current device.</summary>
         public static TDevice AddDevice<TDevice>(string name = null) where TDevice : InputDevice, new()
@@ -190,14 +191,21 @@ namespace UnityEngine.InputSystem
         }
 
         /// <summary>
-        /// Applies what the host pressed, released or moved since the last call, so this frame's wasPressedThisFrame
-        /// and wasReleasedThisFrame hold the edges. The stand-in engine calls it once at the start of every frame.
+        /// Applies what the host pressed, released or moved since the last update, so this frame's wasPressedThisFrame
+        /// and wasReleasedThisFrame hold the edges. Reading a control does it once per Time.frameCount by itself; a
+        /// loop may call it right after the frame count advances.
         /// </summary>
         public static void Update()
         {
+            s_frame = Time.frameCount;
             foreach (var d in s_devices)
                 foreach (var c in d.Descendants())
                     c.Advance();
+        }
+
+        internal static void Sync()
+        {
+            if (s_frame != Time.frameCount) Update();
         }
 
         /// <summary>The first control of an added device that matches a path such as "&lt;Keyboard&gt;/space" or "/Gamepad1/dpad/up".</summary>
@@ -275,7 +283,8 @@ namespace UnityEngine.InputSystem.Controls
     public class AxisControl : InputControl<float>
     {
         internal float m_value, m_queued;
-        public override float ReadValue() => m_value;
+        public override float ReadValue() => value;
+        internal float value { get { InputSystem.Sync(); return m_value; } }
         internal override void Advance() => m_value = m_queued;
     }
 
@@ -283,7 +292,7 @@ namespace UnityEngine.InputSystem.Controls
     {
         bool _was;
 
-        public bool isPressed => m_value >= 0.5f;
+        public bool isPressed => value >= 0.5f;
         public bool wasPressedThisFrame => isPressed && !_was;
         public bool wasReleasedThisFrame => !isPressed && _was;
 
@@ -294,7 +303,7 @@ namespace UnityEngine.InputSystem.Controls
 
         internal override void Advance()
         {
-            _was = isPressed;
+            _was = m_value >= 0.5f;
             base.Advance();
         }
     }
@@ -307,7 +316,12 @@ namespace UnityEngine.InputSystem.Controls
     public class Vector2Control : InputControl<Vector2>
     {
         internal Vector2 m_value, m_queued;
-        public override Vector2 ReadValue() => m_value;
+        public override Vector2 ReadValue()
+        {
+            InputSystem.Sync();
+            return m_value;
+        }
+
         /// <summary>Host: the value from the next frame on.</summary>
         public void Set(Vector2 value) => m_queued = value;
         internal override void Advance() => m_value = m_queued;

@@ -1,0 +1,225 @@
+// The host's part, as BepInEx and the game do it, on the stand-in (stubs/): lays out the plug-in folder, loads the
+// plug-in, builds the game's world (singletons, ground, item, creature and player prefabs, the local player) and
+// runs the engine's frame loop until the `quit` command.
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BepInEx.Bootstrap;
+using Lanvevex.Tools;
+using StandIn;
+using UnityEngine;
+using ItemType = ItemDrop.ItemData.ItemType;
+using Object = UnityEngine.Object;
+
+namespace Lanvevex.Host
+{
+    public static class World
+    {
+        public const float FrameTime = 1f / 60f;
+        static readonly string[] FingerNames = { "Thumb", "Index", "Middle", "Ring", "Pinky" };
+        static Transform _prefabs;
+
+        /// <summary>
+        /// Writes both data files when neither is in the folder (remove or truncate one to see the plug-in refuse
+        /// it), loads the plug-in from the folder, then builds the world and spawns the local player.
+        /// </summary>
+        public static Player Start(string pluginDir)
+        {
+            pluginDir = Path.GetFullPath(pluginDir);
+            Directory.CreateDirectory(pluginDir);
+            if (!File.Exists(Path.Combine(pluginDir, "lanvevex_data.bin")) && !File.Exists(Path.Combine(pluginDir, "lanvevex_anims_all.bin")))
+                DataWriter.WriteAll(pluginDir);
+            string dll = Path.Combine(pluginDir, "Lanvevex.dll");
+            File.Copy(typeof(Plugin).Assembly.Location, dll, true);
+            BepInEx.Paths.PluginPath = pluginDir;
+            BepInEx.Paths.ConfigPath = Path.Combine(pluginDir, "config");
+            Chainloader.Load<Plugin>(dll);
+            return Build();
+        }
+
+        /// <summary>Frames of 1/60 s, paced to real time unless fast, until `quit`.</summary>
+        public static void Run(bool fast)
+        {
+            var clock = Stopwatch.StartNew();
+            for (long frame = 1; !Engine.QuitRequested; frame++)
+            {
+                Engine.Frame(FrameTime);
+                int ahead = (int)(frame * 1000 / 60 - clock.ElapsedMilliseconds);
+                if (!fast && ahead > 0) Thread.Sleep(ahead);
+            }
+        }
+
+        static Player Build()
+        {
+            var main = new GameObject("_GameMain");
+            main.AddComponent<ZNet>();
+            main.AddComponent<ZNetScene>();
+            main.AddComponent<ObjectDB>();
+            main.AddComponent<Game>();
+            main.AddComponent<MonoUpdaters>();
+            main.AddComponent<EnvMan>();
+            main.AddComponent<AudioMan>();
+            var gui = new GameObject("GUI");
+            gui.AddComponent<Hud>();
+            gui.AddComponent<MessageHud>();
+            gui.AddComponent<InventoryGui>();
+            var cam = new GameObject("Main Camera");
+            cam.AddComponent<Camera>();
+            cam.AddComponent<GameCamera>();
+
+            var ground = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") };
+            var box = ground.AddComponent<BoxCollider>();
+            box.size = new Vector3(1000f, 1f, 1000f);
+            box.center = new Vector3(0f, -0.5f, 0f);
+            ground.AddComponent<Heightmap>();
+
+            // Prefabs live under an inactive root, so they never wake; copies of them do.
+            var prefabs = new GameObject("_Prefabs");
+            prefabs.SetActive(false);
+            _prefabs = prefabs.transform;
+            var unarmed = Item("PlayerUnarmed", ItemType.OneHandedWeapon, Skills.SkillType.Unarmed, 0f);
+            Item("SwordIron", ItemType.OneHandedWeapon, Skills.SkillType.Swords, 0.9f);
+            Item("Club", ItemType.OneHandedWeapon, Skills.SkillType.Clubs, 0.7f);
+            Item("AxeBronze", ItemType.OneHandedWeapon, Skills.SkillType.Axes, 0.6f);
+            Item("AtgeirBronze", ItemType.TwoHandedWeapon, Skills.SkillType.Polearms, 1.9f);
+            Item("SpearFlint", ItemType.OneHandedWeapon, Skills.SkillType.Spears, 1.8f);
+            Item("KnifeCopper", ItemType.OneHandedWeapon, Skills.SkillType.Knives, 0.3f);
+            Item("THSwordKrom", ItemType.TwoHandedWeapon, Skills.SkillType.Swords, 1.4f);
+            Item("SledgeStagbreaker", ItemType.TwoHandedWeapon, Skills.SkillType.Clubs, 1.2f);
+            Item("Battleaxe", ItemType.TwoHandedWeapon, Skills.SkillType.Axes, 1.2f);
+            Item("FistFenrirClaw", ItemType.TwoHandedWeapon, Skills.SkillType.Unarmed, 0.25f);
+            Item("SwordDualBlackmetal", ItemType.TwoHandedWeapon, Skills.SkillType.Swords, 0.9f, "dual_sword");
+            Item("ScytheBlackmetal", ItemType.TwoHandedWeapon, (Skills.SkillType)System.Math.Abs("Scythes".GetStableHashCode()), 1.5f);
+            Item("AxeThrowingBlackmetal", ItemType.OneHandedWeapon, (Skills.SkillType)System.Math.Abs("Throwing".GetStableHashCode()), 0.5f);
+            Item("ShieldWood", ItemType.Shield, Skills.SkillType.Blocking, 0.6f);
+            Item("Torch", ItemType.Torch, Skills.SkillType.Clubs, 0.6f);
+            Creature("TrainingDummy", Character.Faction.TrainingDummy, false);
+            Creature("Boar", Character.Faction.ForestMonsters, true);
+            var prefab = PlayerPrefab(unarmed);
+
+            // The game spawns the local player from its prefab, then equips what the profile holds.
+            var player = Object.Instantiate(prefab, Vector3.zero, Quaternion.identity).GetComponent<Player>();
+            Player.m_localPlayer = player;
+            player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("SwordIron"), 1);
+            player.EquipItem(player.GetInventory().GetAllItems()[0]);
+            return player;
+        }
+
+        static GameObject Prefab(string name, string layer)
+        {
+            var go = new GameObject(name) { layer = LayerMask.NameToLayer(layer) };
+            go.transform.SetParent(_prefabs, false);
+            ZNetScene.instance.m_prefabs.Add(go);
+            return go;
+        }
+
+        static Transform Child(Transform parent, string name, float x = 0f, float y = 0f, float z = 0f)
+        {
+            var t = new GameObject(name) { layer = parent.gameObject.layer }.transform;
+            t.SetParent(parent, false);
+            t.localPosition = new Vector3(x, y, z);
+            return t;
+        }
+
+        /// <summary>An item: its data, and its held model (child "attach") with the blade along +y from the grip.</summary>
+        static ItemDrop Item(string name, ItemType type, Skills.SkillType skill, float length, string animation = "")
+        {
+            var go = Prefab(name, "item");
+            var drop = go.AddComponent<ItemDrop>();
+            var shared = drop.m_itemData.m_shared;
+            shared.m_name = "$item_" + name.ToLowerInvariant();
+            shared.m_itemType = type;
+            shared.m_skillType = skill;
+            shared.m_damages.m_slash = 20f;
+            shared.m_attack.m_attackAnimation = animation;
+            ObjectDB.instance.m_items.Add(go);
+            var attach = Child(go.transform, "attach");
+            if (length <= 0f) return drop;
+            var model = Child(attach, "model");
+            var mesh = new Mesh();
+            var half = type == ItemType.Shield ? new Vector3(length / 2f, length / 2f, 0.03f) : new Vector3(0.03f, 0f, 0.01f);
+            var from = type == ItemType.Shield ? -half : new Vector3(-half.x, -0.1f, -half.z);
+            var to = type == ItemType.Shield ? half : new Vector3(half.x, length, half.z);
+            var corners = new Vector3[8];
+            for (int i = 0; i < 8; i++) corners[i] = new Vector3((i & 1) == 0 ? from.x : to.x, (i & 2) == 0 ? from.y : to.y, (i & 4) == 0 ? from.z : to.z);
+            mesh.vertices = corners;
+            mesh.RecalculateBounds();
+            model.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
+            model.gameObject.AddComponent<MeshRenderer>();
+            return drop;
+        }
+
+        static void Creature(string name, Character.Faction faction, bool ai)
+        {
+            var go = Prefab(name, "character");
+            go.AddComponent<Rigidbody>();
+            var capsule = go.AddComponent<CapsuleCollider>();
+            capsule.radius = 0.5f;
+            capsule.height = 1.6f;
+            capsule.center = new Vector3(0f, 0.8f, 0f);
+            go.AddComponent<ZNetView>();
+            if (ai) go.AddComponent<BaseAI>();
+            go.AddComponent<Character>().m_faction = faction;
+        }
+
+        /// <summary>
+        /// The player: body, net view, skills, a visual with an animator over a humanoid skeleton (the game's bone
+        /// names, T-pose, 1.8 m) skinned by the body model, the hand and back attach points, and the controls.
+        /// </summary>
+        static GameObject PlayerPrefab(ItemDrop unarmed)
+        {
+            var go = Prefab("Player", "character");
+            go.AddComponent<Rigidbody>();
+            var capsule = go.AddComponent<CapsuleCollider>();
+            capsule.radius = 0.3f;
+            capsule.height = 1.85f;
+            capsule.center = new Vector3(0f, 0.925f, 0f);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Skills>();
+
+            var visual = Child(go.transform, "Visual");
+            var animator = visual.gameObject.AddComponent<Animator>();
+            animator.avatar = new Avatar();
+            visual.gameObject.AddComponent<CharacterAnimEvent>();
+            var hips = Child(Child(visual, "Armature"), "Hips", 0f, 1f, 0f);
+            var spine2 = Child(Child(Child(hips, "Spine", 0f, 0.1f, 0f), "Spine1", 0f, 0.12f, 0f), "Spine2", 0f, 0.14f, 0f);
+            Child(Child(spine2, "Neck", 0f, 0.16f, 0f), "Head", 0f, 0.1f, 0f);
+            var hands = new Transform[2];
+            var feet = new Transform[2];
+            for (int s = 0; s < 2; s++)
+            {
+                string side = s == 0 ? "Left" : "Right";
+                float x = s == 0 ? -1f : 1f;
+                var hand = Child(Child(Child(Child(spine2, side + "Shoulder", 0.07f * x, 0.12f, 0f), side + "Arm", 0.12f * x), side + "ForeArm", 0.27f * x), side + "Hand", 0.25f * x);
+                for (int f = 0; f < 5; f++)
+                {
+                    var joint = Child(hand, side + "Hand" + FingerNames[f] + "1", (f == 0 ? 0.03f : 0.09f) * x, 0f, f == 0 ? 0.04f : 0.03f - 0.015f * f);
+                    for (int j = 2; j <= 3; j++) joint = Child(joint, side + "Hand" + FingerNames[f] + j, 0.03f * x);
+                }
+                hands[s] = Child(hand, side + "Hand_Attach", 0.08f * x);
+                var foot = Child(Child(Child(hips, side + "UpLeg", 0.1f * x, -0.05f, 0f), side + "Leg", 0f, -0.43f, 0f), side + "Foot", 0f, -0.42f, 0f);
+                Child(foot, side + "ToeBase", 0f, -0.08f, 0.12f);
+                feet[s] = foot;
+            }
+            Child(spine2, "BackOneHanded_Attach", 0f, 0.1f, -0.15f);
+            Child(spine2, "BackTwohanded_Attach", 0f, 0.1f, -0.18f);
+            Child(spine2, "BackShield_Attach", 0f, 0.05f, -0.2f);
+
+            var body = Child(visual, "body").gameObject.AddComponent<SkinnedMeshRenderer>();
+            body.bones = hips.GetComponentsInChildren<Transform>(true).Where(t => !t.name.EndsWith("_Attach")).ToArray();
+            body.rootBone = hips;
+            var vis = go.AddComponent<VisEquipment>();
+            vis.m_bodyModel = body;
+            vis.m_rightHand = hands[1];
+            vis.m_leftHand = hands[0];
+            vis.m_backMelee = spine2.Find("BackOneHanded_Attach");
+            vis.m_backTwohandedMelee = spine2.Find("BackTwohanded_Attach");
+            vis.m_backShield = spine2.Find("BackShield_Attach");
+            go.AddComponent<FootStep>().m_feet.AddRange(feet);
+            go.AddComponent<Player>().m_unarmedWeapon = unarmed;
+            go.AddComponent<PlayerController>();
+            return go;
+        }
+    }
+}
