@@ -38,7 +38,7 @@ namespace Lanvevex.Anim
             // A one-shot that jumps back by more than a little has started over.
             if (name != Clip || !looped && frame < _lastFrame - 2f)
             {
-                _from.CopyFrom(Shown);
+                _from.CopyFrom(_blended);
                 _fade = 0f;
                 _fadeLen = !_hasShown || SnapNext || clip == null ? 0f : clip.Blend;
             }
@@ -59,6 +59,7 @@ namespace Lanvevex.Anim
                 }
             }
             else Shown.CopyFrom(_target);
+            _blended.CopyFrom(Shown);
             _hasShown = true;
 
             int w = Stance(p);
@@ -140,13 +141,12 @@ namespace Lanvevex.Anim
 
         /// <summary>
         /// The clip category 0..3 of the weapon in play: its stance byte for a one- or two-handed
-        /// grip. A left two-handed grip plays the left weapon; a byte past 3 plays category 0.
+        /// grip. A left two-handed grip plays the left weapon.
         /// </summary>
         public int Stance(Player p)
         {
             int weapon = p.Grip == Grip.TwoHandLeft ? p.Left : p.Weapon;
-            int stance = ErData.Weapons[weapon].Stance[p.Grip == Grip.OneHand ? 0 : 1];
-            return stance <= POLE_STANCE ? stance : 0;
+            return ErData.Weapons[weapon].Stance[p.Grip == Grip.OneHand ? 0 : 1];
         }
     }
 }
