@@ -62,10 +62,18 @@ public class Hud : MonoBehaviour
     public bool m_userHidden;
     public float m_staminaFlashTime = -10f;
 
-    /// <summary>The radial and its top config come with the HUD.</summary>
+    /// <summary>The root with the guardian power's name text, the radial and its top config come with the HUD.</summary>
     public void Awake()
     {
         instance = this;
+        if (m_rootObject == null)
+        {
+            m_rootObject = new GameObject("hudroot", typeof(RectTransform));
+            m_rootObject.transform.SetParent(transform, false);
+            var gpName = new GameObject("GuardianPowerName", typeof(RectTransform), typeof(TextMeshProUGUI));
+            gpName.transform.SetParent(m_rootObject.transform, false);
+            m_gpName = gpName.GetComponent<TextMeshProUGUI>();
+        }
         if (m_radialMenu == null)
         {
             var radial = new GameObject("Radial");

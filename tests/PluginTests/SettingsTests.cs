@@ -1,0 +1,306 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using Lanvevex;
+using Lanvevex.Tools;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+using Xunit;
+
+namespace PluginTests
+{
+    [Collection("host")]
+    public class SettingsTests(HostWorld host)
+    {
+        string Cfg => File.ReadAllText(Path.Combine(host.Dir, "config", "com.obnovo.lanvevex.cfg"));
+        static ItemDrop.ItemData Held => Player.m_localPlayer.GetCurrentWeapon();
+
+        [Fact]
+        public void P9_CfgWrittenAndOldOneMigrated()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "lanvevex-plugintests-" + Guid.NewGuid().ToString("N"));
+            DataWriter.WriteAll(dir);
+            Directory.CreateDirectory(Path.Combine(dir, "config"));
+            string cfg = Path.Combine(dir, "config", "com.obnovo.lanvevex.cfg");
+            File.WriteAllText(cfg, """
+                [General]
+                Enabled = false
+                [Input - Behaviour]
+                SeparateSprint = true
+                [2 - Controls]
+                InstantJump = false
+                Auto-Target = true
+                [Input - Gamepad]
+                TwoHandModifier = <Gamepad>/buttonNorth
+                [Weapons]
+                OneHandedClubs = Club
+                PerWeaponMovesets = true
+                [5 - Movesets]
+                Knives = Nonsense
+                [Balance]
+                DamageScale = 2
+                KnockdownShare = 0.3
+                [8 - Visuals]
+                SprintLean = 0.5
+                [Sound]
+                GuardCounterVolume = 0.8
+                [9 - Sound]
+                GuardCounterVolumePercent = 40
+                GuardBreakVolumePercent = 30
+                """);
+            File.WriteAllLines(Path.Combine(dir, "commands.txt"), ["wait 0.2", "status", "quit"]);
+            using (var p = Process.Start(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", [Path.Combine(AppContext.BaseDirectory, "Host.dll"), dir, "--fast"]))
+                Assert.True(p.WaitForExit(60000), "the host did not quit");
+            string log = File.ReadAllText(Path.Combine(dir, "results.log"));
+            string[] lines = File.ReadAllLines(cfg);
+            Directory.Delete(dir, true);
+
+            // The old [General] Enabled = false turned the takeover off.
+            Assert.Contains("| off (disabled or no data)", log);
+            string[] sections = lines.Where(l => l.StartsWith('[')).ToArray();
+            Assert.Equal(["[1 - General]", "[2 - Controls]", "[3 - Keyboard & Mouse]", "[4 - Gamepad]", "[5 - Movesets]", "[5b - Weapon Skills]",
+                "[6 - Combat (server)]", "[7 - Stamina & Movement (server)]", "[8 - Visuals]", "[9 - Sound]", "[Debug]"], sections);
+            string Value(string section, string key) =>
+                lines.SkipWhile(l => l != "[" + section + "]").Skip(1).TakeWhile(l => !l.StartsWith('[')).Single(l => l.StartsWith(key + " = "))[(key.Length + 3)..];
+            // Defaults, each with its description.
+            Assert.Equal("Longsword", Value(Settings.MOVESETS, "OneHandedSwords"));
+            Assert.Equal("<Keyboard>/z", Value(Settings.KEYBOARD, "Skill"));
+            Assert.Equal("Class default", Value(Settings.SKILLS, "BareHands"));
+            Assert.Contains("# Default value: Valheim:Run", lines);
+            // Moved from old sections and keys, renamed, rescaled, swapped, reset or dropped.
+            Assert.Equal("false", Value(Settings.GENERAL, "Enabled"));
+            Assert.Equal("true", Value(Settings.CONTROLS, "SeparateSprint"));
+            Assert.Equal("false", Value(Settings.CONTROLS, "BetterJumping"));
+            Assert.Equal("Valheim:JoyUse", Value(Settings.GAMEPAD, "TwoHandModifier"));
+            Assert.Equal("Mace", Value(Settings.MOVESETS, "OneHandedClubs"));
+            Assert.Equal("true", Value(Settings.MOVESETS, "PerWeaponMovesets"));
+            Assert.Equal("Dagger", Value(Settings.MOVESETS, "Knives"));
+            Assert.Equal("2", Value(Settings.COMBAT, "DamageScale"));
+            Assert.Equal("50", Value(Settings.VISUALS, "SprintLeanPercent"));
+            Assert.Equal("30", Value(Settings.SOUND, "GuardCounterVolumePercent"));
+            Assert.Equal("40", Value(Settings.SOUND, "GuardBreakVolumePercent"));
+            Assert.DoesNotContain(lines, l => l.StartsWith("InstantJump") || l.StartsWith("Auto-Target") || l.StartsWith("KnockdownShare")
+                || l.StartsWith("SprintLean ") || l.StartsWith("GuardCounterVolume "));
+        }
+
+        [Fact]
+        public void P9_SettingCommand()
+        {
+            string[] bools = ["ThrowSpears", "SkillsFree", "NoDamageRoll", "SwingTrails", "PerWeaponSkills", "PerWeaponMovesets", "NegativeStamina",
+                "CombatLog", "EventLog", "HitboxDebug", "ValheimIframes", "IframeDebug", "Enabled", "ValheimEmptyHanded", "GuardTowardCamera"];
+            ConfigEntry<bool> Entry(string name) => (ConfigEntry<bool>)typeof(Settings).GetField(name).GetValue(null);
+            bool[] was = bools.Select(n => Entry(n).Value).ToArray();
+            try
+            {
+                host.Run("flipped", [.. bools.Select((n, i) => $"setting {n} {!was[i]}"), "setting ArmsOutOfTorso false", "log flipped"]);
+                for (int i = 0; i < bools.Length; i++)
+                {
+                    Assert.Equal(!was[i], Entry(bools[i]).Value);
+                    Assert.Contains($"\n{Entry(bools[i]).Definition.Key} = {(!was[i] ? "true" : "false")}\n", Cfg);
+                }
+                Assert.False(Settings.ArmsOutOfTorso);
+                host.Run("restored", [.. bools.Select((n, i) => $"setting {n} {was[i]}"), "setting ArmsOutOfTorso true", "wait 0.2", "log restored"]);
+                Assert.Equal(was, bools.Select(n => Entry(n).Value));
+
+                // The float snaps to a tenth, and the skill costs shown follow it (Square Off costs 8).
+                Assert.Contains("Skill: <color=orange>Square Off</color> 10.4\n", host.Run("weaponinfo:", "setting AdrenalineCostScale 1.27", "weaponinfo"));
+                Assert.Equal(1.3f, Settings.AdrenalineCostScale.Value);
+                string bad = host.Run("] bad done", "setting Nope true", "setting SkillsFree maybe", "setting AdrenalineCostScale x",
+                    "setting Moveset NoSuchType Longsword", "setting Skill NoSuchType Kick", "setting Moveset OneHandedSwords Nonsense", "log bad done");
+                Assert.Contains("] setting: Nope unknown", bad);
+                Assert.Contains("setting SkillsFree maybe: FormatException", bad);
+                Assert.Contains("setting AdrenalineCostScale x: FormatException", bad);
+                Assert.Contains("setting Moveset NoSuchType Longsword: KeyNotFoundException", bad);
+                Assert.DoesNotContain("setting Skill NoSuchType", bad);
+                // A class outside the list lands on a divider, which puts the last class back.
+                Assert.Equal("Longsword", Settings.MovesetChoice("OneHandedSwords"));
+            }
+            finally
+            {
+                host.Run("restored", [.. bools.Select((n, i) => $"setting {n} {was[i]}"), "setting ArmsOutOfTorso true", "setting AdrenalineCostScale 1", "wait 0.2", "log restored"]);
+            }
+        }
+
+        [Fact]
+        public void P9_TypeAndItemChoices()
+        {
+            try
+            {
+                string info = host.Run("weaponinfo:", "setting Skill OneHandedSwords Wild Strikes", "setting Moveset OneHandedSwords Scimitar", "wait 0.1", "weaponinfo", "status");
+                Assert.Contains("Moveset: <color=orange>Scimitar</color> | Skill: <color=orange>Wild Strikes</color>", info);
+                Assert.Contains("grip OneHand Curved Sword/", info);
+                Held.m_customData["lanvevex.skill"] = "Spinning Slash";
+                Held.m_customData["lanvevex.moveset"] = "Dagger";
+                // The item's own choices count only with the per-weapon settings on.
+                Assert.Contains("Moveset: <color=orange>Scimitar</color> | Skill: <color=orange>Wild Strikes</color>", host.Run("weaponinfo:", "weaponinfo"));
+                info = host.Run("weaponinfo:", "setting PerWeaponSkills true", "setting PerWeaponMovesets true", "wait 0.1", "weaponinfo", "status");
+                Assert.Contains("Moveset: <color=orange>Dagger</color> | Skill: <color=orange>Spinning Slash</color>", info);
+                Assert.Contains("grip OneHand Dagger/", info);
+            }
+            finally
+            {
+                Held.m_customData.Clear();
+                host.Run("restored", "setting PerWeaponSkills false", "setting PerWeaponMovesets false", "setting Skill OneHandedSwords Class default",
+                    "setting Moveset OneHandedSwords Longsword", "wait 0.2", "log restored");
+            }
+        }
+
+        [Fact]
+        public void P10_Wheels()
+        {
+            var radial = Hud.instance.m_radialMenu;
+            try
+            {
+                string skills = host.Run("skill wheel:", "skillwheel", "wheelhover 1", "wheelhover 3", "wheelpick 3");
+                Assert.Contains("wheel: <color=orange>Class default: Square Off</color> | Adrenaline Cost: <color=orange>8</color>", skills);
+                Assert.Contains("wheel: <color=orange>Spinning Slash</color> | Adrenaline Cost: <color=orange>10 ( 5 )</color>", skills);
+                Assert.Contains("skill wheel: OneHandedSwords -> Spinning Slash", skills);
+                Assert.Equal("Spinning Slash", Settings.SkillChoice("OneHandedSwords"));
+                host.Run("closed", "wait 0.1", "log closed");
+                Assert.False(radial.m_open);
+
+                // The toggle flips the per-weapon setting and keeps the wheel open; a pick then goes on the item.
+                string own = host.Run("skill wheel:", "skillwheel", "wheelpick 0", "wheelhover 0", "wheelpick 2");
+                Assert.Contains("wheel: <color=orange>Per-weapon skills: On</color>", own);
+                Assert.Contains("skill wheel: $item_swordiron -> None", own);
+                Assert.Equal("None", Held.m_customData["lanvevex.skill"]);
+                Assert.True(Settings.PerWeaponSkills.Value);
+
+                int scimitar = Array.IndexOf(Settings.ErClasses, "Scimitar") + 1;
+                string moves = host.Run("moveset wheel:", "movesetwheel", $"wheelhover {scimitar}", $"wheelpick {scimitar}");
+                Assert.Contains("wheel: <color=orange>Scimitar</color> | Elden Ring's Scimitar moveset (Curved Swords).", moves);
+                Assert.Contains("moveset wheel: OneHandedSwords -> Scimitar", moves);
+                Assert.Equal("Scimitar", Settings.MovesetChoice("OneHandedSwords"));
+
+                // The game's own radial carries the plug-in's two groups beside its weapons; wheelclose shuts it.
+                host.Run("opened", "wait 0.3", "radial", "log opened");
+                Assert.Equal(["weaponstools", "Weapon Skill", "Lanvevex"], radial.m_elements.Select(e => e.Name));
+                radial.m_elements[1].Interact();
+                Assert.Contains("wheel: <color=orange>Class default: Spinning Slash</color>", host.Run("wheel:", "wheelhover 1"));
+                host.Run("closed", "wheelclose", "wait 0.1", "log closed");
+                Assert.False(radial.m_open);
+            }
+            finally
+            {
+                Held.m_customData.Clear();
+                host.Run("restored", "wheelclose", "setting PerWeaponSkills false", "setting Skill OneHandedSwords Class default",
+                    "setting Moveset OneHandedSwords Longsword", "wait 0.3", "log restored");
+            }
+        }
+
+        [Fact]
+        public void P11_WeaponTooltip()
+        {
+            string info = host.Run("weaponinfo:", "weaponinfo show");
+            Assert.Contains("weaponinfo: $item_swordiron | Damage: 20 | Quality: 1 | Moveset: <color=orange>Longsword</color> | Skill: <color=orange>Square Off</color> 8", info);
+            var shown = Hud.instance.m_rootObject.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Single(t => t.name == "LanvevexTooltipTest");
+            Assert.Contains("\nSkill: <color=orange>Square Off</color> 8", shown.text);
+            Assert.Contains("weaponinfo: (bare hands)", host.Run("weaponinfo:", "unequip SwordIron", "weaponinfo"));
+            host.Run("equip:", "equip SwordIron");
+        }
+
+        [Fact]
+        public void P21_KeyboardAndGamepad()
+        {
+            var kb = InputSystem.AddDevice<Keyboard>();
+            var pad = InputSystem.AddDevice<Gamepad>();
+            var east = (ButtonControl)InputSystem.FindControl("<Gamepad>/buttonEast");
+            try
+            {
+                // The sprint key (an input path) and the forward button (Valheim's) run the player forward.
+                var player = Player.m_localPlayer;
+                float z = player.transform.position.z, stamina = player.GetStamina();
+                kb[Key.LeftShift].Press();
+                ZInput.SetButton("Forward", true);
+                host.Run("ran", "wait 1", "log ran");
+                kb[Key.LeftShift].Release();
+                ZInput.SetButton("Forward", false);
+                Assert.True(player.transform.position.z - z > 4f && player.GetStamina() < stamina - 5f);
+                // Dodge: on Valheim's Run button, then on the pad's east button; each dodges on its release.
+                foreach (Action<bool> dodge in new Action<bool>[] { held => ZInput.SetButton("Run", held), held => { if (held) east.Press(); else east.Release(); } })
+                {
+                    host.Run("held", "wait 1.5", "log held");
+                    dodge(true);
+                    Assert.DoesNotContain("Backstep", host.Run("status:", "wait 0.2", "status"));
+                    dodge(false);
+                    Assert.Contains("| Act Backstep", host.Run("status:", "wait 0.1", "status"));
+                }
+            }
+            finally
+            {
+                InputSystem.RemoveDevice(kb);
+                InputSystem.RemoveDevice(pad);
+            }
+        }
+
+        [Fact]
+        public void P21_DrawerAndToggleKey()
+        {
+            var kb = InputSystem.AddDevice<Keyboard>();
+            var pad = InputSystem.AddDevice<Gamepad>();
+            var cm = Chainloader.Load<ConfigurationManager.ConfigurationManager>(Path.Combine(host.Dir, "ConfigurationManager.dll"));
+            try
+            {
+                cm.DisplayingWindow = true;
+                // Set, then the next key goes into the setting; the key then dodges.
+                cm.Click(new ConfigDefinition(Settings.KEYBOARD, "Dodge"), "Set");
+                host.Run("listening", "wait 0.1", "log listening");
+                kb[Key.Space].Press();
+                host.Run("set", "wait 0.1", "log set");
+                Assert.Equal("<Keyboard>/space", Settings.Keyboard["Dodge"].Value);
+                Assert.Contains("\nDodge = <Keyboard>/space\n", Cfg);
+                kb[Key.Space].Release();
+                host.Run("held", "wait 1.5", "log held");
+                kb[Key.Space].Press();
+                host.Run("held", "wait 0.1", "log held");
+                kb[Key.Space].Release();
+                Assert.Contains("| Act Backstep", host.Run("status:", "wait 0.1", "status"));
+                cm.Click(new ConfigDefinition(Settings.KEYBOARD, "Dodge"), "Default");
+                host.Run("default", "wait 0.1", "log default");
+                Assert.Equal("Valheim:Run", Settings.Keyboard["Dodge"].Value);
+                // A gamepad row takes the pad's button; Esc cancels a capture and leaves the window open.
+                cm.Click(new ConfigDefinition(Settings.GAMEPAD, "Walk"), "Set");
+                host.Run("listening", "wait 0.1", "log listening");
+                var north = (ButtonControl)InputSystem.FindControl("<Gamepad>/buttonNorth");
+                north.Press();
+                host.Run("set", "wait 0.1", "log set");
+                north.Release();
+                Assert.Equal("<Gamepad>/buttonNorth", Settings.Gamepad["Walk"].Value);
+                cm.Click(new ConfigDefinition(Settings.GAMEPAD, "Walk"), "Default");
+                host.Run("default", "wait 0.1", "log default");
+                Assert.Equal("", Settings.Gamepad["Walk"].Value);
+                cm.Click(new ConfigDefinition(Settings.KEYBOARD, "Jump"), "Set");
+                host.Run("listening", "wait 0.1", "log listening");
+                kb[Key.Escape].Press();
+                host.Run("esc", "wait 0.1", "log esc");
+                kb[Key.Escape].Release();
+                Assert.Equal("Valheim:Jump", Settings.Keyboard["Jump"].Value);
+                Assert.True(cm.DisplayingWindow);
+                // The movesets dropdown renders its dividers' colour tags.
+                Assert.True(ConfigurationManager.ConfigurationManagerStyles.GetComboBoxStyle().richText);
+                cm.DisplayingWindow = false;
+
+                Settings.ToggleKey.Value = new KeyboardShortcut(Key.F8);
+                kb[Key.F8].Press();
+                Assert.Contains("| off (disabled or no data)", host.Run("status:", "wait 0.1", "status"));
+                Assert.False(Settings.Enabled.Value);
+                kb[Key.F8].Release();
+                host.Run("up", "wait 0.1", "log up");
+                kb[Key.F8].Press();
+                Assert.Contains("| on |", host.Run("status:", "wait 0.1", "status"));
+                kb[Key.F8].Release();
+            }
+            finally
+            {
+                cm.DisplayingWindow = false;
+                Settings.ToggleKey.Value = KeyboardShortcut.Empty;
+                Settings.Keyboard["Dodge"].Value = "Valheim:Run";
+                InputSystem.RemoveDevice(kb);
+                InputSystem.RemoveDevice(pad);
+            }
+        }
+    }
+}
