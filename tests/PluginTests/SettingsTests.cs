@@ -198,8 +198,7 @@ namespace PluginTests
             Assert.Contains("weaponinfo: $item_swordiron | Damage: 20 | Quality: 1 | Moveset: <color=orange>Longsword</color> | Skill: <color=orange>Square Off</color> 8", info);
             var shown = Hud.instance.m_rootObject.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Single(t => t.name == "LanvevexTooltipTest");
             Assert.Contains("\nSkill: <color=orange>Square Off</color> 8", shown.text);
-            Assert.Contains("weaponinfo: (bare hands)", host.Run("weaponinfo:", "unequip SwordIron", "weaponinfo"));
-            host.Run("equip:", "equip SwordIron");
+            Assert.Contains("weaponinfo: (bare hands)", host.Run("equip:", "unequip SwordIron", "weaponinfo", "equip SwordIron"));
         }
 
         [Fact]
