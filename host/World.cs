@@ -97,13 +97,53 @@ namespace Lanvevex.Host
             Creature("TrainingDummy", Character.Faction.TrainingDummy, false);
             Creature("Boar", Character.Faction.ForestMonsters, true);
             var prefab = PlayerPrefab(unarmed);
+            Extras(prefab.GetComponent<Player>());
 
             // The game spawns the local player from its prefab, then equips what the profile holds.
             var player = Object.Instantiate(prefab, Vector3.zero, Quaternion.identity).GetComponent<Player>();
             Player.m_localPlayer = player;
             player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("SwordIron"), 1);
             player.EquipItem(player.GetInventory().GetAllItems()[0]);
+            player.m_guardianPower = "GP_Eikthyr";
             return player;
+        }
+
+        /// <summary>
+        /// The rest of what the game's databases hold that the debug commands look at: a boss, a campfire piece with its
+        /// flames, a cape that is a bone cloth, the guardian power's status effect, and the player's parry effects.
+        /// </summary>
+        static void Extras(Player player)
+        {
+            Creature("Eikthyr", Character.Faction.Boss, true);
+            ZNetScene.instance.GetPrefab("Eikthyr").GetComponent<Character>().m_boss = true;
+
+            var fire = Prefab("fire_pit", "piece");
+            fire.AddComponent<Piece>();
+            fire.AddComponent<Fireplace>();
+            var stones = fire.AddComponent<BoxCollider>();
+            stones.size = new Vector3(1.5f, 0.3f, 1.5f);
+            stones.center = new Vector3(0f, 0.15f, 0f);
+            var flames = Child(fire.transform, "flames", 0f, 0.3f, 0f).gameObject;
+            flames.AddComponent<ParticleSystem>();
+            flames.AddComponent<ParticleSystemRenderer>();
+
+            var cape = Item("CapeDeerHide", ItemType.Shoulder, Skills.SkillType.None, 0f).transform.Find("attach");
+            var cloth = Child(cape, "CapeCloth").gameObject.AddComponent<MagicaCloth2.MagicaCloth>();
+            var root = Child(cloth.transform, "cape_root", 0f, 1.45f, -0.16f);
+            Child(Child(root, "cape_1", 0f, -0.35f, -0.03f), "cape_2", 0f, -0.35f, -0.03f);
+            cloth.SerializeData.rootBones.Add(root);
+
+            var power = ScriptableObject.CreateInstance<StatusEffect>();
+            power.name = "GP_Eikthyr";
+            power.m_ttl = 300f;
+            ObjectDB.instance.m_StatusEffects.Add(power);
+
+            var vfx = Prefab("vfx_perfectblock", "Default");
+            vfx.AddComponent<ParticleSystem>();
+            var sfx = Prefab("sfx_perfectblock", "Default");
+            sfx.AddComponent<AudioSource>();
+            sfx.AddComponent<ZSFX>();
+            player.m_perfectBlockEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = vfx }, new EffectList.EffectData { m_prefab = sfx } };
         }
 
         static GameObject Prefab(string name, string layer)

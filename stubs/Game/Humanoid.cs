@@ -187,6 +187,7 @@ public class Humanoid : Character
         vis.SetLeftItem(Prefab(m_leftItem), m_leftItem?.m_variant ?? 0, m_leftItem?.m_quality ?? 0);
         vis.SetRightBackItem(Prefab(m_hiddenRightItem));
         vis.SetLeftBackItem(Prefab(m_hiddenLeftItem), m_hiddenLeftItem?.m_variant ?? 0);
+        vis.SetShoulderItem(Prefab(m_shoulderItem), 0);
     }
 
     static string Prefab(ItemDrop.ItemData item) => item?.m_dropPrefab != null ? item.m_dropPrefab.name : "";

@@ -102,16 +102,18 @@ public class VisEquipment : MonoBehaviour
     public GameObject m_leftItemInstance;
     public GameObject m_rightBackItemInstance;
     public GameObject m_leftBackItemInstance;
+    public GameObject m_shoulderItemInstance;
     public int m_currentRightItemHash;
     public int m_currentLeftItemHash;
     public int m_currentRightBackItemHash;
     public int m_currentLeftBackItemHash;
+    public int m_currentShoulderItemHash;
     public int m_currentRightItemQuality;
     public int m_currentLeftItemQuality;
     public int m_currentLeftItemVariant;
     public int m_currentLeftBackItemVariant;
 
-    int _right, _left, _rightBack, _leftBack, _rightQuality, _leftQuality, _leftVariant, _leftBackVariant;
+    int _right, _left, _rightBack, _leftBack, _shoulder, _rightQuality, _leftQuality, _leftVariant, _leftBackVariant;
     ZNetView _nview;
 
     public void Awake() => _nview = GetComponentInParent<ZNetView>();
@@ -143,6 +145,12 @@ public class VisEquipment : MonoBehaviour
     {
         _leftBack = Hash(name);
         _leftBackVariant = variant;
+        Changed();
+    }
+
+    public void SetShoulderItem(string name, int variant)
+    {
+        _shoulder = Hash(name);
         Changed();
     }
 
@@ -206,6 +214,13 @@ public class VisEquipment : MonoBehaviour
             m_currentLeftBackItemHash = _leftBack;
             m_currentLeftBackItemVariant = _leftBackVariant;
             m_leftBackItemInstance = _leftBack != 0 ? AttachBackItem(_leftBack, _leftBackVariant, false, 0) : null;
+        }
+        if (_shoulder != m_currentShoulderItemHash)
+        {
+            if (m_shoulderItemInstance != null) Destroy(m_shoulderItemInstance);
+            m_currentShoulderItemHash = _shoulder;
+            // Worn like armour: beside the body model, not on a joint.
+            m_shoulderItemInstance = _shoulder != 0 ? AttachItem(_shoulder, 0, m_bodyModel != null ? m_bodyModel.transform.parent : null) : null;
         }
     }
 
