@@ -1,6 +1,7 @@
 // The host's part, as BepInEx and the game do it, on the stand-in (stubs/): lays out the plug-in folder, loads the
 // plug-in, builds the game's world (singletons, ground, item, creature and player prefabs, the local player) and
 // runs the engine's frame loop until the `quit` command.
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -106,6 +107,34 @@ namespace Lanvevex.Host
             player.EquipItem(player.GetInventory().GetAllItems()[0]);
             player.m_guardianPower = "GP_Eikthyr";
             return player;
+        }
+
+        /// <summary>The body's skin round the torso: an oval band on each spine bone, bound to the bones where they rest.</summary>
+        static Mesh Torso(SkinnedMeshRenderer body)
+        {
+            var verts = new List<Vector3>();
+            var weights = new List<BoneWeight>();
+            var tris = new List<int>();
+            var bones = body.bones;
+            for (int b = 0; b < bones.Length; b++)
+            {
+                if (bones[b].name is not ("Hips" or "Spine" or "Spine1" or "Spine2")) continue;
+                for (int k = 0; k < 8; k++)
+                {
+                    int a = verts.Count + k, next = verts.Count + (k + 1) % 8;
+                    tris.AddRange(new[] { a, a + 8, next + 8, a, next + 8, next });
+                }
+                for (int i = 0; i < 16; i++)
+                {
+                    var at = new Vector3(0.16f * Mathf.Cos(i * Mathf.PI / 4f), i < 8 ? 0f : 0.14f, 0.11f * Mathf.Sin(i * Mathf.PI / 4f));
+                    verts.Add(body.transform.InverseTransformPoint(bones[b].TransformPoint(at)));
+                    weights.Add(new BoneWeight { boneIndex0 = b, weight0 = 1f });
+                }
+            }
+            var mesh = new Mesh { vertices = verts.ToArray(), triangles = tris.ToArray(), boneWeights = weights.ToArray() };
+            mesh.bindposes = bones.Select(t => t.worldToLocalMatrix * body.transform.localToWorldMatrix).ToArray();
+            mesh.RecalculateNormals();
+            return mesh;
         }
 
         /// <summary>
@@ -249,6 +278,7 @@ namespace Lanvevex.Host
             var body = Child(visual, "body").gameObject.AddComponent<SkinnedMeshRenderer>();
             body.bones = hips.GetComponentsInChildren<Transform>(true).Where(t => !t.name.EndsWith("_Attach")).ToArray();
             body.rootBone = hips;
+            body.sharedMesh = Torso(body);
             var vis = go.AddComponent<VisEquipment>();
             vis.m_bodyModel = body;
             vis.m_rightHand = hands[1];

@@ -184,7 +184,7 @@ namespace UnityEngine
 
         /// <summary>
         /// Writes the skinned vertices, in this renderer's local space: each vertex follows its bones by the bind
-        /// poses and weights (unscaled by the transform unless <paramref name="useScale"/>).
+        /// poses and weights (unscaled by the transform unless <paramref name="useScale"/>); normals from the posed faces.
         /// </summary>
         public void BakeMesh(Mesh mesh, bool useScale)
         {
@@ -210,6 +210,7 @@ namespace UnityEngine
             }
             mesh.vertices = v;
             mesh.triangles = src.triangles;
+            mesh.RecalculateNormals();
         }
     }
 
