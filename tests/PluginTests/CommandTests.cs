@@ -195,7 +195,11 @@ namespace PluginTests
         {
             // The game's own moves run while the takeover is off.
             try { Vanilla(); }
-            finally { Do("setting Enabled true", "setting EventLog false", "hitdebug off", "inventory close", "god false", "wait 0.1"); }
+            finally
+            {
+                Do("setting Enabled true", "setting EventLog false", "hitdebug off", "inventory close", "god false", "wait 0.1");
+                Vp.m_eitr = Vp.m_maxEitr;
+            }
         }
 
         void Vanilla()
