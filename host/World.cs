@@ -1,6 +1,7 @@
 // The host's part, as BepInEx and the game do it, on the stand-in (stubs/): lays out the plug-in folder, loads the
 // plug-in, builds the game's world (singletons, ground, item, creature and player prefabs, the local player) and
 // runs the engine's frame loop until the `quit` command.
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -97,13 +98,81 @@ namespace Lanvevex.Host
             Creature("TrainingDummy", Character.Faction.TrainingDummy, false);
             Creature("Boar", Character.Faction.ForestMonsters, true);
             var prefab = PlayerPrefab(unarmed);
+            Extras(prefab.GetComponent<Player>());
 
             // The game spawns the local player from its prefab, then equips what the profile holds.
             var player = Object.Instantiate(prefab, Vector3.zero, Quaternion.identity).GetComponent<Player>();
             Player.m_localPlayer = player;
             player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("SwordIron"), 1);
             player.EquipItem(player.GetInventory().GetAllItems()[0]);
+            player.m_guardianPower = "GP_Eikthyr";
             return player;
+        }
+
+        /// <summary>The body's skin round the torso: an oval band on each spine bone, bound to the bones where they rest.</summary>
+        static Mesh Torso(SkinnedMeshRenderer body)
+        {
+            var verts = new List<Vector3>();
+            var weights = new List<BoneWeight>();
+            var tris = new List<int>();
+            var bones = body.bones;
+            for (int b = 0; b < bones.Length; b++)
+            {
+                if (bones[b].name is not ("Hips" or "Spine" or "Spine1" or "Spine2")) continue;
+                for (int k = 0; k < 8; k++)
+                {
+                    int a = verts.Count + k, next = verts.Count + (k + 1) % 8;
+                    tris.AddRange(new[] { a, a + 8, next + 8, a, next + 8, next });
+                }
+                for (int i = 0; i < 16; i++)
+                {
+                    var at = new Vector3(0.16f * Mathf.Cos(i * Mathf.PI / 4f), i < 8 ? 0f : 0.14f, 0.11f * Mathf.Sin(i * Mathf.PI / 4f));
+                    verts.Add(body.transform.InverseTransformPoint(bones[b].TransformPoint(at)));
+                    weights.Add(new BoneWeight { boneIndex0 = b, weight0 = 1f });
+                }
+            }
+            var mesh = new Mesh { vertices = verts.ToArray(), triangles = tris.ToArray(), boneWeights = weights.ToArray() };
+            mesh.bindposes = bones.Select(t => t.worldToLocalMatrix * body.transform.localToWorldMatrix).ToArray();
+            mesh.RecalculateNormals();
+            return mesh;
+        }
+
+        /// <summary>
+        /// The rest of what the game's databases hold that the debug commands look at: a boss, a campfire piece with its
+        /// flames, a cape that is a bone cloth, the guardian power's status effect, and the player's parry effects.
+        /// </summary>
+        static void Extras(Player player)
+        {
+            Creature("Eikthyr", Character.Faction.Boss, true);
+            ZNetScene.instance.GetPrefab("Eikthyr").GetComponent<Character>().m_boss = true;
+
+            var fire = Prefab("fire_pit", "piece");
+            fire.AddComponent<Piece>();
+            fire.AddComponent<Fireplace>();
+            var stones = fire.AddComponent<BoxCollider>();
+            stones.size = new Vector3(1.5f, 0.3f, 1.5f);
+            stones.center = new Vector3(0f, 0.15f, 0f);
+            var flames = Child(fire.transform, "flames", 0f, 0.3f, 0f).gameObject;
+            flames.AddComponent<ParticleSystem>();
+            flames.AddComponent<ParticleSystemRenderer>();
+
+            var cape = Item("CapeDeerHide", ItemType.Shoulder, Skills.SkillType.None, 0f).transform.Find("attach");
+            var cloth = Child(cape, "CapeCloth").gameObject.AddComponent<MagicaCloth2.MagicaCloth>();
+            var root = Child(cloth.transform, "cape_root", 0f, 1.45f, -0.16f);
+            Child(Child(root, "cape_1", 0f, -0.35f, -0.03f), "cape_2", 0f, -0.35f, -0.03f);
+            cloth.SerializeData.rootBones.Add(root);
+
+            var power = ScriptableObject.CreateInstance<StatusEffect>();
+            power.name = "GP_Eikthyr";
+            power.m_ttl = 300f;
+            ObjectDB.instance.m_StatusEffects.Add(power);
+
+            var vfx = Prefab("vfx_perfectblock", "Default");
+            vfx.AddComponent<ParticleSystem>();
+            var sfx = Prefab("sfx_perfectblock", "Default");
+            sfx.AddComponent<AudioSource>();
+            sfx.AddComponent<ZSFX>();
+            player.m_perfectBlockEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = vfx }, new EffectList.EffectData { m_prefab = sfx } };
         }
 
         static GameObject Prefab(string name, string layer)
@@ -209,6 +278,7 @@ namespace Lanvevex.Host
             var body = Child(visual, "body").gameObject.AddComponent<SkinnedMeshRenderer>();
             body.bones = hips.GetComponentsInChildren<Transform>(true).Where(t => !t.name.EndsWith("_Attach")).ToArray();
             body.rootBone = hips;
+            body.sharedMesh = Torso(body);
             var vis = go.AddComponent<VisEquipment>();
             vis.m_bodyModel = body;
             vis.m_rightHand = hands[1];
