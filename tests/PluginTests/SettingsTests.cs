@@ -261,16 +261,16 @@ namespace PluginTests
                 host.Run("default", "wait 0.1", "log default");
                 Assert.Equal("Valheim:Run", Settings.Keyboard["Dodge"].Value);
                 // A gamepad row takes the pad's button; Esc cancels a capture and leaves the window open.
-                cm.Click(new ConfigDefinition(Settings.GAMEPAD, "Walk"), "Set");
+                cm.Click(new ConfigDefinition(Settings.GAMEPAD, "Dodge"), "Set");
                 host.Run("listening", "wait 0.1", "log listening");
                 var north = (ButtonControl)InputSystem.FindControl("<Gamepad>/buttonNorth");
                 north.Press();
                 host.Run("set", "wait 0.1", "log set");
                 north.Release();
-                Assert.Equal("<Gamepad>/buttonNorth", Settings.Gamepad["Walk"].Value);
-                cm.Click(new ConfigDefinition(Settings.GAMEPAD, "Walk"), "Default");
+                Assert.Equal("<Gamepad>/buttonNorth", Settings.Gamepad["Dodge"].Value);
+                cm.Click(new ConfigDefinition(Settings.GAMEPAD, "Dodge"), "Default");
                 host.Run("default", "wait 0.1", "log default");
-                Assert.Equal("", Settings.Gamepad["Walk"].Value);
+                Assert.Equal("<Gamepad>/buttonEast", Settings.Gamepad["Dodge"].Value);
                 cm.Click(new ConfigDefinition(Settings.KEYBOARD, "Jump"), "Set");
                 host.Run("listening", "wait 0.1", "log listening");
                 kb[Key.Escape].Press();
