@@ -61,7 +61,7 @@ namespace Lanvevex.Host
             main.AddComponent<EnvMan>();
             main.AddComponent<AudioMan>();
             var gui = new GameObject("GUI");
-            gui.AddComponent<Hud>();
+            AdrenalineBar(gui.AddComponent<Hud>());
             gui.AddComponent<MessageHud>();
             gui.AddComponent<InventoryGui>();
             var cam = new GameObject("Main Camera");
@@ -93,7 +93,10 @@ namespace Lanvevex.Host
             Item("ScytheBlackmetal", ItemType.TwoHandedWeapon, (Skills.SkillType)System.Math.Abs("Scythes".GetStableHashCode()), 1.5f);
             Item("AxeThrowingBlackmetal", ItemType.OneHandedWeapon, (Skills.SkillType)System.Math.Abs("Throwing".GetStableHashCode()), 0.5f);
             Item("ShieldWood", ItemType.Shield, Skills.SkillType.Blocking, 0.6f);
+            Item("ShieldBanded", ItemType.Shield, Skills.SkillType.Blocking, 0.7f).m_itemData.m_shared.m_blockPower = 36f;
             Item("Torch", ItemType.Torch, Skills.SkillType.Clubs, 0.6f);
+            Item("MaceSilver", ItemType.OneHandedWeapon, Skills.SkillType.Clubs, 0.8f);
+            Effects(Item("SwordDyrnwyn", ItemType.OneHandedWeapon, Skills.SkillType.Swords, 1.1f));
             Creature("TrainingDummy", Character.Faction.TrainingDummy, false);
             Creature("Boar", Character.Faction.ForestMonsters, true);
             var prefab = PlayerPrefab(unarmed);
@@ -104,6 +107,18 @@ namespace Lanvevex.Host
             player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("SwordIron"), 1);
             player.EquipItem(player.GetInventory().GetAllItems()[0]);
             return player;
+        }
+
+        /// <summary>The HUD's adrenaline bar as its prefab has it: a root with an animator, the fast and slow bars' images, the count.</summary>
+        static void AdrenalineBar(Hud hud)
+        {
+            var root = hud.m_adrenalineBarRoot = Child(hud.transform, "AdrenalineBar").gameObject.AddComponent<RectTransform>();
+            hud.m_adrenalineAnimator = root.gameObject.AddComponent<Animator>();
+            hud.m_adrenalineBarFast = Child(root, "Fast").gameObject.AddComponent<GuiBar>();
+            hud.m_adrenalineBarSlow = Child(root, "Slow").gameObject.AddComponent<GuiBar>();
+            hud.m_adrenalineBarFast.gameObject.AddComponent<UnityEngine.UI.Image>();
+            hud.m_adrenalineBarSlow.gameObject.AddComponent<UnityEngine.UI.Image>();
+            hud.m_adrenalineText = Child(root, "Count").gameObject.AddComponent<TMPro.TextMeshProUGUI>();
         }
 
         static GameObject Prefab(string name, string layer)
@@ -148,6 +163,23 @@ namespace Lanvevex.Host
             model.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
             model.gameObject.AddComponent<MeshRenderer>();
             return drop;
+        }
+
+        /// <summary>
+        /// The game's effect prefabs the weapon skills copy: Dyrnwyn's torch fire, the lightning burst with its
+        /// light, the ice blocker, and a sound with its clip.
+        /// </summary>
+        static void Effects(ItemDrop dyrnwyn)
+        {
+            Child(Child(dyrnwyn.transform.Find("attach"), "Burny vfx"), "fx_Torch_Basic").gameObject.AddComponent<ParticleSystem>();
+            Child(Prefab("fx_himminafl_aoe", "Default").transform, "Point light (1)").gameObject.AddComponent<Light>();
+            var ice = Child(Prefab("IceBlocker", "Default").transform, "ice");
+            ice.gameObject.AddComponent<MeshFilter>().sharedMesh = new Mesh();
+            ice.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "ice" };
+            Child(ice, "Point light", 0f, 0.5f).gameObject.AddComponent<Light>();
+            var sound = Prefab("sfx_dragon_coldball_launch", "Default");
+            sound.AddComponent<AudioSource>();
+            sound.AddComponent<ZSFX>().m_audioClips = [AudioClip.Create("coldball_launch", 66150, 1, 44100, false)];
         }
 
         static void Creature(string name, Character.Faction faction, bool ai)
@@ -209,6 +241,8 @@ namespace Lanvevex.Host
             var body = Child(visual, "body").gameObject.AddComponent<SkinnedMeshRenderer>();
             body.bones = hips.GetComponentsInChildren<Transform>(true).Where(t => !t.name.EndsWith("_Attach")).ToArray();
             body.rootBone = hips;
+            // Its mesh's bind poses: each bone's inverse in the T-pose, from the body's space.
+            body.sharedMesh = new Mesh { bindposes = body.bones.Select(b => b.worldToLocalMatrix * body.transform.localToWorldMatrix).ToArray() };
             var vis = go.AddComponent<VisEquipment>();
             vis.m_bodyModel = body;
             vis.m_rightHand = hands[1];

@@ -14,9 +14,10 @@ public partial class Controller : MonoBehaviour
 
     /// <summary>
     /// The sim judges a hit before the game does. Dodged and jumped hits (and a hit the raptor's
-    /// crouch evades) end here: false skips the game's handler. A guarded hit goes on to the game's
-    /// block (Blocking answers the sim's judgement meanwhile: stamina, block meter, parry), any other
-    /// to its damage. Health and stamina are the game's: the sim only reacts.
+    /// crouch evades) end here: false skips the game's handler. A blocked hit ends here too, in the
+    /// game's block (stamina, block meter, parry); a broken guard goes on to the game's handler
+    /// (Blocking answers the sim's judgement meanwhile), as any other hit goes to its damage.
+    /// Health and stamina are the game's: the sim only reacts.
     /// </summary>
     internal bool Incoming(HitData hit)
     {
@@ -37,7 +38,9 @@ public partial class Controller : MonoBehaviour
         _deflecting = result is HitResult.Blocked or HitResult.GuardBroken;
         // The sim has judged the guard, as it judges the i-frames; the game's block settles its cost.
         if (_deflecting) hit.m_blockable = true;
-        return _judging = result is not (HitResult.Dodged or HitResult.Jumped);
+        _judging = result is not (HitResult.Dodged or HitResult.Jumped);
+        if (result == HitResult.Blocked) _vp.BlockAttack(hit, hit.GetAttacker());
+        return _judging && result != HitResult.Blocked;
     }
 
     /// <summary>

@@ -133,6 +133,8 @@ namespace UnityEngine
             }
             Attach(c);
             Engine.Added(c);
+            // as Unity requires it: a particle system comes with its renderer
+            if (c is ParticleSystem) AddComponent(typeof(ParticleSystemRenderer));
             return c;
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for Unity's immediate-mode GUI (UnityEngine.GUI, GUILayout, GUIStyle, GUISkin, GUIUtility): styles hold their
-// settings; nothing is drawn, and a button reads as clicked only when a host clicks it. Plain; not Unity's code.
+// settings; nothing is drawn, but a host can read the boxes of the last repaint (StandIn.Drawn), and a button reads as
+// clicked only when a host clicks it. Plain; not Unity's code.
 namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
@@ -45,7 +46,10 @@ namespace UnityEngine
             set => s_skin = value;
         }
 
-        public static void Box(Rect position, string text, GUIStyle style) { }
+        public static void Box(Rect position, string text, GUIStyle style)
+        {
+            if (Event.current?.type == EventType.Repaint) StandIn.Drawn.Box(text);
+        }
         public static void DrawTexture(Rect position, Texture image) { }
     }
 
@@ -66,6 +70,24 @@ namespace UnityEngine
             if (s_click == null || s_click != text) return false;
             s_click = null;
             return true;
+        }
+    }
+}
+
+namespace StandIn
+{
+    /// <summary>The texts of the boxes GUI.Box drew in this frame's repaint.</summary>
+    public static class Drawn
+    {
+        static readonly System.Collections.Generic.List<string> s_boxes = new System.Collections.Generic.List<string>();
+        static int s_frame = -1;
+
+        public static System.Collections.Generic.IReadOnlyList<string> Boxes => s_frame == UnityEngine.Time.frameCount ? s_boxes : System.Array.Empty<string>();
+
+        internal static void Box(string text)
+        {
+            if (s_frame != UnityEngine.Time.frameCount) { s_boxes.Clear(); s_frame = UnityEngine.Time.frameCount; }
+            s_boxes.Add(text);
         }
     }
 }

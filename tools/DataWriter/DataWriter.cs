@@ -59,6 +59,14 @@ namespace Lanvevex.Tools
             ("Stamp", false, [0, 10, 14, 6], [AttackKind.Skill1, AttackKind.SkillRelease]),
             ("Charge Forth", false, [0, 10, -1, -1], [AttackKind.Skill1]),
             ("Impaling Thrust", false, [0, 8, -1, -1], [AttackKind.Skill1, AttackKind.SkillBack, AttackKind.SkillLeft, AttackKind.SkillRight]),
+            ("Ice Spear", false, [0, 12, -1, -1], [AttackKind.Skill1]),
+            ("Bloody Slash", false, [0, 0, -1, -1], [AttackKind.Skill1]),
+            ("Palm Blast", false, [0, 8, -1, -1], [AttackKind.Skill1]),
+            ("Black Flame Tornado", false, [0, 18, -1, -1], [AttackKind.Skill1]),
+            ("Flame of the Redmanes", false, [0, 15, -1, -1], [AttackKind.Skill1]),
+            ("Hoarfrost Stomp", false, [0, 12, -1, -1], [AttackKind.Skill1]),
+            ("Lightning Slash", false, [0, 15, -1, -1], [AttackKind.Skill1]),
+            ("Chilling Mist", false, [0, 10, -1, -1], [AttackKind.Skill1]),
         ];
 
         /// <summary>
@@ -71,11 +79,11 @@ namespace Lanvevex.Tools
 
         /// <summary>
         /// An attack's shape for a light weapon: total, first hit and its length (frames), hit count,
-        /// motion value, poise factor, forward step (m), charge end, downward swing, and hand (1
-        /// right, -1 left, 0 both: left first).
+        /// motion value, poise factor, forward step (m), charge end, downward swing, hand (1
+        /// right, -1 left, 0 both: left first), and throw (3: a skill's bullet).
         /// </summary>
         record struct S(float Total, float Hit, float Len, int Hits, float Mv, float Poise, float Step,
-            float ChargeTo = 0, bool Down = false, int Hand = 1);
+            float ChargeTo = 0, bool Down = false, int Hand = 1, byte Throw = 0);
 
         sealed class Model
         {
@@ -138,6 +146,9 @@ namespace Lanvevex.Tools
             if (skill == "Charge Forth" && first) return s with { Total = 40, Hit = 14, Len = 6, Step = 3 };
             if (skill == "Stamp" && first) return s with { Total = 46, Hit = 26, ChargeTo = 20, Down = true };
             if (skill == "Impaling Thrust") return s with { Step = s.Step + 0.4f };
+            // The plug-in makes these skills' effects at their bullet; a weak cast only swings.
+            if (skill is "Ice Spear" or "Palm Blast" or "Black Flame Tornado" or "Flame of the Redmanes" or "Hoarfrost Stomp"
+                or "Lightning Slash" or "Chilling Mist" && !k.ToString().EndsWith("Weak")) return s with { Throw = 3 };
             return s;
         }
 
@@ -202,7 +213,7 @@ namespace Lanvevex.Tools
                 hits[h] = new Hit
                 {
                     From = from, To = to, Mv = s.Mv * (twoHand ? 1.1f : 1), GuardDamage = poise / s.Hits, Stamina = stamina / s.Hits,
-                    Stop = s.Down ? 0.1f : 0.06f, Radius = 0.12f, Blade = Blade(from, to, w.Reach, s.Down, hand),
+                    Stop = s.Down ? 0.1f : 0.06f, Radius = 0.12f, Blade = Blade(from, to, w.Reach, s.Down, hand), Throw = s.Throw,
                 };
                 end = to;
             }
