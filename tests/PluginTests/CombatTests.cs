@@ -37,7 +37,7 @@ namespace PluginTests
         [Fact]
         public void P5_AttacksDamageACreature()
         {
-            string log = host.Run("] ready", "setting CombatLog true", "setting EventLog true", "target TrainingDummy 1.3", "status", "adrenaline", "log ready");
+            string log = host.Run("] ready", "setting CombatLog true", "setting EventLog true", "wait 0.5", "target TrainingDummy 1.3", "status", "adrenaline", "log ready");
             float stamina = Num(Line(log, "status:"), @"stamina (\S+)/"), adrenaline = Num(Line(log, "adrenaline:"), @"adrenaline: (\S+)/");
             log = host.Run("] light", "press LightAttack", "wait 1.2", "near 8", "status", "adrenaline", "log light");
             float dealt = Num(Line(log, "  Hit TrainingDummy"), @" x\S+ \((\S+)\)");
@@ -133,7 +133,7 @@ namespace PluginTests
             Assert.Contains("sound: no player_sounds.bin (see README); the guard counter plays Valheim's swing only", host.Log);
             var made = new List<MonoBehaviour>();
             void Watch() => made.AddRange(Effects().Except(made).ToArray());
-            host.Run("] set", "setting EventLog true", "log set");
+            host.Run("] set", "setting EventLog true", "wait 0.5", "log set");
             foreach (string skill in new[] { "Lightning Slash", "Ice Spear", "Bloody Slash", "Palm Blast", "Black Flame Tornado", "Flame of the Redmanes", "Hoarfrost Stomp", "Chilling Mist" })
             {
                 string log = host.Run("skill: ", $"setting Skill OneHandedSwords {skill}", "wait 0.1", "adrenaline 50", "press Skill");
