@@ -13,7 +13,7 @@ public partial class Controller : MonoBehaviour
     float _hitLost;
 
     /// <summary>
-    /// The sim judges a hit before the game does. Dodged and jumped hits (and a hit the raptor's
+    /// The sim judges a dodgeable hit before the game does. Dodged and jumped hits (and a hit the raptor's
     /// crouch evades) end here: false skips the game's handler. A blocked hit ends here too, in the
     /// game's block (stamina, block meter, parry); a broken guard goes on to the game's handler
     /// (Blocking answers the sim's judgement meanwhile), as any other hit goes to its damage.
@@ -23,7 +23,8 @@ public partial class Controller : MonoBehaviour
     {
         _judging = _deflecting = _fell = false;
         _meterBefore = -1f;
-        if (Sim == null) return true;
+        _hitResult = null;
+        if (Sim == null || !hit.m_dodgeable) return true;
         // A Stamp brace lets through only its share of the damage.
         if (_fx != null && _fx.DamageTaken < 1f) hit.m_damage.Modify(_fx.DamageTaken);
         // The blow comes from behind its point, back along its direction.
@@ -102,7 +103,7 @@ public partial class Controller : MonoBehaviour
         string air = Sim.AirAttackState is AirAttack a ? $" air attack {a.Def.Source} f{a.F:0.0}" : "";
         string swap = Sim.SwapState is Swap s ? $" swap {s.Kind} f{s.F:0.0}" : "";
         return $"{why} | {Sim.State}{act}{air}{swap} | grip {Sim.Grip} {WeaponName(Sim.Weapon)}/{WeaponName(Sim.Left)} skill {Sim.Skill}" +
-               $" | sim pos {Sim.Pos.X:0.00},{Sim.Pos.Y:0.00},{Sim.Pos.Z:0.00} stamina {Sim.Stamina:0}/{ErData.MAX_STAMINA:0} hp {Sim.Hp:0}/{ErData.MAX_HP:0}" +
+               $" | sim pos {Sim.Pos.X:0.00},{Sim.Pos.Y:0.00},{Sim.Pos.Z:0.00} stamina {Sim.Stamina:0}/{ErData.MAX_STAMINA:0}" +
                $" | lock {(LockTarget != null ? LockTarget.name : "none")} | taken {(_hitResult?.ToString() ?? "none")} {_hitLost:0.0}{(_fell ? " knocked down" : "")}" +
                $" | dealt {_combat.LastHit}";
     }
