@@ -470,18 +470,13 @@ public class ZNetScene : MonoBehaviour
 
     public void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
 
-    /// <summary>The object for a peer's ZDO, from its prefab; its body follows the network, not the physics.</summary>
+    /// <summary>The object for a peer's ZDO, from its prefab.</summary>
     public GameObject CreateObject(ZDO zdo, string prefab, Vector3 pos, Quaternion rot)
     {
         var source = GetPrefab(prefab);
         if (source == null) return null;
         ZNetView.m_initZDO = zdo;
-        try
-        {
-            var go = UnityEngine.Object.Instantiate(source, pos, rot);
-            if (go.TryGetComponent(out Rigidbody body)) body.isKinematic = true;
-            return go;
-        }
+        try { return UnityEngine.Object.Instantiate(source, pos, rot); }
         finally { ZNetView.m_initZDO = null; }
     }
 

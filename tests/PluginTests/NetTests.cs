@@ -142,7 +142,7 @@ namespace PluginTests
                 var hips = remote.GetComponentsInChildren<Transform>().First(t => t.name == "Hips");
                 Assert.Contains(hips.GetComponentsInChildren<Transform>(), t => Math.Abs(t.localRotation.w) < 0.9999f);
                 Until(() => server.Log.Contains("status:"));
-                Assert.Contains("| Act Backstep", server.Log);
+                Assert.True(server.Log.Contains("| Act Backstep"), server.Log);
             }
             finally { Session(0); }
             Assert.Null(RemotePlayer());
