@@ -29,6 +29,7 @@ public static class PoseState
         w.Write(p.Sprinting); w.Write(p.Crouching); w.Write(p.Guarding); w.Write(p.ActFalling);
         w.Write(p.EmptyHandGuards); w.Write(p.PairedOnLight);
         w.Write(p.AimPitch);
+        w.Write(p.StanceWalk.X); w.Write(p.StanceWalk.Y); w.Write(p.StanceWalk.Z);
         w.Write(p.AirAttackState.HasValue);
         if (p.AirAttackState is AirAttack a)
         {
@@ -67,6 +68,7 @@ public static class PoseState
             bool sprinting = r.ReadBoolean(), crouching = r.ReadBoolean(), guarding = r.ReadBoolean(), falling = r.ReadBoolean();
             bool emptyHandGuards = r.ReadBoolean(), pairedOnLight = r.ReadBoolean();
             float aimPitch = r.ReadSingle();
+            var stanceWalk = new Vec3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
             AirAttack? airAttack = null;
             if (r.ReadBoolean())
             {
@@ -104,6 +106,7 @@ public static class PoseState
             p.EmptyHandGuards = emptyHandGuards;
             p.PairedOnLight = pairedOnLight;
             p.AimPitch = aimPitch;
+            p.StanceWalk = stanceWalk;
             p.AirAttackState = airAttack;
             p.SwapState = swap;
             return true;
