@@ -21,8 +21,6 @@ public partial class Controller : MonoBehaviour
     /// GripLinger seconds after and eases in and out over GripEase.
     /// </summary>
     const float GripReach = 0.25f, GripLinger = 0.15f, GripEase = 0.1f;
-    /// <summary>The guard clip's id, which the chooser names with the stance's category.</summary>
-    const uint GuardId = 100;
 
     ErPose _armsOut;
     /// <summary>The data's arm chains, right then left: upper arm, forearm, then hand, weapon and fingers.</summary>
@@ -64,7 +62,7 @@ public partial class Controller : MonoBehaviour
         _chooser.Resting = _chooser.HasRest && _vp.InEmote() && EmoteState(_vp) == "sit";
         _chooser.HeadLookOff = p.State != StateKind.Ground || _chooser.Resting;
         // The guard rises along its clip from the press, at 30 frames a second (a remote sim has no guard time).
-        _chooser.GuardClip = Chooser.ClipName(_chooser.Stance(p), GuardId);
+        _chooser.GuardClip = Chooser.ClipName(_chooser.Stance(p), Chooser.GUARD);
         _chooser.GuardAlong = _guardAlong = p.Guarding ? _guardAlong + 30f * dt : 0f;
         _chooser.GuardWeight = p.Guarding && p.State == StateKind.Ground ? 1f : 0f;
         // Ticks run at 60 per second and clip frames at 30.

@@ -12,7 +12,7 @@ namespace Lanvevex.Anim
         /// code 0..3 for the directional clips.
         /// </summary>
         private const int POLE_STANCE = 3;
-        private const uint IDLE = 0, GUARD = 100, WALK = 20000, RUN = 20100, SPRINT = 20200;
+        internal const uint IDLE = 0, GUARD = 100, WALK = 20000, RUN = 20100, SPRINT = 20200;
         private const uint CROUCH_IDLE = 300000, CROUCH_WALK = 320000, CROUCH_RUN = 320100, RUN_STOP = 22100, CROUCH_RUN_STOP = 322100, CROUCH_ENTER = 390000, CROUCH_EXIT = 390001;
         /// <summary>
         /// Seconds. A run that ended less than this long ago still earns a stop clip.
