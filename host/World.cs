@@ -33,7 +33,6 @@ namespace Lanvevex.Host
                 DataWriter.WriteAll(pluginDir);
             string dll = Path.Combine(pluginDir, "Lanvevex.dll");
             File.Copy(typeof(Plugin).Assembly.Location, dll, true);
-            BepInEx.Paths.PluginPath = pluginDir;
             BepInEx.Paths.ConfigPath = Path.Combine(pluginDir, "config");
             Chainloader.Load<Plugin>(dll);
             return Build();

@@ -34,12 +34,7 @@ namespace BepInEx
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public class PluginInfo
@@ -47,14 +42,12 @@ namespace BepInEx
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";
     }
 
     /// <summary>The loader's folders; a host sets them before loading plug-ins.</summary>
     public static class Paths
     {
         public static string ConfigPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
-        public static string PluginPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "BepInEx", "plugins");
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

@@ -36,9 +36,7 @@ public class GameCamera : MonoBehaviour
 
 public class GuiBar : MonoBehaviour
 {
-    public float m_value;
-
-    public void SetValue(float v) => m_value = Mathf.Clamp01(v);
+    public void SetValue(float v) { }
 }
 
 public class SplitDialog : MonoBehaviour
@@ -60,7 +58,6 @@ public class Hud : MonoBehaviour
     public RadialBase m_radialMenu;
     public ValheimRadialConfig m_config;
     public bool m_userHidden;
-    public float m_staminaFlashTime = -10f;
 
     /// <summary>The root with the guardian power's name text, the radial and its top config come with the HUD.</summary>
     public void Awake()
@@ -97,7 +94,7 @@ public class Hud : MonoBehaviour
         if (m_adrenalineText != null) m_adrenalineText.text = Mathf.CeilToInt(player.GetAdrenaline()).ToString();
     }
 
-    public void StaminaBarEmptyFlash() => m_staminaFlashTime = Time.time;
+    public void StaminaBarEmptyFlash() { }
 
     public static bool InRadial() => instance != null && instance.m_radialMenu != null && instance.m_radialMenu.m_open;
     public static bool IsPieceSelectionVisible() => false;
@@ -149,8 +146,7 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft,
-        Center
+        TopLeft
     }
 
     public static MessageHud instance;

@@ -110,14 +110,12 @@ public class ItemDrop : MonoBehaviour
 /// <summary>The items a character carries, in a grid.</summary>
 public class Inventory
 {
-    public string m_name;
     public int m_width;
     public int m_height;
     readonly List<ItemDrop.ItemData> _items = new();
 
     public Inventory(string name, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
@@ -275,8 +273,6 @@ public class Attack
     public enum AttackType
     {
         Horizontal,
-        Vertical,
-        Projectile,
         Area
     }
 
@@ -285,7 +281,6 @@ public class Attack
         public GameObject go;
         public Collider collider;
         public Vector3 firstPoint;
-        public float distance;
         public int count;
     }
 
@@ -414,7 +409,7 @@ public class Attack
             had.count++;
             return false;
         }
-        list.Add(new HitPoint { go = go, collider = collider, firstPoint = point, distance = distance, count = 1 });
+        list.Add(new HitPoint { go = go, collider = collider, firstPoint = point, count = 1 });
         return true;
     }
 }

@@ -122,7 +122,6 @@ namespace Valheim.UI
         public ElementInfo m_elementInfo;
         public List<RadialMenuElement> m_elements = new();
         public IRadialConfig m_config;
-        public IRadialConfig m_backConfig;
         public bool m_open;
         bool _closeQueued;
         RadialMenuElement _selected;
@@ -157,7 +156,6 @@ namespace Valheim.UI
         {
             if (!CanOpen || config == null) return;
             m_config = config;
-            m_backConfig = backConfig;
             m_open = true;
             _closeQueued = false;
             StartItemIndex = -1;

@@ -23,7 +23,6 @@ public class MeleeWeaponTrail : MonoBehaviour, IMonoUpdater
 {
     public class Point
     {
-        public Vector3 basePosition;
         public Vector3 tipPosition;
         public float timeCreated;
     }
@@ -70,7 +69,7 @@ public class MeleeWeaponTrail : MonoBehaviour, IMonoUpdater
         float now = Time.time;
         m_points.RemoveAll(p => now - p.timeCreated > _lifeTime);
         if (Emit && (m_points.Count == 0 || (m_points[m_points.Count - 1].tipPosition - _tip.position).sqrMagnitude > m_minVertexDistanceSqr))
-            m_points.Add(new Point { basePosition = _base.position, tipPosition = _tip.position, timeCreated = now });
+            m_points.Add(new Point { tipPosition = _tip.position, timeCreated = now });
         m_smoothedPoints.Clear();
         m_smoothedPoints.AddRange(m_points);
     }
@@ -276,16 +275,11 @@ public class FootStep : MonoBehaviour
     public void OnFoot(Transform foot) => m_footstepEffects.Create(foot != null ? foot.position : transform.position, Quaternion.identity);
 }
 
-/// <summary>Animator parameters by hash, as the owner sets them for others to see.</summary>
 public class ZSyncAnimation : MonoBehaviour
 {
-    readonly Dictionary<int, float> _floats = new();
-
     public static int GetHash(string name) => Animator.StringToHash(name);
 
-    public void SetFloat(int hash, float value) => _floats[hash] = value;
-
-    public float GetFloat(int hash) => _floats.TryGetValue(hash, out var v) ? v : 0f;
+    public void SetFloat(int hash, float value) { }
 }
 
 public class ZSFX : MonoBehaviour
@@ -294,7 +288,6 @@ public class ZSFX : MonoBehaviour
     public float m_minPitch = 1f;
     public float m_maxPitch = 1f;
     public float m_minDelay;
-    public float m_maxDelay;
     public float m_volumeModifier = 1f;
     public float m_pitchModifier = 1f;
     public float m_delay;
@@ -471,7 +464,6 @@ public class Heightmap : MonoBehaviour
     public enum Biome
     {
         None,
-        Meadows,
         DeepNorth
     }
 

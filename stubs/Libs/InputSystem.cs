@@ -29,7 +29,6 @@ namespace UnityEngine.InputSystem
         public InputDevice device => m_device;
         public bool synthetic { get; internal set; }
         public string path => parent == null ? "/" + name : parent.path + "/" + name;
-        public override string ToString() => $"{GetType().Name}:{path}";
 
         internal T Add<T>(string childName) where T : InputControl, new()
         {
@@ -88,7 +87,6 @@ namespace UnityEngine.InputSystem
                 // Control names as in paths: "space", "leftShift", "1" for Digit1, "OEM1".
                 n = n.StartsWith("Digit") ? n.Substring(5) : n.StartsWith("OEM") ? n : char.ToLowerInvariant(n[0]) + n.Substring(1);
                 var c = Add<KeyControl>(n);
-                c.keyCode = k;
                 _keys[(int)k] = c;
             }
             allKeys = new ReadOnlyArray<KeyControl>(_keys.Skip(1).ToArray());
@@ -137,21 +135,11 @@ namespace UnityEngine.InputSystem
 
     public abstract class Pointer : InputDevice
     {
-        protected Pointer() => delta = Add<Vector2Control>("delta");
         public Vector2Control delta { get; }
     }
 
     public class Mouse : Pointer
     {
-        public Mouse()
-        {
-            leftButton = Add<ButtonControl>("leftButton");
-            rightButton = Add<ButtonControl>("rightButton");
-            middleButton = Add<ButtonControl>("middleButton");
-            forwardButton = Add<ButtonControl>("forwardButton");
-            backButton = Add<ButtonControl>("backButton");
-        }
-
         public static Mouse current { get; private set; }
         public ButtonControl leftButton { get; }
         public ButtonControl rightButton { get; }
@@ -192,7 +180,7 @@ namespace UnityEngine.InputSystem
 
         /// <summary>
         /// Applies what the host pressed, released or moved since the last update, so this frame's wasPressedThisFrame
-        /// and wasReleasedThisFrame hold the edges. Reading a control does it once per Time.frameCount by itself; a
+        /// holds the edge. Reading a control does it once per Time.frameCount by itself; a
         /// loop may call it right after the frame count advances.
         /// </summary>
         public static void Update()
@@ -241,23 +229,12 @@ namespace UnityEngine.InputSystem
     {
         public string path { get; set; }
         public string overridePath { get; set; }
-        public string effectivePath => overridePath ?? path;
     }
 
     public sealed class InputAction
     {
         internal readonly List<InputBinding> m_bindings = new List<InputBinding>();
-
-        public InputAction(string name = null, string binding = null)
-        {
-            this.name = name;
-            if (binding != null) AddBinding(binding);
-        }
-
-        public string name { get; }
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(m_bindings.ToArray());
-        /// <summary>Stand-in for the setup extensions: adds a binding to the path.</summary>
-        public void AddBinding(string path) => m_bindings.Add(new InputBinding { path = path });
     }
 
     public static class InputActionRebindingExtensions
@@ -294,7 +271,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => value >= 0.5f;
         public bool wasPressedThisFrame => isPressed && !_was;
-        public bool wasReleasedThisFrame => !isPressed && _was;
 
         /// <summary>Host: holds the button down from the next frame on.</summary>
         public void Press() => m_queued = 1f;
@@ -308,10 +284,7 @@ namespace UnityEngine.InputSystem.Controls
         }
     }
 
-    public class KeyControl : ButtonControl
-    {
-        public Key keyCode { get; internal set; }
-    }
+    public class KeyControl : ButtonControl { }
 
     public class Vector2Control : InputControl<Vector2>
     {

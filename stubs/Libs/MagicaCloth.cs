@@ -69,9 +69,9 @@ namespace MagicaCloth2
         }
     }
 
-    public enum ClothType { MeshCloth = 0, BoneCloth = 1, BoneSpring = 2 }
-    public enum TeamUpdateMode { Normal = 0, UnityPhysics = 1, Unscaled = 2 }
-    public enum ColliderCollisionConstraintMode { None = 0, Point = 1, Edge = 2 }
+    public enum ClothType { MeshCloth = 0, BoneCloth = 1 }
+    public enum TeamUpdateMode { Normal = 0 }
+    public enum ColliderCollisionConstraintMode { None = 0, Point = 1 }
 
     public class ExNativeArray<T> where T : struct
     {

@@ -38,42 +38,22 @@ namespace UnityEngine.TextCore
     {
         public GlyphMetrics(float width, float height, float bearingX, float bearingY, float advance)
         {
-            this.width = width;
-            this.height = height;
-            horizontalBearingX = bearingX;
-            horizontalBearingY = bearingY;
-            horizontalAdvance = advance;
         }
-
-        public float width { get; set; }
-        public float height { get; set; }
-        public float horizontalBearingX { get; set; }
-        public float horizontalBearingY { get; set; }
-        public float horizontalAdvance { get; set; }
     }
 
     public struct GlyphRect
     {
         public GlyphRect(int x, int y, int width, int height)
         {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
         }
-
-        public int x { get; set; }
-        public int y { get; set; }
-        public int width { get; set; }
-        public int height { get; set; }
     }
 }
 
 namespace TMPro
 {
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513, Center = 514 }
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3 }
+    public enum FontStyles { Normal = 0 }
+    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513 }
+    public enum TextOverflowModes { Overflow = 0 }
 
     public abstract class TMP_Asset : ScriptableObject
     {
@@ -87,32 +67,15 @@ namespace TMPro
     {
         public TMP_SpriteGlyph(uint index, GlyphMetrics metrics, GlyphRect glyphRect, float scale, int atlasIndex)
         {
-            this.index = index;
-            this.metrics = metrics;
-            this.glyphRect = glyphRect;
-            this.scale = scale;
-            this.atlasIndex = atlasIndex;
         }
-
-        public uint index { get; set; }
-        public GlyphMetrics metrics { get; set; }
-        public GlyphRect glyphRect { get; set; }
-        public float scale { get; set; }
-        public int atlasIndex { get; set; }
     }
 
     public class TMP_SpriteCharacter
     {
         public TMP_SpriteCharacter(uint unicode, TMP_SpriteAsset spriteAsset, TMP_SpriteGlyph glyph)
         {
-            this.unicode = unicode;
-            textAsset = spriteAsset;
-            this.glyph = glyph;
         }
 
-        public uint unicode { get; set; }
-        public TMP_SpriteAsset textAsset { get; set; }
-        public TMP_SpriteGlyph glyph { get; set; }
         public string name { get; set; }
         public float scale { get; set; } = 1f;
     }

@@ -49,7 +49,6 @@ namespace UnityEngine
             m_extents = (hi - lo) * 0.5f;
         }
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-        public override string ToString() => $"Center: {m_center}, Extents: {m_extents}";
     }
 
     public struct Rect

@@ -358,24 +358,5 @@ namespace StandIn
                 Physics.Compact();
             }
         }
-
-        /// <summary>Destroys every object and resets the clock, for tests.</summary>
-        public static void Reset()
-        {
-            foreach (var go in s_objects.ToArray())
-                if (go.m_transform.m_parent == null) DestroyNow(go);
-            foreach (var w in s_assets) if (w.TryGetTarget(out var o)) o.m_destroyed = true;
-            s_assets.Clear();
-            s_pending.Clear();
-            s_behaviours.Clear();
-            s_objects.Clear();
-            Physics.Clear();
-            Time.s_time = Time.s_deltaTime = Time.s_fixedTime = Time.s_unscaledTime = Time.s_unscaledDeltaTime = 0f;
-            Time.s_frameCount = 0;
-            Time.timeScale = 1f;
-            Time.fixedDeltaTime = 0.02f;
-            UnityEngine.Random.s_rng = new System.Random(12345);
-            QuitRequested = false;
-        }
     }
 }

@@ -96,7 +96,7 @@ namespace UnityEngine
         public Transform transform => m_transform;
         public int layer { get => m_layer; set => m_layer = value; }
         // The stand-in has one scene and no asset bundles: every live object, prefabs too, is in it.
-        static readonly UnityEngine.SceneManagement.Scene s_scene = new UnityEngine.SceneManagement.Scene(1, "main");
+        static readonly UnityEngine.SceneManagement.Scene s_scene = new UnityEngine.SceneManagement.Scene(1);
         public UnityEngine.SceneManagement.Scene scene => m_destroyed ? default : s_scene;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy

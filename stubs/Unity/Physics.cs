@@ -140,7 +140,6 @@ namespace UnityEngine
             s_colliders.RemoveAll(c => c.m_destroyed);
             s_bodies.RemoveAll(b => b.m_destroyed);
         }
-        internal static void Clear() { s_colliders.Clear(); s_bodies.Clear(); }
 
         static bool Usable(Collider c, int mask, QueryTriggerInteraction q) =>
             !c.m_destroyed && c.enabled && c.gameObject.activeInHierarchy && (mask & (1 << c.gameObject.layer)) != 0

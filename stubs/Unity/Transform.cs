@@ -98,7 +98,6 @@ namespace UnityEngine
             for (var t = this; t != null; t = t.m_parent) if (t == p) return true;
             return false;
         }
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool w)
         {
             if (p == this || (p != null && p.IsChildOf(this))) return;

@@ -6,8 +6,8 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, UnscaledTime = 2 }
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
+    public enum AnimatorUpdateMode { Normal = 0 }
+    public enum AnimatorCullingMode { AlwaysAnimate = 0 }
 
     public struct AnimatorStateInfo
     {
@@ -25,8 +25,6 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        readonly Dictionary<int, bool> _bools = new Dictionary<int, bool>();
-
         public Avatar avatar { get; set; }
         /// <summary>Ready once it has an avatar and is active and enabled.</summary>
         public bool isInitialized => avatar != null && enabled && gameObject.activeInHierarchy;
@@ -40,7 +38,7 @@ namespace UnityEngine
             return (int)Crc32.Of(b, 0, b.Length);
         }
 
-        public void SetBool(string name, bool value) => _bools[StringToHash(name)] = value;
+        public void SetBool(string name, bool value) { }
         /// <summary>No state machine runs, so every layer is in an empty state.</summary>
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;
     }

@@ -8,11 +8,11 @@ using UnityEngine.Audio;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, OGGVORBIS = 14, WAV = 20 }
+    public enum AudioType { UNKNOWN = 0, OGGVORBIS = 14 }
     public enum AudioClipLoadType { DecompressOnLoad = 0, CompressedInMemory = 1, Streaming = 2 }
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
+    public enum AudioDataLoadState { Unloaded = 0, Loaded = 2, Failed = 3 }
     public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-    public enum AudioSourceCurveType { CustomRolloff = 0, SpatialBlend = 1, ReverbZoneMix = 2, Spread = 3 }
+    public enum AudioSourceCurveType { CustomRolloff = 0 }
 
     public sealed class AudioClip : Object
     {
@@ -49,13 +49,6 @@ namespace UnityEngine
         {
             if (_data == null) return false;
             Array.Copy(_data, offsetSamples * channels, data, 0, Math.Min(data.Length, _data.Length - offsetSamples * channels));
-            return true;
-        }
-
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (_data == null) return false;
-            Array.Copy(data, 0, _data, offsetSamples * channels, Math.Min(data.Length, _data.Length - offsetSamples * channels));
             return true;
         }
     }
@@ -147,7 +140,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
+        public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, DataProcessingError = 4 }
 
         public UnityWebRequest(string url) => this.url = url;
 

@@ -3,7 +3,7 @@
 // clicked only when a host clicks it. Plain; not Unity's code.
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
+    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, MiddleCenter = 4 }
 
     public class GUIStyle
     {

@@ -6,42 +6,34 @@ namespace UnityEngine
 {
     public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5, Circle = 10, SingleSidedEdge = 12, MeshRenderer = 13, Rectangle = 18 }
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
+    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1 }
-    public enum ParticleSystemSortMode { None = 0, Distance = 1, OldestInFront = 2, YoungestInFront = 3 }
+    public enum ParticleSystemSortMode { None = 0, OldestInFront = 2 }
     public enum ParticleSystemInheritVelocityMode { Initial = 0, Current = 1 }
 
     public class AnimationCurve
     {
-        internal float m_timeStart, m_valueStart, m_timeEnd, m_valueEnd;
-
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-            new AnimationCurve { m_timeStart = timeStart, m_valueStart = valueStart, m_timeEnd = timeEnd, m_valueEnd = valueEnd };
+            new AnimationCurve();
     }
 
     public struct GradientColorKey
     {
-        public Color color;
-        public float time;
-        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+        public GradientColorKey(Color col, float time) { }
     }
 
     public struct GradientAlphaKey
     {
-        public float alpha;
-        public float time;
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+        public GradientAlphaKey(float alpha, float time) { }
     }
 
     public class Gradient
     {
-        public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
-            this.colorKeys = colorKeys;
             this.alphaKeys = alphaKeys;
         }
     }
@@ -61,13 +53,11 @@ namespace UnityEngine
         {
             public MinMaxCurve(float constant) : this() => constantMax = constant;
             public MinMaxCurve(float min, float max) : this() { constantMin = min; constantMax = max; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { constantMax = multiplier; this.curve = curve; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() => constantMax = multiplier;
 
             public float constantMin { get; set; }
             public float constantMax { get; set; }
             public float constant { get => constantMax; set => constantMax = value; }
-            public float curveMultiplier { get => constantMax; set => constantMax = value; }
-            public AnimationCurve curve { get; set; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -77,7 +67,6 @@ namespace UnityEngine
             public MinMaxGradient(Color color) : this() => colorMax = color;
             public MinMaxGradient(Gradient gradient) : this() => this.gradient = gradient;
 
-            public Color colorMin { get; set; }
             public Color colorMax { get; set; }
             public Color color { get => colorMax; set => colorMax = value; }
             public Gradient gradient { get; set; }

@@ -6,7 +6,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 }
 
 namespace UnityEngine
@@ -40,14 +40,13 @@ namespace UnityEngine
         }
 
         public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
-        public Color[] colors { get; set; } = Array.Empty<Color>();
         public Matrix4x4[] bindposes { get; set; } = Array.Empty<Matrix4x4>();
         public BoneWeight[] boneWeights { get; set; } = Array.Empty<BoneWeight>();
         public Bounds bounds { get; set; }
         public bool isReadable => true;
 
         public void SetVertices(List<Vector3> inVertices) => _vertices = inVertices.ToArray();
-        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
+        public void SetColors(List<Color> inColors) { }
 
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true)
         {
@@ -62,7 +61,6 @@ namespace UnityEngine
             _vertices = Array.Empty<Vector3>();
             _triangles = Array.Empty<int>();
             normals = Array.Empty<Vector3>();
-            colors = Array.Empty<Color>();
             boneWeights = Array.Empty<BoneWeight>();
             bounds = default;
         }
@@ -306,7 +304,7 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) => _props[nameID] = value;
     }
 
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum RenderTextureFormat { ARGB32 = 0 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
@@ -343,10 +341,7 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             Resize(width, height);
-            format = textureFormat;
         }
-
-        public TextureFormat format { get; }
 
         public void SetPixel(int x, int y, Color color)
         {
@@ -397,8 +392,7 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     public static class Graphics
@@ -413,7 +407,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
+    public enum LightType { Spot = 0, Point = 2 }
 
     public class Light : Behaviour
     {

@@ -6,15 +6,11 @@ namespace UnityEngine.SceneManagement
     {
         readonly int _handle;
 
-        internal Scene(int handle, string name)
+        internal Scene(int handle)
         {
             _handle = handle;
-            this.name = name;
         }
 
-        public string name { get; }
-        public int handle => _handle;
-        public bool isLoaded => _handle != 0;
         public bool IsValid() => _handle != 0;
     }
 }
