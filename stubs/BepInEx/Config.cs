@@ -54,7 +54,6 @@ namespace BepInEx.Configuration
     {
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (minValue.CompareTo(maxValue) >= 0) throw new ArgumentException("minValue has to be lower than maxValue");
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -77,7 +76,6 @@ namespace BepInEx.Configuration
     {
         public AcceptableValueList(params T[] acceptableValues)
         {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed");
             AcceptableValues = acceptableValues;
         }
 
@@ -203,8 +201,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            if (!TomlTypeConverter.CanConvert(typeof(T)))
-                throw new ArgumentException($"Type {typeof(T)} is not supported by the config system.");
             var definition = new ConfigDefinition(section, key);
             if (_entries.TryGetValue(definition, out var existing))
                 return (ConfigEntry<T>)existing;
@@ -270,14 +266,7 @@ namespace BepInEx.Configuration
         internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
         {
             if (SaveOnConfigSet) Save();
-            var handlers = SettingChanged;
-            if (handlers == null) return;
-            var args = new SettingChangedEventArgs(changedEntry);
-            foreach (EventHandler<SettingChangedEventArgs> h in handlers.GetInvocationList())
-            {
-                try { h(sender, args); }
-                catch (Exception e) { Console.Error.WriteLine($"[Error  :   BepInEx] {e}"); }
-            }
+            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
         }
     }
 
@@ -330,9 +319,6 @@ namespace BepInEx.Configuration
     /// <summary>Turns setting values to and from their text in the .cfg file.</summary>
     internal static class TomlTypeConverter
     {
-        public static bool CanConvert(Type t) =>
-            t == typeof(string) || t == typeof(bool) || t.IsEnum || t == typeof(KeyboardShortcut) || t.IsPrimitive || t == typeof(decimal);
-
         public static string ConvertToString(object value, Type t)
         {
             if (t == typeof(string)) return Escape((string)value ?? "");

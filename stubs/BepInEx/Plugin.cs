@@ -55,8 +55,6 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            if (metadata == null)
-                throw new InvalidOperationException($"{GetType().FullName} has no BepInPlugin attribute");
             if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info))
                 Chainloader.PluginInfos[metadata.GUID] = info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
             info.Instance = this;

@@ -174,7 +174,6 @@ namespace StandIn
         // point inside the copied hierarchy are rebound, and lists, arrays, collections and serializable data are copied, not shared.
         internal static T Clone<T>(T o, Transform parent, bool worldStays, (Vector3 p, Quaternion r)? at) where T : Object
         {
-            if (o is null || o.m_destroyed) throw new ArgumentException("The Object you want to instantiate is null.");
             var src = o is GameObject g ? g : (o as Component)?.m_go;
             if (src == null)
             {
@@ -274,7 +273,6 @@ namespace StandIn
             if (v == null || v is string || v is Type || v is Delegate || v is MemberInfo || v.GetType().IsValueType) return v;
             if (map.TryGetValue(v, out var m)) return m;
             if (v is Object) return v;
-            if (depth > 8) return v;
             var t = v.GetType();
             if (v is Array a)
             {
