@@ -44,6 +44,9 @@ public class ItemDrop : MonoBehaviour
             public float m_maxDurability = 100f;
             public float m_useDurabilityDrain = 1f;
             public float m_movementModifier;
+            public float m_attackStaminaModifier;
+            public float m_jumpStaminaModifier;
+            public float m_runStaminaModifier;
             public HitData.DamageTypes m_damages;
             public float m_attackForce = 30f;
             public float m_backstabBonus = 1f;

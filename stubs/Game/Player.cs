@@ -183,9 +183,18 @@ public class Player : Humanoid
     public string GetPlayerName() => m_playerName;
     public string GetGuardianPowerName() => m_guardianPower;
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
-    public float GetEquipmentAttackStaminaModifier() => 0f;
-    public float GetEquipmentJumpStaminaModifier() => 0f;
-    public float GetEquipmentRunStaminaModifier() => 0f;
+    public float GetEquipmentAttackStaminaModifier() => EquipmentSum(s => s.m_attackStaminaModifier);
+    public float GetEquipmentJumpStaminaModifier() => EquipmentSum(s => s.m_jumpStaminaModifier);
+    public float GetEquipmentRunStaminaModifier() => EquipmentSum(s => s.m_runStaminaModifier);
+
+    float EquipmentSum(System.Func<ItemDrop.ItemData.SharedData, float> f)
+    {
+        float sum = 0f;
+        foreach (var item in new[] { m_rightItem, m_leftItem, m_shoulderItem })
+            if (item != null) sum += f(item.m_shared);
+        return sum;
+    }
+
     public void SetGodMode(bool g) => m_godMode = g;
 
     /// <summary>Adds the guardian power's status effect, found in ObjectDB by name.</summary>
