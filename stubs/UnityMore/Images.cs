@@ -29,7 +29,7 @@ namespace UnityEngine
     public static class ScreenCapture
     {
         public static void CaptureScreenshot(string filename) =>
-            File.WriteAllBytes(filename, Png.Encode(new Color32[Screen.width * Screen.height], Screen.width, Screen.height));
+            File.WriteAllBytes(filename, Png.Encode(Screen.width, Screen.height));
     }
 
     internal static class Png
@@ -90,24 +90,14 @@ namespace UnityEngine
             return px;
         }
 
-        /// <summary>An RGBA PNG of the pixels (bottom row first).</summary>
-        internal static byte[] Encode(Color32[] px, int w, int h)
+        /// <summary>A blank RGBA PNG of the size.</summary>
+        internal static byte[] Encode(int w, int h)
         {
             var raw = new MemoryStream();
             var row = new byte[w * 4 + 1];
             using (var z = new ZLibStream(raw, CompressionLevel.Fastest, true))
-                for (var y = h - 1; y >= 0; y--)
-                {
-                    for (var x = 0; x < w; x++)
-                    {
-                        var c = px[y * w + x];
-                        row[x * 4 + 1] = c.r;
-                        row[x * 4 + 2] = c.g;
-                        row[x * 4 + 3] = c.b;
-                        row[x * 4 + 4] = c.a;
-                    }
+                for (var y = 0; y < h; y++)
                     z.Write(row);
-                }
             var o = new MemoryStream();
             o.Write(Signature);
             var header = new byte[13];
