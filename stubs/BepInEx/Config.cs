@@ -45,8 +45,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
@@ -54,9 +52,8 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (minValue.CompareTo(maxValue) >= 0) throw new ArgumentException("minValue has to be lower than maxValue");
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -77,9 +74,8 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
+        public AcceptableValueList(params T[] acceptableValues)
         {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed");
             AcceptableValues = acceptableValues;
         }
 
@@ -186,8 +182,6 @@ namespace BepInEx.Configuration
         readonly BepInPlugin _ownerMetadata;
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -207,8 +201,6 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            if (!TomlTypeConverter.CanConvert(typeof(T)))
-                throw new ArgumentException($"Type {typeof(T)} is not supported by the config system.");
             var definition = new ConfigDefinition(section, key);
             if (_entries.TryGetValue(definition, out var existing))
                 return (ConfigEntry<T>)existing;
@@ -274,14 +266,7 @@ namespace BepInEx.Configuration
         internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
         {
             if (SaveOnConfigSet) Save();
-            var handlers = SettingChanged;
-            if (handlers == null) return;
-            var args = new SettingChangedEventArgs(changedEntry);
-            foreach (EventHandler<SettingChangedEventArgs> h in handlers.GetInvocationList())
-            {
-                try { h(sender, args); }
-                catch (Exception e) { Console.Error.WriteLine($"[Error  :   BepInEx] {e}"); }
-            }
+            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
         }
     }
 
@@ -329,15 +314,11 @@ namespace BepInEx.Configuration
         public bool Equals(KeyboardShortcut other) => MainKey == other.MainKey && Modifiers.SequenceEqual(other.Modifiers);
         public override bool Equals(object obj) => obj is KeyboardShortcut k && Equals(k);
         public override int GetHashCode() => Modifiers.Aggregate((int)MainKey, (h, k) => h * 31 + (int)k);
-        public override string ToString() => MainKey == Key.None ? "Not set" : string.Join(" + ", new[] { MainKey }.Concat(Modifiers));
     }
 
     /// <summary>Turns setting values to and from their text in the .cfg file.</summary>
     internal static class TomlTypeConverter
     {
-        public static bool CanConvert(Type t) =>
-            t == typeof(string) || t == typeof(bool) || t.IsEnum || t == typeof(KeyboardShortcut) || t.IsPrimitive || t == typeof(decimal);
-
         public static string ConvertToString(object value, Type t)
         {
             if (t == typeof(string)) return Escape((string)value ?? "");

@@ -44,6 +44,9 @@ public class ItemDrop : MonoBehaviour
             public float m_maxDurability = 100f;
             public float m_useDurabilityDrain = 1f;
             public float m_movementModifier;
+            public float m_attackStaminaModifier;
+            public float m_jumpStaminaModifier;
+            public float m_runStaminaModifier;
             public HitData.DamageTypes m_damages;
             public float m_attackForce = 30f;
             public float m_backstabBonus = 1f;
@@ -110,14 +113,12 @@ public class ItemDrop : MonoBehaviour
 /// <summary>The items a character carries, in a grid.</summary>
 public class Inventory
 {
-    public string m_name;
     public int m_width;
     public int m_height;
     readonly List<ItemDrop.ItemData> _items = new();
 
     public Inventory(string name, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
@@ -275,8 +276,6 @@ public class Attack
     public enum AttackType
     {
         Horizontal,
-        Vertical,
-        Projectile,
         Area
     }
 
@@ -285,7 +284,6 @@ public class Attack
         public GameObject go;
         public Collider collider;
         public Vector3 firstPoint;
-        public float distance;
         public int count;
     }
 
@@ -414,7 +412,7 @@ public class Attack
             had.count++;
             return false;
         }
-        list.Add(new HitPoint { go = go, collider = collider, firstPoint = point, distance = distance, count = 1 });
+        list.Add(new HitPoint { go = go, collider = collider, firstPoint = point, count = 1 });
         return true;
     }
 }

@@ -174,7 +174,6 @@ namespace StandIn
         // point inside the copied hierarchy are rebound, and lists, arrays, collections and serializable data are copied, not shared.
         internal static T Clone<T>(T o, Transform parent, bool worldStays, (Vector3 p, Quaternion r)? at) where T : Object
         {
-            if (o is null || o.m_destroyed) throw new ArgumentException("The Object you want to instantiate is null.");
             var src = o is GameObject g ? g : (o as Component)?.m_go;
             if (src == null)
             {
@@ -274,7 +273,6 @@ namespace StandIn
             if (v == null || v is string || v is Type || v is Delegate || v is MemberInfo || v.GetType().IsValueType) return v;
             if (map.TryGetValue(v, out var m)) return m;
             if (v is Object) return v;
-            if (depth > 8) return v;
             var t = v.GetType();
             if (v is Array a)
             {
@@ -357,25 +355,6 @@ namespace StandIn
                 s_behaviours.RemoveAll(b => b.m_destroyed);
                 Physics.Compact();
             }
-        }
-
-        /// <summary>Destroys every object and resets the clock, for tests.</summary>
-        public static void Reset()
-        {
-            foreach (var go in s_objects.ToArray())
-                if (go.m_transform.m_parent == null) DestroyNow(go);
-            foreach (var w in s_assets) if (w.TryGetTarget(out var o)) o.m_destroyed = true;
-            s_assets.Clear();
-            s_pending.Clear();
-            s_behaviours.Clear();
-            s_objects.Clear();
-            Physics.Clear();
-            Time.s_time = Time.s_deltaTime = Time.s_fixedTime = Time.s_unscaledTime = Time.s_unscaledDeltaTime = 0f;
-            Time.s_frameCount = 0;
-            Time.timeScale = 1f;
-            Time.fixedDeltaTime = 0.02f;
-            UnityEngine.Random.s_rng = new System.Random(12345);
-            QuitRequested = false;
         }
     }
 }
