@@ -87,7 +87,6 @@ public class ZDO
     public int GetInt(string name, int defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => Get(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
-    public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
 
     /// <summary>The values, for a peer: count, then hash, type and value each.</summary>
     public void Serialize(ZPackage pkg)
@@ -174,13 +173,6 @@ public class ZRpc
     public Action<byte[]> m_send;
     readonly Dictionary<int, Action<ZRpc, ZPackage>> _handlers = new();
     readonly Queue<byte[]> _inbox = new();
-
-    /// <summary>Joins two in-process ends.</summary>
-    public static void Link(ZRpc a, ZRpc b)
-    {
-        a.m_send = b.Receive;
-        b.m_send = a.Receive;
-    }
 
     public bool IsConnected() => m_send != null;
 
