@@ -40,8 +40,8 @@ public partial class Controller : MonoBehaviour
         // The sim has judged the guard, as it judges the i-frames; the game's block settles its cost.
         if (_deflecting) hit.m_blockable = true;
         _judging = result is not (HitResult.Dodged or HitResult.Jumped);
-        if (result == HitResult.Blocked) _vp.BlockAttack(hit, hit.GetAttacker());
-        return _judging && result != HitResult.Blocked;
+        if (result == HitResult.Blocked && _vp.BlockAttack(hit, hit.GetAttacker())) return false;
+        return _judging;
     }
 
     /// <summary>

@@ -61,9 +61,9 @@ public partial class Controller : MonoBehaviour
         _chooser.HeadLook = _animEvent != null ? transform.InverseTransformDirection(HeadLookDir(_animEvent)) : Vector3.zero;
         _chooser.Resting = _chooser.HasRest && _vp.InEmote() && EmoteState(_vp) == "sit";
         _chooser.HeadLookOff = p.State != StateKind.Ground || _chooser.Resting;
-        // The guard rises along its clip from the press, at 30 frames a second (a remote sim has no guard time).
+        // The guard rises along its clip from the press; a remote sim has no guard time, so its own runs at 30 frames a second.
         _chooser.GuardClip = Chooser.ClipName(_chooser.Stance(p), Chooser.GUARD);
-        _chooser.GuardAlong = _guardAlong = p.Guarding ? _guardAlong + 30f * dt : 0f;
+        _chooser.GuardAlong = _guardAlong = Remote ? (p.Guarding ? _guardAlong + 30f * dt : 0f) : p.GuardT;
         _chooser.GuardWeight = p.Guarding && p.State == StateKind.Ground ? 1f : 0f;
         // Ticks run at 60 per second and clip frames at 30.
         _chooser.Update(p, clock, dt, ticksAhead * 0.5f, Settings.SprintLean.Value / 100f);

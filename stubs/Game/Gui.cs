@@ -67,8 +67,10 @@ public class Hud : MonoBehaviour
         {
             m_rootObject = new GameObject("hudroot", typeof(RectTransform));
             m_rootObject.transform.SetParent(transform, false);
+            m_gpRoot = (RectTransform)new GameObject("GuardianPower", typeof(RectTransform)).transform;
+            m_gpRoot.SetParent(m_rootObject.transform, false);
             var gpName = new GameObject("GuardianPowerName", typeof(RectTransform), typeof(TextMeshProUGUI));
-            gpName.transform.SetParent(m_rootObject.transform, false);
+            gpName.transform.SetParent(m_gpRoot, false);
             m_gpName = gpName.GetComponent<TextMeshProUGUI>();
         }
         if (m_radialMenu == null)

@@ -1,4 +1,4 @@
-// Stand-in for the game's networking and prefab registry (ZNet, ZRpc, ZDO, ZPackage, ZNetView, ZNetScene, ObjectDB). Plain, in-process or over one TCP socket per peer; not the game's code.
+// Stand-in for the game's networking and prefab registry (ZNet, ZRpc, ZDO, ZPackage, ZNetView, ZNetScene, ObjectDB). Plain, over one TCP socket per peer; not the game's code.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -234,14 +234,10 @@ public class ZNetPeer
     byte[] _buffer = new byte[4096];
     int _length;
 
-    public ZNetPeer(ZRpc rpc)
-    {
-        m_rpc = rpc;
-    }
-
     /// <summary>A peer over a socket: each call goes as its length and its bytes.</summary>
-    public ZNetPeer(Socket socket) : this(new ZRpc())
+    public ZNetPeer(Socket socket)
     {
+        m_rpc = new ZRpc();
         _socket = socket;
         _socket.NoDelay = true;
         m_rpc.m_send = data =>
@@ -254,7 +250,6 @@ public class ZNetPeer
     /// <summary>Hands the whole calls that arrived to the rpc; false once the other end has closed.</summary>
     public bool Receive()
     {
-        if (_socket == null) return true;
         try
         {
             if (_socket.Poll(0, SelectMode.SelectRead) && _socket.Available == 0) return false;

@@ -50,8 +50,8 @@ namespace PluginTests
             Assert.Contains("Attack(Longsword, Light1) → TrainingDummy", panel);
             Assert.Contains("Damage dealt", panel);
 
-            float hp = Num(Line(log, "near: TrainingDummy"), @"hp (\S+),");
-            log = host.Run("] heavy", "hold HeavyAttack", "wait 1", "release HeavyAttack", "wait 1.5", "near 8", "log heavy");
+            float hp = 100000f;
+            log = host.Run("] heavy", "clear TrainingDummy", "target TrainingDummy 1.3", "wait 0.5", "hold HeavyAttack", "wait 1", "release HeavyAttack", "wait 1.5", "near 8", "log heavy");
             Assert.Contains("swing: Attack(Longsword, Heavy1Charge)", log);
             dealt = Num(Line(log, "  Hit TrainingDummy"), @" x\S+ \((\S+)\)");
             Assert.InRange(hp - Num(Line(log, "near: TrainingDummy"), @"hp (\S+),"), dealt - 0.5f, dealt + 0.5f);

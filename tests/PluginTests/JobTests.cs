@@ -15,7 +15,7 @@ using Xunit;
 namespace PluginTests
 {
     /// <summary>One world for every test, started as the host program starts it.</summary>
-    public sealed class HostWorld
+    public sealed class HostWorld : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "lanvevex-plugintests-" + Environment.ProcessId);
 
@@ -39,6 +39,8 @@ namespace PluginTests
             for (int i = 0; i < 1800 && !Log[from..].Contains(until); i++) Engine.Frame(World.FrameTime);
             return Log[from..];
         }
+
+        public void Dispose() => Directory.Delete(Dir, true);
     }
 
     [CollectionDefinition("host")]
@@ -69,7 +71,7 @@ namespace PluginTests
             spoil(dir);
             File.WriteAllLines(Path.Combine(dir, "commands.txt"), ["wait 0.5", "status", "quit"]);
             using (var p = Process.Start(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", [Path.Combine(AppContext.BaseDirectory, "Host.dll"), dir, "--fast"]))
-                Assert.True(p.WaitForExit(60000), "the host did not quit");
+                if (!p.WaitForExit(60000)) { p.Kill(); Assert.Fail("the host did not quit"); }
             string log = File.ReadAllText(Path.Combine(dir, "results.log"));
             Directory.Delete(dir, true);
             return log;

@@ -53,7 +53,7 @@ namespace PluginTests
                 """);
             File.WriteAllLines(Path.Combine(dir, "commands.txt"), ["wait 0.2", "status", "quit"]);
             using (var p = Process.Start(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", [Path.Combine(AppContext.BaseDirectory, "Host.dll"), dir, "--fast"]))
-                Assert.True(p.WaitForExit(60000), "the host did not quit");
+                if (!p.WaitForExit(60000)) { p.Kill(); Assert.Fail("the host did not quit"); }
             string log = File.ReadAllText(Path.Combine(dir, "results.log"));
             string[] lines = File.ReadAllLines(cfg);
             Directory.Delete(dir, true);
