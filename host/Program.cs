@@ -1,6 +1,7 @@
 // dotnet run --project host -- <pluginDir> [--fast] [--server <port> | --client <port>] [--address <ip>]: the plug-in in
 // <pluginDir>, driven by <pluginDir>/commands.txt, reporting to <pluginDir>/results.log; frames are paced to real time
 // unless --fast; a server listens for clients at the address (loopback unless given), a client joins it; `quit` ends it.
+// Lines on standard input press the devices (Devices.Apply).
 using System;
 using System.Linq;
 using Lanvevex.Host;

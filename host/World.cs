@@ -1,6 +1,6 @@
-// The host's part, as BepInEx and the game do it, on the stand-in (stubs/): lays out the plug-in folder, loads the
-// plug-in, builds the game's world (singletons, ground, item, creature and player prefabs, the local player) and
-// runs the engine's frame loop until the `quit` command.
+// The host's part, as BepInEx and the game do it, on the stand-in (stubs/): lays out the plug-in folder, adds the
+// devices, loads the plug-in, builds the game's world (singletons, ground, item, creature and player prefabs, the
+// local player) and runs the engine's frame loop until the `quit` command.
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -34,16 +34,19 @@ namespace Lanvevex.Host
             string dll = Path.Combine(pluginDir, "Lanvevex.dll");
             File.Copy(typeof(Plugin).Assembly.Location, dll, true);
             BepInEx.Paths.ConfigPath = Path.Combine(pluginDir, "config");
+            Devices.Add(pluginDir);
             Chainloader.Load<Plugin>(dll);
             return Build();
         }
 
-        /// <summary>Frames of 1/60 s, paced to real time unless fast, until `quit`.</summary>
+        /// <summary>Frames of 1/60 s, paced to real time unless fast, until `quit`; standard input's lines come before each.</summary>
         public static void Run(bool fast)
         {
             var clock = Stopwatch.StartNew();
+            Devices.Listen();
             for (long frame = 1; !Engine.QuitRequested; frame++)
             {
+                Devices.Pump();
                 Engine.Frame(FrameTime);
                 int ahead = (int)(frame * 1000 / 60 - clock.ElapsedMilliseconds);
                 if (!fast && ahead > 0) Thread.Sleep(ahead);
@@ -204,7 +207,7 @@ namespace Lanvevex.Host
             return t;
         }
 
-        /// <summary>An item: its data, and its held model (child "attach") with the blade along +y from the grip.</summary>
+        /// <summary>An item: its data, and its held model (child "attach") with the blade along +y from the grip, or a shield's board.</summary>
         static ItemDrop Item(string name, ItemType type, Skills.SkillType skill, float length, string animation = "")
         {
             var go = Prefab(name, "item");
@@ -222,7 +225,8 @@ namespace Lanvevex.Host
             var mesh = new Mesh();
             var half = type == ItemType.Shield ? new Vector3(length / 2f, length / 2f, 0.03f) : new Vector3(0.03f, 0f, 0.01f);
             var from = type == ItemType.Shield ? -half : new Vector3(-half.x, -0.1f, -half.z);
-            var to = type == ItemType.Shield ? half : new Vector3(half.x, length, half.z);
+            // A shield's boss stands out of its front (+z), so its box isn't centred on its thin axis.
+            var to = type == ItemType.Shield ? half + new Vector3(0f, 0f, 0.05f) : new Vector3(half.x, length, half.z);
             var corners = new Vector3[8];
             for (int i = 0; i < 8; i++) corners[i] = new Vector3((i & 1) == 0 ? from.x : to.x, (i & 2) == 0 ? from.y : to.y, (i & 4) == 0 ? from.z : to.z);
             mesh.vertices = corners;

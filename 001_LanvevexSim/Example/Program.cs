@@ -93,6 +93,9 @@ namespace Lanvevex.Sim.Example
                             default: throw new FormatException($"unknown word '{w[k]}' in: {line}");
                         }
 
+                    // The class skill of the weapon in hand, as the plug-in gives it from the data.
+                    int held = player.Grip == Grip.TwoHandLeft ? player.Left : player.Weapon;
+                    player.Skill = held < ErData.DefaultSkills.Length ? ErData.DefaultSkills[held] : -1;
                     var toDummy = new Vec3(dummy.Pos.X - player.Pos.X, 0, dummy.Pos.Z - player.Pos.Z);
                     player.Step(inp, level, lockOn && dummy.Alive ? dummy.Pos : null, dummy.Hostile && toDummy.Length() < 15);
                     _t += 1f / 60;

@@ -75,6 +75,7 @@ public partial class Controller : MonoBehaviour
         bool want = Wanted(out Why);
         if (want && !Active) Enter();
         else if (!want && Active) Exit();
+        Bindings.MoveValheimButtons(Active);
         if (!Active)
         {
             FadeOutPose(Time.deltaTime);
@@ -92,7 +93,6 @@ public partial class Controller : MonoBehaviour
         float cameraYaw = GameCamera.instance != null ? GameCamera.instance.transform.eulerAngles.y : transform.eulerAngles.y;
         bool inventoryStick = !takesInput && ZInput.IsGamepadActive() && InventoryGui.IsVisible() && !Menu.IsVisible()
             && (Settings.LeftJoystickInventory.Value || Settings.DodgeInInventory.Value);
-        Bindings.MoveValheimButtons(Active);
         bool powering = Powering();
         _bindings.Gather(!powering && (takesInput || inventoryStick || Bindings.ForcedStick.HasValue || Bindings.Forced.Count > 0), menuOpen, cameraYaw, inventoryStick, Hud.InRadial());
         LockSwitching(takesInput && !menuOpen && !Hud.InRadial());

@@ -1,10 +1,14 @@
-// Stand-in for the game's input (ZInput): buttons by name, whose held state a host sets. Plain; not the game's code.
+// Stand-in for the game's input (ZInput): buttons by name, whose held state a host sets, or a definition's binding
+// reads. Plain; not the game's code.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 
 /// <summary>
 /// A host sets what is held (SetButton); Update, once a frame, turns that into down, up and held-time for the
-/// frame. A reset button reads as idle until it is pressed again.
+/// frame. A reset button reads as idle until it is pressed again. A button with a definition is held while its
+/// action's binding (its override, where one is set) is pressed.
 /// </summary>
 public class ZInput
 {
@@ -23,7 +27,19 @@ public class ZInput
     public static bool s_gamepadActive;
     public static float s_joyRightStickX;
     static readonly Dictionary<string, Button> s_buttons = new();
-    public Dictionary<string, ButtonDef> m_buttonDefs = new();
+    /// <summary>The game's gamepad radial wheel and sheathing, on the left trigger as its alternative layouts have them.</summary>
+    public Dictionary<string, ButtonDef> m_buttonDefs = new()
+    {
+        ["JoyRadial"] = Def("<Gamepad>/leftTrigger"),
+        ["JoyHide"] = Def("<Gamepad>/leftTrigger"),
+    };
+
+    static ButtonDef Def(string path)
+    {
+        var action = new InputAction();
+        action.m_bindings.Add(new InputBinding { path = path });
+        return new ButtonDef { ButtonAction = action };
+    }
 
     static Button Get(string name)
     {
@@ -35,6 +51,8 @@ public class ZInput
 
     public static void Update(float dt)
     {
+        foreach (var (name, def) in instance.m_buttonDefs)
+            Get(name).Wanted = def.ButtonAction.bindings.Any(b => InputSystem.FindControl(b.overridePath ?? b.path) is ButtonControl { isPressed: true });
         foreach (var b in s_buttons.Values)
         {
             bool was = b.Held;

@@ -135,11 +135,21 @@ namespace UnityEngine.InputSystem
 
     public abstract class Pointer : InputDevice
     {
+        protected Pointer() => delta = Add<DeltaControl>("delta");
         public Vector2Control delta { get; }
     }
 
     public class Mouse : Pointer
     {
+        public Mouse()
+        {
+            leftButton = Add<ButtonControl>("leftButton");
+            rightButton = Add<ButtonControl>("rightButton");
+            middleButton = Add<ButtonControl>("middleButton");
+            forwardButton = Add<ButtonControl>("forwardButton");
+            backButton = Add<ButtonControl>("backButton");
+        }
+
         public static Mouse current { get; private set; }
         public ButtonControl leftButton { get; }
         public ButtonControl rightButton { get; }
@@ -301,6 +311,16 @@ namespace UnityEngine.InputSystem.Controls
     }
 
     public class StickControl : Vector2Control { }
+
+    /// <summary>A pointer's motion: what the host moved counts for one frame, then it is still again.</summary>
+    public class DeltaControl : Vector2Control
+    {
+        internal override void Advance()
+        {
+            base.Advance();
+            m_queued = default;
+        }
+    }
 
     public class DpadControl : Vector2Control
     {

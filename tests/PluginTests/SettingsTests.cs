@@ -5,9 +5,9 @@ using System.Linq;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using Lanvevex;
+using Lanvevex.Host;
 using Lanvevex.Tools;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
 using Xunit;
 
 namespace PluginTests
@@ -201,104 +201,121 @@ namespace PluginTests
             Assert.Contains("weaponinfo: (bare hands)", host.Run("equip:", "unequip SwordIron", "weaponinfo", "equip SwordIron"));
         }
 
+        /// <summary>Lines as a user types them on the host's standard input.</summary>
+        static void Input(params string[] lines)
+        {
+            foreach (var line in lines) Devices.Apply(line);
+        }
+
         [Fact]
         public void P21_KeyboardAndGamepad()
         {
-            var kb = InputSystem.AddDevice<Keyboard>();
-            var pad = InputSystem.AddDevice<Gamepad>();
-            var east = (ButtonControl)InputSystem.FindControl("<Gamepad>/buttonEast");
+            var radial = Hud.instance.m_radialMenu;
             try
             {
                 // The sprint key (an input path) and the forward button (Valheim's) run the player forward.
                 var player = Player.m_localPlayer;
                 float z = player.transform.position.z, stamina = player.GetStamina();
-                kb[Key.LeftShift].Press();
-                ZInput.SetButton("Forward", true);
+                Input("down <Keyboard>/leftShift", "down Forward");
                 host.Run("ran", "wait 1", "log ran");
-                kb[Key.LeftShift].Release();
-                ZInput.SetButton("Forward", false);
+                Input("up <Keyboard>/leftShift", "up Forward");
                 Assert.True(player.transform.position.z - z > 4f && player.GetStamina() < stamina - 5f);
                 // Dodge: on Valheim's Run button, then on the pad's east button; each dodges on its release.
-                foreach (Action<bool> dodge in new Action<bool>[] { held => ZInput.SetButton("Run", held), held => { if (held) east.Press(); else east.Release(); } })
+                foreach (var button in new[] { "Run", "<Gamepad>/buttonEast" })
                 {
                     host.Run("held", "wait 1.5", "log held");
-                    dodge(true);
+                    Input("down " + button);
                     Assert.DoesNotContain("Backstep", host.Run("status:", "wait 0.2", "status"));
-                    dodge(false);
+                    Input("up " + button);
                     Assert.Contains("| Act Backstep", host.Run("status:", "wait 0.1", "status"));
                 }
+
+                // Locked on, a right-stick push switches to the next target on its side, and a mouse flick back.
+                Assert.Contains("| lock TrainingDummy(Clone) |", host.Run("status:", "tp 0 0 0", "face 0", "target TrainingDummy 4",
+                    "face 30", "target Boar 4", "face 0", "wait 0.2", "press LockOn", "wait 0.3", "status"));
+                Input("move <Gamepad>/rightStick 1 0");
+                Assert.Contains("| lock Boar(Clone) |", host.Run("status:", "wait 0.2", "status"));
+                Input("move <Gamepad>/rightStick 0 0", "move <Mouse>/delta -100 0");
+                Assert.Contains("| lock TrainingDummy(Clone) |", host.Run("status:", "wait 0.2", "status"));
+
+                // The takeover moves the game's radial off the Skill trigger to the d-pad, and gives it back when off.
+                host.Run("cleared", "clear TrainingDummy", "clear Boar", "wait 1.5", "log cleared");
+                Input("down <Gamepad>/leftTrigger");
+                Assert.Contains("| Act ", host.Run("status:", "wait 0.2", "status"));
+                Input("up <Gamepad>/leftTrigger", "down <Gamepad>/dpad/down");
+                host.Run("radial", "wait 0.1", "log radial");
+                Assert.True(radial.m_open);
+                Input("up <Gamepad>/dpad/down");
+                host.Run("off", "wheelclose", "setting Enabled false", "wait 0.1", "log off");
+                Input("down <Gamepad>/leftTrigger");
+                host.Run("radial", "wait 0.1", "log radial");
+                Assert.True(radial.m_open);
             }
             finally
             {
-                InputSystem.RemoveDevice(kb);
-                InputSystem.RemoveDevice(pad);
+                Input("up <Gamepad>/leftTrigger", "up <Gamepad>/dpad/down", "move <Gamepad>/rightStick 0 0");
+                host.Run("restored", "wheelclose", "setting Enabled true", "clear TrainingDummy", "clear Boar", "tp 0 0 0", "wait 1", "log restored");
             }
         }
 
         [Fact]
         public void P21_DrawerAndToggleKey()
         {
-            var kb = InputSystem.AddDevice<Keyboard>();
-            var pad = InputSystem.AddDevice<Gamepad>();
-            var cm = Chainloader.Load<ConfigurationManager.ConfigurationManager>(Path.Combine(host.Dir, "ConfigurationManager.dll"));
+            var cm = (ConfigurationManager.ConfigurationManager)Chainloader.PluginInfos[ConfigurationManager.ConfigurationManager.GUID].Instance;
             try
             {
-                cm.DisplayingWindow = true;
-                // Set, then the next key goes into the setting; the key then dodges.
-                cm.Click(new ConfigDefinition(Settings.KEYBOARD, "Dodge"), "Set");
+                // Set, then the next button goes into the setting; the button then dodges.
+                Input("manager open", $"click Set Dodge {Settings.KEYBOARD}");
                 host.Run("listening", "wait 0.1", "log listening");
-                kb[Key.Space].Press();
+                Input("down <Mouse>/rightButton");
                 host.Run("set", "wait 0.1", "log set");
-                Assert.Equal("<Keyboard>/space", Settings.Keyboard["Dodge"].Value);
-                Assert.Contains("\nDodge = <Keyboard>/space\n", Cfg);
-                kb[Key.Space].Release();
+                Assert.Equal("<Mouse>/rightButton", Settings.Keyboard["Dodge"].Value);
+                Assert.Contains("\nDodge = <Mouse>/rightButton\n", Cfg);
+                Input("up <Mouse>/rightButton");
                 host.Run("held", "wait 1.5", "log held");
-                kb[Key.Space].Press();
+                Input("down <Mouse>/rightButton");
                 host.Run("held", "wait 0.1", "log held");
-                kb[Key.Space].Release();
+                Input("up <Mouse>/rightButton");
                 Assert.Contains("| Act Backstep", host.Run("status:", "wait 0.1", "status"));
-                cm.Click(new ConfigDefinition(Settings.KEYBOARD, "Dodge"), "Default");
+                Input($"click Default Dodge {Settings.KEYBOARD}");
                 host.Run("default", "wait 0.1", "log default");
                 Assert.Equal("Valheim:Run", Settings.Keyboard["Dodge"].Value);
                 // A gamepad row takes the pad's button; Esc cancels a capture and leaves the window open.
-                cm.Click(new ConfigDefinition(Settings.GAMEPAD, "Dodge"), "Set");
+                Input($"click Set Dodge {Settings.GAMEPAD}");
                 host.Run("listening", "wait 0.1", "log listening");
-                var north = (ButtonControl)InputSystem.FindControl("<Gamepad>/buttonNorth");
-                north.Press();
+                Input("down <Gamepad>/buttonNorth");
                 host.Run("set", "wait 0.1", "log set");
-                north.Release();
+                Input("up <Gamepad>/buttonNorth");
                 Assert.Equal("<Gamepad>/buttonNorth", Settings.Gamepad["Dodge"].Value);
-                cm.Click(new ConfigDefinition(Settings.GAMEPAD, "Dodge"), "Default");
+                Input($"click Default Dodge {Settings.GAMEPAD}");
                 host.Run("default", "wait 0.1", "log default");
                 Assert.Equal("<Gamepad>/buttonEast", Settings.Gamepad["Dodge"].Value);
-                cm.Click(new ConfigDefinition(Settings.KEYBOARD, "Jump"), "Set");
+                Input($"click Set Jump {Settings.KEYBOARD}");
                 host.Run("listening", "wait 0.1", "log listening");
-                kb[Key.Escape].Press();
+                Input("down <Keyboard>/escape");
                 host.Run("esc", "wait 0.1", "log esc");
-                kb[Key.Escape].Release();
+                Input("up <Keyboard>/escape");
                 Assert.Equal("Valheim:Jump", Settings.Keyboard["Jump"].Value);
                 Assert.True(cm.DisplayingWindow);
                 // The movesets dropdown renders its dividers' colour tags.
                 Assert.True(ConfigurationManager.ConfigurationManagerStyles.GetComboBoxStyle().richText);
-                cm.DisplayingWindow = false;
+                Input("manager close");
 
                 Settings.ToggleKey.Value = new KeyboardShortcut(Key.F8);
-                kb[Key.F8].Press();
+                Input("down <Keyboard>/f8");
                 Assert.Contains("| off (disabled or no data)", host.Run("status:", "wait 0.1", "status"));
                 Assert.False(Settings.Enabled.Value);
-                kb[Key.F8].Release();
+                Input("up <Keyboard>/f8");
                 host.Run("up", "wait 0.1", "log up");
-                kb[Key.F8].Press();
+                Input("down <Keyboard>/f8");
                 Assert.Contains("| on |", host.Run("status:", "wait 0.1", "status"));
-                kb[Key.F8].Release();
+                Input("up <Keyboard>/f8");
             }
             finally
             {
-                cm.DisplayingWindow = false;
+                Input("manager close");
                 Settings.ToggleKey.Value = KeyboardShortcut.Empty;
                 Settings.Keyboard["Dodge"].Value = "Valheim:Run";
-                InputSystem.RemoveDevice(kb);
-                InputSystem.RemoveDevice(pad);
             }
         }
     }
