@@ -57,7 +57,6 @@ namespace UnityEngine.InputSystem
         public bool added { get; internal set; }
         public ReadOnlyArray<InputControl> allControls => _all.Count > 0 ? _all : _all = new ReadOnlyArray<InputControl>(Descendants().ToList());
         internal abstract void MakeCurrent();
-        internal abstract void Forget();
     }
 
     public enum Key
@@ -97,7 +96,6 @@ namespace UnityEngine.InputSystem
         public KeyControl this[Key key] => _keys[(int)key];
         public KeyControl escapeKey => this[Key.Escape];
         internal override void MakeCurrent() => current = this;
-        internal override void Forget() { if (current == this) current = null; }
     }
 
     public class Gamepad : InputDevice
@@ -125,12 +123,6 @@ namespace UnityEngine.InputSystem
             current = this;
             if (!s_all.Contains(this)) s_all.Add(this);
         }
-
-        internal override void Forget()
-        {
-            s_all.Remove(this);
-            if (current == this) current = s_all.LastOrDefault();
-        }
     }
 
     public abstract class Pointer : InputDevice
@@ -157,7 +149,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl forwardButton { get; }
         public ButtonControl backButton { get; }
         internal override void MakeCurrent() => current = this;
-        internal override void Forget() { if (current == this) current = null; }
     }
 
     public static class InputSystem
@@ -181,19 +172,11 @@ namespace UnityEngine.InputSystem
             return d;
         }
 
-        public static void RemoveDevice(InputDevice device)
-        {
-            if (!s_devices.Remove(device)) return;
-            device.added = false;
-            device.Forget();
-        }
-
         /// <summary>
         /// Applies what the host pressed, released or moved since the last update, so this frame's wasPressedThisFrame
-        /// holds the edge. Reading a control does it once per Time.frameCount by itself; a
-        /// loop may call it right after the frame count advances.
+        /// holds the edge. Reading a control does it once per Time.frameCount by itself.
         /// </summary>
-        public static void Update()
+        static void Update()
         {
             s_frame = Time.frameCount;
             foreach (var d in s_devices)
