@@ -297,6 +297,7 @@ public class Bindings
         // Removes only what it put there, by what it remembered.
         var applied = to != null && !string.IsNullOrEmpty(from) && !from.StartsWith("Valheim:");
         Moved.TryGetValue(name, out var was);
+        var moved = false;
         for (var i = 0; i < action.bindings.Count; i++)
         {
             var binding = action.bindings[i];
@@ -307,6 +308,7 @@ public class Bindings
                 if (binding.overridePath is null || from == was)
                 {
                     if (binding.overridePath != to) action.ApplyBindingOverride(i, to);
+                    moved = true;
                     continue;
                 }
             }
@@ -314,8 +316,9 @@ public class Bindings
             if (binding.path == was && binding.overridePath != null)
                 action.RemoveBindingOverride(i);
         }
-        // Remembered per action, so the next call can undo it even after the Skill button changes.
-        if (applied) Moved[name] = from;
+        // Remembered per action, so the next call can undo it even after the Skill button changes;
+        // a player's own override left in place is not remembered as moved.
+        if (moved) Moved[name] = from;
         else Moved.Remove(name);
     }
 

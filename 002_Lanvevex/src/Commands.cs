@@ -40,8 +40,9 @@ namespace Lanvevex
         static readonly HashSet<ItemDrop.ItemData> Given = new HashSet<ItemDrop.ItemData>();
 
         /// <summary>
-        /// Each batch is enqueued and the file is then deleted, so a line runs once per write of
-        /// the file. An IOException leaves the file in place, and the next Poll tries again.
+        /// Each batch is read and the file deleted before it is enqueued, so a line runs once per
+        /// write of the file. An IOException leaves the file in place and queues nothing, and the
+        /// next Poll tries again.
         /// </summary>
         public static void Poll(string path)
         {
@@ -51,9 +52,10 @@ namespace Lanvevex
                 // Lines are trimmed before both checks, so an indented "#" line is still a comment
                 // and a line of spaces is dropped. Because of this, Run always gets at least one
                 // word.
-                foreach (var l in File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")))
-                    Queue.Enqueue(l);
+                var lines = File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToArray();
                 File.Delete(path);
+                foreach (var l in lines)
+                    Queue.Enqueue(l);
             }
             catch (IOException) { }
         }

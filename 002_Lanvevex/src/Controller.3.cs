@@ -476,7 +476,7 @@ namespace Lanvevex
                 // character moves.
                 main.simulationSpace = trailing ? ParticleSystemSimulationSpace.World : ParticleSystemSimulationSpace.Local;
                 main.startLifetimeMultiplier *= 0.4f;
-                main.startColor = new Color(0.86f, 0.88f, ValheimDodgeGap, trailing ? SWIM_OUT : SWIM_OUT);
+                main.startColor = new Color(0.86f, 0.88f, 0.92f, trailing ? 0.2f : 0.3f);
                 if (trailing) {
                     // The trail drops its velocity over lifetime and emits by
                     // distance instead.

@@ -19,7 +19,7 @@ namespace Lanvevex
     // The cues each media file is used by.
     private static readonly Dictionary<int, HashSet<string>> Families = [];
     private static readonly Dictionary<string, AudioClip> Loaded = [];
-    private static readonly HashSet<string> Pending = [];
+    private static readonly Dictionary<string, ErSounds> Pending = [];
 
     private readonly List<(float Due, int Tree, float Volume)> _due = [];
     private readonly List<(float Due, int Tree, float Keep, Vector3? At)> _effects = [];
@@ -274,7 +274,11 @@ namespace Lanvevex
         path = Path.Combine(Plugin.Dir, file);
       }
       // Read on first use; the take stays silent until the clip is loaded, and it is cached afterwards.
-      if (Pending.Add(file) && File.Exists(path))
+      // A read stops with the character that started it, so once that one is gone the next to ask
+      // starts it again.
+      if (Pending.TryGetValue(file, out ErSounds loader) && loader != null) return null;
+      Pending[file] = this;
+      if (File.Exists(path))
         StartCoroutine(Fetch(file, path));
       return null;
     }

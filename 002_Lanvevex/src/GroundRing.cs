@@ -40,6 +40,8 @@ namespace Lanvevex
             // (1, 0.5, 0). The 0.01 floor avoids dividing by zero for black.
             r._light.color = new Color(color.r, color.g, color.b) / Mathf.Max(color.r, color.g, color.b, 0.01f);
             r._light.range = radius * 1.4f;
+            // Dark until Update lights it once the delay has passed.
+            r._light.intensity = 0f;
             // The ring starts invisible. Update sets the real scale only once the delay has
             // passed.
             go.transform.localScale = Vector3.zero;

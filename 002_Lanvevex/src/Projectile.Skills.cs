@@ -211,10 +211,10 @@ public class Tornado : MonoBehaviour
         }
         if (!_ending && Time.time >= _end)
         {
-            // Runs once: particles are cleared and the object goes 1.6 s later.
+            // Runs once: emission stops, the live particles burn out and the object goes 1.6 s later.
             _ending = true;
             foreach (var ps in GetComponentsInChildren<ParticleSystem>())
-                ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+                ps.Stop(true, ParticleSystemStopBehavior.StopEmitting);
             Destroy(gameObject, 1.6f);
         }
         if (_ending && _light != null)

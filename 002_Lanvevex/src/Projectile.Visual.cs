@@ -356,7 +356,7 @@ public class Shot : MonoBehaviour
                 if (rend is not ParticleSystemRenderer)
                     rend.enabled = false;
             foreach (var ps in GetComponentsInChildren<ParticleSystem>())
-                ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+                ps.Stop(true, ParticleSystemStopBehavior.StopEmitting);
             foreach (var l in GetComponentsInChildren<Light>()) l.enabled = false;
         }
     }

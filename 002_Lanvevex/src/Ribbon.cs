@@ -66,9 +66,10 @@ namespace Lanvevex
             if (Time.time > _dieAt)
             {
                 Destroy(gameObject);
-                // Destroying the GameObject leaves the material behind, so it is destroyed
-                // separately.
+                // Destroying the GameObject leaves the material and the mesh behind, so they are
+                // destroyed separately.
                 Destroy(_mat);
+                Destroy(_mesh);
                 return;
             }
             // The ribbon's world position is baked into its vertices; keep the GameObject itself at the origin.

@@ -892,7 +892,7 @@ public class SkillFx
     // The left hand's torch fire: shown while the window is open and the hand
     // sweeps fast enough
     Vector3 _handWas;
-    bool _handKnown;
+    bool _handKnown, _noFlame;
     ParticleSystem? _flame;
     Light? _flameLight;
 
@@ -920,13 +920,13 @@ public class SkillFx
 
         if (_flame == null)
         {
-            if (!painted || _leftAttach == null)
+            if (!painted || _leftAttach == null || _noFlame)
                 return;
             _flame = TorchFire("LanvevexFlameHand");
             // The torch fire is built only on the first call that should show it.
             if (_flame == null)
             {
-                _leftAttach = null; // no torch fire to take it from: retry never
+                _noFlame = true; // no torch fire to take it from: retry never
                 return;
             }
             var fm = _flame.main;
@@ -1869,6 +1869,8 @@ public class SkillFx
         BloodBlade(1, false, null);
         if (_flame != null)
             UnityEngine.Object.Destroy(_flame.gameObject);
+        if (_bolt != null)
+            UnityEngine.Object.Destroy(_bolt.gameObject);
         if (_blood != null)
             UnityEngine.Object.Destroy(_blood.gameObject);
         _coatRight.Clear();

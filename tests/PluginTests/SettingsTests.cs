@@ -211,6 +211,7 @@ namespace PluginTests
         public void P21_KeyboardAndGamepad()
         {
             var radial = Hud.instance.m_radialMenu;
+            var own = ZInput.instance.GetButtonDef("JoyRadial").ButtonAction;
             try
             {
                 // The sprint key (an input path) and the forward button (Valheim's) run the player forward.
@@ -250,9 +251,14 @@ namespace PluginTests
                 Input("down <Gamepad>/leftTrigger");
                 host.Run("radial", "wait 0.1", "log radial");
                 Assert.True(radial.m_open);
+                // A player's own binding on the trigger stays when the takeover comes back.
+                own.ApplyBindingOverride(0, "<Gamepad>/leftShoulder");
+                host.Run("on", "setting Enabled true", "wait 0.1", "log on");
+                Assert.Equal("<Gamepad>/leftShoulder", own.bindings[0].overridePath);
             }
             finally
             {
+                own.RemoveBindingOverride(0);
                 Input("up <Gamepad>/leftTrigger", "up <Gamepad>/dpad/down", "move <Gamepad>/rightStick 0 0");
                 host.Run("restored", "wheelclose", "setting Enabled true", "clear TrainingDummy", "clear Boar", "tp 0 0 0", "wait 1", "log restored");
             }
