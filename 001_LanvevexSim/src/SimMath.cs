@@ -11,7 +11,7 @@ namespace Lanvevex.Sim
         /// The result lies in [-pi, pi); from 350 degrees to 10 degrees gives +20 degrees.
         /// </summary>
         public static float AngleDiff(float from, float to) =>
-            F.RemEuclid(to - from + 3.1415927f, 6.2831855f) - 3.1415927f;
+            F.RemEuclid(to - from + F.PI, 2 * F.PI) - F.PI;
         public static float TurnToward(float yaw, float goal, float maxStep) =>
             yaw + F.Clamp(AngleDiff(yaw, goal), -maxStep, maxStep);
         public static float Approach(float value, float goal, float maxStep) =>

@@ -14,7 +14,7 @@ public class ActiveHit {
     /// <summary>
     /// Both sweep arrays start with five default-valued points each.
     /// </summary>
-    public Vec3[] SweepA = new Vec3[5];
-    public Vec3[] SweepB = new Vec3[5];
+    public Vec3[] SweepA = new Vec3[Player.SWEEP_STEPS];
+    public Vec3[] SweepB = new Vec3[Player.SWEEP_STEPS];
 }
 }
