@@ -250,9 +250,8 @@ namespace Lanvevex.Sim
         /// </summary>
         public ActionDef Def()
         {
-            var d = ErData.Action(this)
-                    ?? throw new InvalidOperationException($"no extracted data for {this}");
-            return d;
+            return ErData.Action(this)
+                   ?? throw new InvalidOperationException($"no extracted data for {this}");
         }
         /// <summary>
         /// Fixed stamina cost paid on start; every other tag is free.

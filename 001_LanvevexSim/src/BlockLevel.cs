@@ -26,11 +26,11 @@ namespace Lanvevex.Sim
         /// </summary>
         public void Slide(ref Vec3 pos, Vec3 delta)
         {
-            float currentY = pos.Y + 0.35f;
+            float stepLimit = pos.Y + 0.35f;
             float x = pos.X + delta.X, z = pos.Z + delta.Z;
-            if (Height(x, z) <= currentY) { pos.X = x; pos.Z = z; return; }
-            if (Height(x, pos.Z) <= currentY) { pos.X = x; return; }
-            if (Height(pos.X, z) <= currentY) pos.Z = z;
+            if (Height(x, z) <= stepLimit) { pos.X = x; pos.Z = z; return; }
+            if (Height(x, pos.Z) <= stepLimit) { pos.X = x; return; }
+            if (Height(pos.X, z) <= stepLimit) pos.Z = z;
         }
         public struct Block { public float MinX, MinZ, MaxX, MaxZ, Top; }
         void Add(float x0, float x1, float z0, float z1, float top) =>

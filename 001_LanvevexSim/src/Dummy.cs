@@ -43,7 +43,7 @@ namespace Lanvevex.Sim
         {
             Pos = pos;
             // Yaw pi faces -Z, as DirOf gives (0, 0, -1).
-            Yaw = 3.1415927f;
+            Yaw = F.PI;
             Hp = MAX_HP;
             Poise = MAX_POISE;
             State = DState.Idle;
@@ -105,8 +105,8 @@ namespace Lanvevex.Sim
                     Track(180);
                     // An attack only starts when the height gap is under 1.5; the strike itself
                     // tolerates 2.5.
-                    bool mapHeight = F.Abs(player.Y - Pos.Y) < 1.5f;
-                    if (Aggressive && !playerDead && mapHeight && T >= COOLDOWN && distance <= AGGRO_RANGE)
+                    bool closeInHeight = F.Abs(player.Y - Pos.Y) < 1.5f;
+                    if (Aggressive && !playerDead && closeInHeight && T >= COOLDOWN && distance <= AGGRO_RANGE)
                     {
                         Connected = false;
                         EvadeLogged = false;
@@ -150,8 +150,8 @@ namespace Lanvevex.Sim
                         // At zero distance the dot product is 0, which passes only the 180-degree
                         // low sweep.
                         bool facing = to.NormalizeOrZero().Dot(SimMath.DirOf(Yaw)) >= F.Cos(F.ToRadians(cone));
-                        bool mapClear = F.Abs(player.Y - Pos.Y) < 2.5f;
-                        if (distance <= range && facing && mapClear)
+                        bool withinHeight = F.Abs(player.Y - Pos.Y) < 2.5f;
+                        if (distance <= range && facing && withinHeight)
                             return new Incoming
                                    {
                                        Damage = baseDamage, Stamina = poise, From = Pos, Low = Low,
@@ -170,9 +170,8 @@ namespace Lanvevex.Sim
                     {
                         // Respawn keeps position and Aggressive; everything else, including the
                         // swing order and hit stop, resets.
-                        var sleep = Aggressive;
-                        var fresh = new Dummy(Pos) { Aggressive = sleep };
-                        CopyFrom(fresh);
+                        var aggressive = Aggressive;
+                        CopyFrom(new Dummy(Pos) { Aggressive = aggressive });
                     }
                     break;
             }

@@ -455,13 +455,13 @@ namespace Lanvevex.Sim
 
         void ReadButtons(Input inp)
         {
-            bool accept = true, accept8 = true;
+            bool accept = true, acceptDodge = true;
             if (State == StateKind.Act && Act.Id.Tag != ActionTag.Jump)
             {
                 var def = Act.Id.Def();
                 bool early = EarlyRollAttacks && (Act.Id.IsRollLike || Act.Id.Tag == ActionTag.Backstep);
                 accept = Act.F >= def.InputFrom | early;
-                accept8 = Act.F >= def.InputDodgeFrom;
+                acceptDodge = Act.F >= def.InputDodgeFrom;
             }
 
             // Crouch presses off the ground toggle a queued crouch, applied on the next ground
@@ -481,7 +481,7 @@ namespace Lanvevex.Sim
             {
                 // A release within 20 ticks (10 hold frames) of the press is a dodge. A longer
                 // hold was a sprint and buffers nothing.
-                if (_dodgeArmed && _dodgeHold < 10f && accept8) Buffer = Req.Dodge;
+                if (_dodgeArmed && _dodgeHold < 10f && acceptDodge) Buffer = Req.Dodge;
                 _dodgeArmed = false;
                 _dodgeHold = 0;
                 _sprintSpent = false;
@@ -558,14 +558,14 @@ namespace Lanvevex.Sim
             {
                 var next = Grip == Grip.TwoHandLeft ? SwapKind.ToOneHandFromLeft : SwapKind.ToOneHandFromRight;
                 bool go = true;
-                var toGrip = SwapKind.ToTwoHandRight;
-                var toGripGrip = Grip; var toWeapon = Weapon; var toLeft = Left;
-                if (inp.TwoHandRight) { if (Grip == Grip.TwoHandRight) { toGrip = next; toGripGrip = Grip.OneHand; } else { toGrip = SwapKind.ToTwoHandRight; toGripGrip = Grip.TwoHandRight; } }
-                else if (inp.TwoHandLeft) { if (Grip == Grip.TwoHandLeft) { toGrip = next; toGripGrip = Grip.OneHand; } else { toGrip = SwapKind.ToTwoHandLeft; toGripGrip = Grip.TwoHandLeft; } }
-                else if (inp.NextWeapon) { toGrip = SwapKind.NextWeapon; toWeapon = (Weapon + 1) % ErData.SHIELD; }
-                else if (inp.NextLeft && Grip == Grip.OneHand) { toGrip = SwapKind.NextLeft; toLeft = NextLeftHand(Left); }
+                var kind = SwapKind.ToTwoHandRight;
+                var toGrip = Grip; var toWeapon = Weapon; var toLeft = Left;
+                if (inp.TwoHandRight) { if (Grip == Grip.TwoHandRight) { kind = next; toGrip = Grip.OneHand; } else { kind = SwapKind.ToTwoHandRight; toGrip = Grip.TwoHandRight; } }
+                else if (inp.TwoHandLeft) { if (Grip == Grip.TwoHandLeft) { kind = next; toGrip = Grip.OneHand; } else { kind = SwapKind.ToTwoHandLeft; toGrip = Grip.TwoHandLeft; } }
+                else if (inp.NextWeapon) { kind = SwapKind.NextWeapon; toWeapon = (Weapon + 1) % ErData.SHIELD; }
+                else if (inp.NextLeft && Grip == Grip.OneHand) { kind = SwapKind.NextLeft; toLeft = NextLeftHand(Left); }
                 else go = false;
-                if (go) SwapState = new Swap { Kind = toGrip, F = 0, Grip = toGripGrip, Weapon = toWeapon, Left = toLeft, Applied = false };
+                if (go) SwapState = new Swap { Kind = kind, F = 0, Grip = toGrip, Weapon = toWeapon, Left = toLeft, Applied = false };
             }
             if (inp.Crouch) Crouching = !Crouching;
 
@@ -616,11 +616,11 @@ namespace Lanvevex.Sim
             }
             else if (wish)
             {
-                float rate2 = Sprinting ? TurnSprint : TurnRun;
+                float turnRate = Sprinting ? TurnSprint : TurnRun;
                 // Sprint-guarding snaps facing to the stick instead of turning at a rate.
                 Yaw = (Sprinting && Guarding)
                         ? SimMath.YawOf(stick)
-                        : SimMath.TurnToward(Yaw, SimMath.YawOf(stick), F.ToRadians(rate2) * DT);
+                        : SimMath.TurnToward(Yaw, SimMath.YawOf(stick), F.ToRadians(turnRate) * DT);
                 MoveDir = MoveAlongWish ? stick : Facing();
             }
             level.Slide(ref Pos, MoveDir * Speed * DT);
@@ -666,12 +666,12 @@ namespace Lanvevex.Sim
             if (IsSkill(a.Id) && !def.HasCharge
                 && a.Id.Kind is AttackKind.Skill1 or AttackKind.Skill1Weak && HasSkill(AttackKind.SkillRelease))
             {
-                def.MotionAt(a.F, out _, out var _y0, out _);
-                def.MotionAt(a.F + 0.5f * def.SpeedAt(a.F), out _, out var _y1, out _);
+                def.MotionAt(a.F, out _, out var y0, out _);
+                def.MotionAt(a.F + 0.5f * def.SpeedAt(a.F), out _, out var y1, out _);
                 // The release fires on the tick the leap's height goes from positive to not. If
                 // the character is still more than 0.35 above ground, it waits in _leapRelease
                 // until landing.
-                if ((_y0 > 0 && _y1 <= 0) || _leapRelease != null)
+                if ((y0 > 0 && y1 <= 0) || _leapRelease != null)
                 {
                     bool weak = a.Id.Kind == AttackKind.Skill1Weak && HasSkill(AttackKind.SkillReleaseWeak);
                     var rel = SkillId(weak ? AttackKind.SkillReleaseWeak : AttackKind.SkillRelease);
@@ -1017,8 +1017,8 @@ namespace Lanvevex.Sim
                     if (locked && !SprintHeld(inp))
                     {
                         var sf = SquareUp(SimMath.YawOf(stickAir), lockedOn: true);
-                        bool smWalk = inp.Walk || inp.Tilt() < 0.55f;
-                        Start(smWalk ? ActionId.LandStrafeWalk(sf) : ActionId.LandStrafe(sf));
+                        bool walk = inp.Walk || inp.Tilt() < 0.55f;
+                        Start(walk ? ActionId.LandStrafeWalk(sf) : ActionId.LandStrafe(sf));
                     }
                     else { Yaw = SimMath.YawOf(stickAir); Start(SprintHeld(inp) ? ActionId.LandSprint : LightLandings ? ActionId.LandLight : ActionId.LandRun); }
                 }
@@ -1157,8 +1157,8 @@ namespace Lanvevex.Sim
                 var paid = SkillAct(AttackKind.SkillLight, AttackKind.SkillLightWeak);
                 if (paid != null) return paid;
             }
-            int mid = from.Def().LightAt(f);
-            if (mid != 0) return Pick(AttackKind.Light1 + (mid - 1), AttackKind.Light1);
+            int swing = from.Def().LightAt(f);
+            if (swing != 0) return Pick(AttackKind.Light1 + (swing - 1), AttackKind.Light1);
             if (from.IsAttack)
             {
                 switch (from.Kind)
@@ -1204,31 +1204,31 @@ namespace Lanvevex.Sim
 
         ActionId? NextLeft(ActionId from, float f)
         {
-            AttackKind as_, auto;
-            int mid = from.Def().LightAt(f);
-            if (mid != 0)
-                { as_ = AttackKind.PairedLight1 + (mid - 1); auto = AttackKind.LeftLight1; }
+            AttackKind paired, single;
+            int swing = from.Def().LightAt(f);
+            if (swing != 0)
+                { paired = AttackKind.PairedLight1 + (swing - 1); single = AttackKind.LeftLight1; }
             else if (from.IsAttack && JumpAttackChains
                 && (from.Kind == AttackKind.PairedJumpLand || from.Kind == AttackKind.PairedJumpLandShort))
-                { as_ = AttackKind.PairedLight2; auto = AttackKind.LeftLight1; }
+                { paired = AttackKind.PairedLight2; single = AttackKind.LeftLight1; }
             else if (from.IsAttack)
             {
-                as_ = NextInChain(from.Kind, AttackKind.PairedLight1, AttackKind.PairedLight6) ?? AttackKind.PairedLight1;
-                auto = NextInChain(from.Kind, AttackKind.LeftLight1, AttackKind.LeftLight6) ?? AttackKind.LeftLight1;
+                paired = NextInChain(from.Kind, AttackKind.PairedLight1, AttackKind.PairedLight6) ?? AttackKind.PairedLight1;
+                single = NextInChain(from.Kind, AttackKind.LeftLight1, AttackKind.LeftLight6) ?? AttackKind.LeftLight1;
             }
             else
             {
                 switch (from.Tag)
                 {
                     case ActionTag.Roll:
-                    case ActionTag.CrouchRoll: as_ = AttackKind.PairedRoll; break;
-                    case ActionTag.Backstep: as_ = AttackKind.PairedBackstep; break;
-                    case ActionTag.SprintStop: as_ = AttackKind.PairedRun; break;
-                    default: as_ = AttackKind.PairedLight1; break;
+                    case ActionTag.CrouchRoll: paired = AttackKind.PairedRoll; break;
+                    case ActionTag.Backstep: paired = AttackKind.PairedBackstep; break;
+                    case ActionTag.SprintStop: paired = AttackKind.PairedRun; break;
+                    default: paired = AttackKind.PairedLight1; break;
                 }
-                auto = AttackKind.LeftLight1;
+                single = AttackKind.LeftLight1;
             }
-            return PickLeft(new[] { as_, AttackKind.PairedLight1 }, new[] { auto, AttackKind.LeftLight1 });
+            return PickLeft(new[] { paired, AttackKind.PairedLight1 }, new[] { single, AttackKind.LeftLight1 });
         }
 
         public static bool IsSkill(ActionId id) => id.Skill >= 0;
@@ -1252,11 +1252,11 @@ namespace Lanvevex.Sim
         ActionId? SkillStart()
         {
             if (Stance) return SkillAct(AttackKind.SkillStance, AttackKind.SkillStance);
-            if (_stepWish is Vec3 sk && _stepLocked && HasSkill(AttackKind.SkillBack))
+            if (_stepWish is Vec3 stick && _stepLocked && HasSkill(AttackKind.SkillBack))
             {
                 // Locked on with a stick: back if the backward component exceeds the sideways one,
                 // side if sideways exceeds forward, otherwise the normal first part.
-                float fwd = sk.Dot(Facing()), right = sk.Dot(LeftDir());
+                float fwd = stick.Dot(Facing()), right = stick.Dot(LeftDir());
                 if (-fwd > F.Abs(right)) return SkillAct(AttackKind.SkillBack, AttackKind.SkillBackWeak);
                 if (F.Abs(right) > F.Abs(fwd)) return SkillAct(right > 0 ? AttackKind.SkillLeft : AttackKind.SkillRight, right > 0 ? AttackKind.SkillLeftWeak : AttackKind.SkillRightWeak);
             }
@@ -1265,13 +1265,13 @@ namespace Lanvevex.Sim
         ActionId? NextSkill(ActionId from)
         {
             if (InStance(from)) return null;
-            var skill = from.Skill == Skill ? ChainPart(from) : 0;
-            if (skill == 1 && HasSkill(AttackKind.Skill2) && !HeavyFollows(from) && ErData.Skills[Skill].Name != "Raptor of the Mists") return SkillAct(AttackKind.Skill2, AttackKind.Skill2Weak);
-            if (skill == 2 && HasSkill(AttackKind.Skill3)) return SkillAct(AttackKind.Skill3, AttackKind.Skill3Weak);
-            if (skill == 3 && HasSkill(AttackKind.Skill2) && ErData.Skills[Skill].Name == "Storm Blade") return SkillAct(AttackKind.Skill2, AttackKind.Skill2Weak);
-            if (skill == 2 && ErData.Skills[Skill].Name == "Thunderbolt") return SkillAct(AttackKind.Skill2, AttackKind.Skill2Weak);
-            if (skill == 2 && ErData.Skills[Skill].Name == "Lightning Ram") return SkillAct(AttackKind.Skill2, AttackKind.Skill2Weak);
-            if (skill == 3 && HasSkill(AttackKind.Skill2) && ErData.Skills[Skill].Name == "Weed Cutter") return SkillAct(AttackKind.Skill2, AttackKind.Skill2Weak);
+            var part = from.Skill == Skill ? ChainPart(from) : 0;
+            if (part == 1 && HasSkill(AttackKind.Skill2) && !HeavyFollows(from) && ErData.Skills[Skill].Name != "Raptor of the Mists") return SkillAct(AttackKind.Skill2, AttackKind.Skill2Weak);
+            if (part == 2 && HasSkill(AttackKind.Skill3)) return SkillAct(AttackKind.Skill3, AttackKind.Skill3Weak);
+            if (part == 3 && HasSkill(AttackKind.Skill2) && ErData.Skills[Skill].Name == "Storm Blade") return SkillAct(AttackKind.Skill2, AttackKind.Skill2Weak);
+            if (part == 2 && ErData.Skills[Skill].Name == "Thunderbolt") return SkillAct(AttackKind.Skill2, AttackKind.Skill2Weak);
+            if (part == 2 && ErData.Skills[Skill].Name == "Lightning Ram") return SkillAct(AttackKind.Skill2, AttackKind.Skill2Weak);
+            if (part == 3 && HasSkill(AttackKind.Skill2) && ErData.Skills[Skill].Name == "Weed Cutter") return SkillAct(AttackKind.Skill2, AttackKind.Skill2Weak);
             return SkillStart();
         }
 
