@@ -239,9 +239,8 @@ namespace Lanvevex.Anim
             if (RestClip(p, dt, out name, out frame, out looped)) return;
             if (PickupAt >= 0f && p.State == StateKind.Ground && p.Speed < 0.05f)
             {
-                float f = PickupAt;
                 name = PICKUP;
-                frame = f;
+                frame = PickupAt;
                 looped = false;
                 return;
             }
@@ -426,7 +425,7 @@ namespace Lanvevex.Anim
                 if (mean.HasValue)
                 {
                     (Quaternion.Inverse(mean.Value) * Shown.Rot[_rUpper]).ToAngleAxis(out float a, out Vector3 axis);
-                    float sw = Mathf.Clamp((a > 180f ? a - 360f : a) * (onChest ? 0.15f : CARRY_SWING) * _swingW, -(onChest ? 6f : CARRY_SWING_MAX), onChest ? 6f : CARRY_SWING_MAX);
+                    float sw = Mathf.Clamp((a > 180f ? a - 360f : a) * (onChest ? POLE_SWING : CARRY_SWING) * _swingW, -(onChest ? POLE_SWING_MAX : CARRY_SWING_MAX), onChest ? POLE_SWING_MAX : CARRY_SWING_MAX);
                     twist = Quaternion.AngleAxis(sw, axis);
                 }
             }
