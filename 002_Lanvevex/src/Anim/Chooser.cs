@@ -44,8 +44,8 @@ namespace Lanvevex.Anim
         private float _pickupArms, _pickupLast;
         private float _phase;
         private float _guard, _carry, _swap;
-        private string _rest;
-        private float _restFrame;
+        private string _transition;
+        private float _transitionFrame;
         private float _ran;
         private bool _crouched;
         public int ShieldStyle;
@@ -252,11 +252,11 @@ namespace Lanvevex.Anim
             float halfWalk = (p.Crouching ? ErData.CROUCH_WALK_SPEED + ErData.CROUCH_RUN_SPEED : ErData.WALK_SPEED + ErData.RUN_SPEED) / 2f;
             _ran = onGround && p.Speed > halfWalk ? 0f : _ran + dt;
             // Any movement cancels a transition clip that is playing.
-            if (!still) _rest = null;
+            if (!still) _transition = null;
             else if (p.Crouching != _crouched)
             {
-                _rest = ClipName(0, p.Crouching ? CROUCH_ENTER : CROUCH_EXIT);
-                _restFrame = 0f;
+                _transition = ClipName(0, p.Crouching ? CROUCH_ENTER : CROUCH_EXIT);
+                _transitionFrame = 0f;
             }
             else if (!_still && _ran < STOP_WITHIN)
             {
@@ -269,13 +269,13 @@ namespace Lanvevex.Anim
                     stops = new[] { ClipName(s, RUN_STOP + _ranDir), ClipName(s, RUN_STOP) };
                 }
                 // If no candidate clip exists, no transition plays.
-                _rest = null;
+                _transition = null;
                 foreach (string stop in stops)
                 {
                     if (_clips.Get(stop) != null)
                     {
-                        _rest = stop;
-                        _restFrame = 0f;
+                        _transition = stop;
+                        _transitionFrame = 0f;
                         break;
                     }
                 }
@@ -284,19 +284,19 @@ namespace Lanvevex.Anim
             // previous frame.
             _still = still;
             _crouched = p.Crouching;
-            if (_rest != null)
+            if (_transition != null)
             {
                 // A transition runs at 30 frames per second until its last frame, then falls
                 // through to the state clips.
-                _restFrame += 30f * dt;
-                Clip stopClip = _clips.Get(_rest);
-                if (stopClip != null && _restFrame < stopClip.Frames - 1)
+                _transitionFrame += 30f * dt;
+                Clip stopClip = _clips.Get(_transition);
+                if (stopClip != null && _transitionFrame < stopClip.Frames - 1)
                 {
-                    name = _rest;
-                    frame = _restFrame;
+                    name = _transition;
+                    frame = _transitionFrame;
                     return;
                 }
-                _rest = null;
+                _transition = null;
             }
             switch (p.State)
             {
