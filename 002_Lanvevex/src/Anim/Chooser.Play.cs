@@ -62,7 +62,7 @@ namespace Lanvevex.Anim
             _blended.CopyFrom(Shown);
             _hasShown = true;
 
-            int w = Stance(p);
+            int stance = Stance(p);
             bool ground = p.State == StateKind.Ground;
             StanceLegs(p, time, dt);
 
@@ -89,14 +89,14 @@ namespace Lanvevex.Anim
 
             // Moving on the plain locomotion, the right arm still holds the weapon as the stance's
             // idle does; a pole rides against the chest.
-            string hold = ClipName(w, IDLE);
-            bool carry = ground && p.Speed >= 0.05f && w != 0 && Clip.StartsWith("a000_");
+            string hold = ClipName(stance, IDLE);
+            bool carry = ground && p.Speed >= 0.05f && stance != 0 && Clip.StartsWith("a000_");
             _carry = Mathf.MoveTowards(_carry, carry ? 1f : 0f, dt / CarryBlend);
-            Carry(hold, time, _carry, dt, w == POLE_STANCE);
+            Carry(hold, time, _carry, dt, stance == POLE_STANCE);
             if (_carry > 0f && _clips.Get(hold) != null) CloseHand(_rWeapon, _rightFingers);
 
             // An empty left hand hangs loose beside a stance that holds something in it.
-            bool loose = ground && !p.Guarding && p.Grip == Grip.OneHand && p.Left == ErData.FIST && w != 0;
+            bool loose = ground && !p.Guarding && p.Grip == Grip.OneHand && p.Left == ErData.FIST && stance != 0;
             _looseLeft = Mathf.MoveTowards(_looseLeft, loose ? LooseLeft : 0f, dt / LAYER_BLEND);
             Overlay(ClipName(0, IDLE), null, time, _leftArm, null, _looseLeft);
 

@@ -244,13 +244,13 @@ namespace Lanvevex.Anim
                 looped = false;
                 return;
             }
-            int w = Stance(p);
+            int stance = Stance(p);
             bool onGround = p.State == StateKind.Ground;
             bool still = onGround && p.Speed < 0.05f;
             // The speed midway between walk and run. _ran counts seconds since the player was last
             // on the ground above it.
-            float halfWalk = (p.Crouching ? ErData.CROUCH_WALK_SPEED + ErData.CROUCH_RUN_SPEED : ErData.WALK_SPEED + ErData.RUN_SPEED) / 2f;
-            _ran = onGround && p.Speed > halfWalk ? 0f : _ran + dt;
+            float walkRunMid = (p.Crouching ? ErData.CROUCH_WALK_SPEED + ErData.CROUCH_RUN_SPEED : ErData.WALK_SPEED + ErData.RUN_SPEED) / 2f;
+            _ran = onGround && p.Speed > walkRunMid ? 0f : _ran + dt;
             // Any movement cancels a transition clip that is playing.
             if (!still) _transition = null;
             else if (p.Crouching != _crouched)
@@ -265,7 +265,7 @@ namespace Lanvevex.Anim
                 else
                 {
                     // One-handed grip always uses the category 0 stop clips.
-                    int s = p.Grip == Grip.OneHand ? 0 : w;
+                    int s = p.Grip == Grip.OneHand ? 0 : stance;
                     stops = new[] { ClipName(s, RUN_STOP + _ranDir), ClipName(s, RUN_STOP) };
                 }
                 // If no candidate clip exists, no transition plays.
@@ -340,7 +340,7 @@ namespace Lanvevex.Anim
                     looped = true;
                     if (p.Speed < 0.05f)
                     {
-                        name = p.Crouching ? ClipName(0, CROUCH_IDLE) : ClipName(w, IDLE);
+                        name = p.Crouching ? ClipName(0, CROUCH_IDLE) : ClipName(stance, IDLE);
                         frame = time * 30f;
                         return;
                     }
@@ -380,7 +380,7 @@ namespace Lanvevex.Anim
                         id = WALK + dir;
                         speed = ErData.WALK_SPEED;
                     }
-                    name = ClipName(w, id);
+                    name = ClipName(stance, id);
                     // One-handed grip and crouching always use category 0. A missing stance clip
                     // falls back to category 0 too.
                     if (p.Grip == Grip.OneHand || p.Crouching || _clips.Get(name) == null) name = ClipName(0, id);
@@ -625,8 +625,8 @@ namespace Lanvevex.Anim
         private void CloseHand(int weapon, int[] fingers)
         {
             if (weapon < 0) return;
-            Quaternion account = Shown.Rot[weapon] * Quaternion.Inverse(_layer.Rot[weapon]);
-            foreach (int i in fingers) Shown.Rot[i] = account * _layer.Rot[i];
+            Quaternion offset = Shown.Rot[weapon] * Quaternion.Inverse(_layer.Rot[weapon]);
+            foreach (int i in fingers) Shown.Rot[i] = offset * _layer.Rot[i];
         }
 
         /// <summary>
