@@ -11,7 +11,7 @@ namespace Lanvevex;
 /// <summary>
 /// Reads the flat input for the simulation out of Valheim's own controls, so
 /// whatever the player has rebound keeps working. Everything here runs on the
-/// frame (TC-2); Gather fills a pending Input, Take hands it to the loop.
+/// frame; Gather fills a pending Input, Take hands it to the loop.
 /// </summary>
 public class Bindings
 {
@@ -157,7 +157,7 @@ public class Bindings
         return now;
     }
 
-    /// <summary>Call every frame; <paramref name="takeInput"/> withholds the player's buttons while a game text field has them (TR-11).</summary>
+    /// <summary>Call every frame; <paramref name="takeInput"/> withholds the player's buttons while a game text field has them.</summary>
     public void Gather(bool takeInput, bool menuOpen, float camYawUnityDeg, bool padInventory = false, bool radial = false)
     {
         // Answers forced by tests aren't swallowed by the wheel.
@@ -261,7 +261,7 @@ public class Bindings
         Feed(ref _pending.Guard, guardDown, guardTap, guardRel);
         Feed(ref _pending.Skill, skillDown, skillTap, skillRel);
 
-        // Crouch is edge-triggered for TR-5.
+        // Crouch is edge-triggered.
         Edge("Crouch", out var crouch, out _);
         // The edge is read even in a menu, so a crouch held there isn't a press on closing.
         _pending.Crouch |= crouch && !menuOpen;
@@ -278,16 +278,16 @@ public class Bindings
 
     private static readonly Dictionary<string, string> Moved = new();
 
-    /// <summary>Moves Valheim's radial and hide actions off the Skill button, or gives it back (TW-7).</summary>
+    /// <summary>Moves Valheim's radial and hide actions off the Skill button, or gives it back.</summary>
     public static void MoveValheimButtons(bool active)
     {
         // With the mod off, nothing is applied and what was moved goes back.
-        var block = 
+        var skillButton = 
             Settings.Enabled.Value ? Settings.Gamepad["Skill"].Value : "";
         var radial = Settings.RadialWheelButton.Value;
-        Move("JoyRadial", block, string.IsNullOrEmpty(radial) ? null : radial);
+        Move("JoyRadial", skillButton, string.IsNullOrEmpty(radial) ? null : radial);
         // JoyHide is unbound while active and given back otherwise.
-        Move("JoyHide", block, active ? "" : null);
+        Move("JoyHide", skillButton, active ? "" : null);
     }
 
     private static void Move(string name, string from, string to)
@@ -339,7 +339,7 @@ public class Bindings
         return t;
     }
 
-    /// <summary>TR-3: the movement buttons, or the gamepad's left stick where it is pushed further.</summary>
+    /// <summary>The movement buttons, or the gamepad's left stick where it is pushed further.</summary>
     private static Vector2 ReadStick()
     {
         var x = 0f; var y = 0f;
