@@ -399,10 +399,10 @@ public static class Settings
     private static ConfigEntry<T> Bind<T>(ConfigFile c, string section, string key, T value, ConfigDescription description,
         params string[] was)
     {
-        foreach (string was1 in was)
+        foreach (string earlier in was)
         {
             if (_orphans is null) break;
-            ConfigDefinition old = new(was1, key);
+            ConfigDefinition old = new(earlier, key);
             if (!_orphans.TryGetValue(old, out string text)) continue;
             // The old definition is dropped, so the value is not written back under the old
             // section on the next save.
@@ -441,7 +441,7 @@ public static class Settings
             "Optional key that flips Enabled. Unbound by default.", "General");
 
         // Only order counts down on this page; combat stays 0 because the combat page uses its own
-        // counter, order3.
+        // counter, combatOrder.
         MenuOrder order = new() { order = 100 };
 
         SeparateSprint = Bind(c, CONTROLS, "SeparateSprint", false, Ordered(
@@ -458,13 +458,13 @@ public static class Settings
             "Unlocked, attacks aim up or down the way the camera looks, as in Elden Ring, by up to this many degrees either way (the swing's reach and the upper body tilt about the hips). 0 = off.",
             new AcceptableValueRange<int>(0, 30), ref order));
         // BetterJumping was InstantJump.
-        if (_orphans?.TryGetValue(new ConfigDefinition(CONTROLS, "InstantJump"), out string was1) == true)
+        if (_orphans?.TryGetValue(new ConfigDefinition(CONTROLS, "InstantJump"), out string instantJump) == true)
         {
             // Done before BetterJumping binds, so the saved value is picked up under the new key.
             // Bind's list of earlier sections cannot do this, because the key changed, not the
             // section.
             _orphans.Remove(new ConfigDefinition(CONTROLS, "InstantJump"));
-            _orphans[new ConfigDefinition(CONTROLS, "BetterJumping")] = was1;
+            _orphans[new ConfigDefinition(CONTROLS, "BetterJumping")] = instantJump;
         }
         BetterJumping = Bind(c, CONTROLS, "BetterJumping", true, Ordered(
             "On (Valheim-like): a jump leaves the ground at once, and landing with a direction held you keep running (or sprinting) at your speed instead of stopping for the landing. Off (Elden Ring): a jump crouches first, and every landing plays out. Heavy landings (long falls) and jump attacks' landings are the same either way.", null, ref order));
@@ -513,7 +513,7 @@ public static class Settings
 
         // Counts down from the number of types (14), so the first type in Movesets gets the
         // highest Order and shows first.
-        int order1 = Movesets.Length;
+        int movesetOrder = Movesets.Length;
         foreach (string[] spec in Movesets)
         {
             // A value saved under a class's earlier name shows under its new one.
@@ -523,8 +523,8 @@ public static class Settings
                 // saved under OneHandedClubs becomes "Mace". After Bind it would be too late,
                 // because Bind has already taken the orphan.
                 ConfigDefinition old = new(section, spec[0]);
-                if (_orphans != null && _orphans.TryGetValue(old, out string was2) &&
-                    Renamed.TryGetValue(was2, out string now))
+                if (_orphans != null && _orphans.TryGetValue(old, out string saved) &&
+                    Renamed.TryGetValue(saved, out string now))
                     _orphans[old] = now;
             }
 
@@ -534,7 +534,7 @@ public static class Settings
             ConfigEntry<string> entry = Bind(c, MOVESETS, spec[0], spec[1],
                 new ConfigDescription(spec[2] + " Any Elden Ring class can be picked.",
                     new AcceptableValueList<string>(MovesetChoices),
-                    new ConfigurationManagerAttributes { Order = order1-- }),
+                    new ConfigurationManagerAttributes { Order = movesetOrder-- }),
                 "Weapons");
             // A saved divider falls back to the type's default class.
             string kept = IsDivider(entry.Value) ? spec[1] : entry.Value;
@@ -553,7 +553,7 @@ public static class Settings
         }
 
         // The weapon skill per moveset; Class default follows the class's own.
-        int order2 = Movesets.Length;
+        int skillOrder = Movesets.Length;
         // The first two entries match ClassDefaultSkill and NoSkill. An unlisted saved skill is
         // clamped to the first one, Class default.
         string[] skillChoices = ["Class default", "None", .. SkillNames];
@@ -567,13 +567,13 @@ public static class Settings
                     "Stamp; Axes: Wild Strikes; Halberds: Charge Forth; Clubs and maces: Kick), " +
                     "or none. Any skill plays on any weapon, in its variant for the weapon's size " +
                     "where Elden Ring has one.",
-                    new AcceptableValueList<string>(skillChoices), new ConfigurationManagerAttributes { Order = order2-- }));
+                    new AcceptableValueList<string>(skillChoices), new ConfigurationManagerAttributes { Order = skillOrder-- }));
         // Bound after the 13 other types have counted down from 14, so it gets Order 1, at the
         // bottom of the page.
         Skills["BareHands"] = Bind(c, SKILLS, "BareHands", ClassDefaultSkill,
             new ConfigDescription("The skill with nothing in the hands. Class default: Kick with Fist, " +
                 "Palm Blast with Dryleaf Arts, Dryleaf Whirlwind with Dane's Footwork.",
-                new AcceptableValueList<string>(BareSkills), new ConfigurationManagerAttributes { Order = order2-- }));
+                new AcceptableValueList<string>(BareSkills), new ConfigurationManagerAttributes { Order = skillOrder-- }));
 
         // Per item: their own moveset or skill, overriding the type's; the lists
         // above stay the defaults.
@@ -597,14 +597,14 @@ public static class Settings
             "Off (Elden Ring's Smithscript Spear): the spear heavy throws a spear and the one in your hand stays. On (Valheim): the spear itself flies, leaves your inventory and lands where it hits, to be picked up.", "Weapons");
 
         // Here only combat is used; order stays 0.
-        MenuOrder order3 = new() { combat = 100 };
+        MenuOrder combatOrder = new() { combat = 100 };
 
         DamageScale = Bind(c, COMBAT, "DamageScale", 1f, CombatOrdered(
             "Multiplies the damage of every Lanvevex swing (1 = the weapon's own damage on a first light attack).",
-            null, ref order3), "Balance");
+            null, ref combatOrder), "Balance");
         AdrenalineCostScale = Bind(c, COMBAT, "AdrenalineCostScale", 1f, CombatOrdered(
             "Multiplies what every weapon skill costs in adrenaline (1 = Elden Ring's FP; 0 = free).",
-            new AcceptableValueRange<float>(0f, 2f), ref order3), "Balance");
+            new AcceptableValueRange<float>(0f, 2f), ref combatOrder), "Balance");
         AdrenalineCostScale.SettingChanged += (_, _) =>
         {
             // Snaps to one decimal, so 1.27 becomes 1.3. Setting the value raises the event once
@@ -614,22 +614,22 @@ public static class Settings
         };
         GuardBlowPercent = Bind(c, COMBAT, "GuardBlowPercent", 85, CombatOrdered(
             "A blocked blow that alone fills at least this percent of Valheim's block meter, without filling it, throws the player back in Elden Ring's back roll. A full meter is a guard break instead, so 100 = never.",
-            new AcceptableValueRange<int>(0, 100), ref order3), "Balance");
+            new AcceptableValueRange<int>(0, 100), ref combatOrder), "Balance");
         HitStop = Bind(c, COMBAT, "HitStop", false, CombatOrdered(
             "Elden Ring's hit-stop: the attacker's swing and the target freeze for a moment when a hit lands. Off: swings carry straight through.",
-            null, ref order3), "Visuals");
+            null, ref combatOrder), "Visuals");
         KnockdownPercent = Bind(c, COMBAT, "KnockdownPercent", 50, CombatOrdered(
             "A single hit taking at least this percent of maximum health (after armour) knocks the player down, as Elden Ring's knockdown; smaller hits don't stagger.",
-            new AcceptableValueRange<int>(0, 100), ref order3), "Balance");
+            new AcceptableValueRange<int>(0, 100), ref combatOrder), "Balance");
         RemoveBlockForce = Bind(c, COMBAT, "RemoveBlockForce", true, CombatOrdered(
             "On (Elden Ring): blocking a melee blow doesn't push the attacker back. Off (Valheim): the guarding item's Block Force shoves it away.",
-            null, ref order3));
+            null, ref combatOrder));
         SledgeAoeChargedOnly = Bind(c, COMBAT, "SledgeAoeChargedOnly", true, CombatOrdered(
             "On: a sledgehammer's area blow (its shockwave) comes only with fully charged heavies, guard counters and the Smithscript Hammer's fully charged throws. Off: uncharged heavies (and throws) slam too, which is overpowered.",
-            null, ref order3));
+            null, ref combatOrder));
         WeaponKnockbackScale = Bind(c, COMBAT, "WeaponKnockbackScale", 1f, CombatOrdered(
             "Multiplies how far Lanvevex's hits push what they strike (Valheim's weapon knockback, its Attack Force). 1 = Valheim's; lower it for weapons such as maces that shove enemies far away, 0 = no push.",
-            new AcceptableValueRange<float>(0f, 2f), ref order3));
+            new AcceptableValueRange<float>(0f, 2f), ref combatOrder));
         WeaponKnockbackScale.SettingChanged += (_, _) =>
         {
             // Same one-decimal snap: 0.74 becomes 0.7.
@@ -639,7 +639,7 @@ public static class Settings
         // Saved as "StaggerScale", not under the field's name.
         PoiseScale = Bind(c, COMBAT, "StaggerScale", 1f, CombatOrdered(
             "Multiplies how much each swing staggers (and each skill's blast). 1 = Lanvevex's; 0 = none.",
-            new AcceptableValueRange<float>(0f, 3f), ref order3), "Balance");
+            new AcceptableValueRange<float>(0f, 3f), ref combatOrder), "Balance");
         PoiseScale.SettingChanged += (_, _) =>
         {
             // Same one-decimal snap: 2.25 becomes 2.2 or 2.3 depending on how the float rounds.
@@ -647,7 +647,7 @@ public static class Settings
             if (PoiseScale.Value != r) PoiseScale.Value = r;
         };
         ValheimIframes = Bind(c, COMBAT, "ValheimIframes", false, CombatOrdered(
-            "Off (Elden Ring): rolls are invincible for frames 0-13 at 30 per second (0.43 s; 0-12 when heavily loaded), the backstep for 0-7 (0.23 s). On (Valheim): every roll and backstep is invincible from its start for as long as Valheim's own dodge is (0.44 s), and a new one waits as long after the last as Valheim's does (0.92 s).", null, ref order3));
+            "Off (Elden Ring): rolls are invincible for frames 0-13 at 30 per second (0.43 s; 0-12 when heavily loaded), the backstep for 0-7 (0.23 s). On (Valheim): every roll and backstep is invincible from its start for as long as Valheim's own dodge is (0.44 s), and a new one waits as long after the last as Valheim's does (0.92 s).", null, ref combatOrder));
         NegativeStamina = Bind(c, STAMINA, "NegativeStamina", true,
             "On (Elden Ring): any attack can start while there is stamina left, whatever it costs. One that runs the bar dry leaves it empty (flashing red) until that attack is over, so no chain goes on and the next press is a first attack; then it refills as usual. Off (Valheim): an attack needs its whole cost.", "Balance");
         StaminaRegenRate = Bind(c, STAMINA, "StaminaRegenRate", 100, new ConfigDescription(
@@ -662,15 +662,15 @@ public static class Settings
         SwingTrails = Bind(c, VISUALS, "SwingTrails", true,
             "The weapon's white swing trail over each hit's active frames.", "Visuals");
         // An old 0-1 setting: the percentage keeps its meaning.
-        if (_orphans?.TryGetValue(new ConfigDefinition(VISUALS, "SprintLean"), out string was3) == true &&
-            float.TryParse(was3, System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out float was4))
+        if (_orphans?.TryGetValue(new ConfigDefinition(VISUALS, "SprintLean"), out string oldLean) == true &&
+            float.TryParse(oldLean, System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out float leanShare))
         {
             // 0.65 becomes 65. The old entry is dropped so it is not written back. A value that
             // does not parse is left alone, and the new setting starts at 65. Parsing uses the
             // invariant culture, the form BepInEx writes floats in.
             _orphans.Remove(new ConfigDefinition(VISUALS, "SprintLean"));
-            _orphans[new ConfigDefinition(VISUALS, "SprintLeanPercent")] = ((int)Math.Round(was4 * 100)).ToString();
+            _orphans[new ConfigDefinition(VISUALS, "SprintLeanPercent")] = ((int)Math.Round(leanShare * 100)).ToString();
         }
         SprintLean = Bind(c, VISUALS, "SprintLeanPercent", 65, new ConfigDescription(
             "How much of Elden Ring's forward lean the sprint keeps, in percent (Valheim's character already stoops; 100 = all of it).",
