@@ -115,12 +115,12 @@ internal static class SkillWheel
         if (!Icons.TryGetValue(name, out Sprite sprite))
         {
             // Colons are dropped because Windows file names cannot hold them.
-            string @file = Path.Combine(Plugin.Dir, "skill_icons", name.Replace(":", "") + ".png");
-            if (File.Exists(@file))
+            string path = Path.Combine(Plugin.Dir, "skill_icons", name.Replace(":", "") + ".png");
+            if (File.Exists(path))
             {
                 // The 2x2 size is replaced by the image's own size when LoadImage succeeds.
                 var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                if (LoadImage(texture, File.ReadAllBytes(@file), false))
+                if (LoadImage(texture, File.ReadAllBytes(path), false))
                 {
                     texture.wrapMode = TextureWrapMode.Clamp;
                     sprite = Sprite.Create(texture,
@@ -172,9 +172,9 @@ internal static class SkillWheel
         {
             _texts = new();
             _order = new();
-            string @file = Path.Combine(Plugin.Dir, "skill_text.txt");
-            if (File.Exists(@file))
-                foreach (string line in File.ReadAllLines(@file))
+            string path = Path.Combine(Plugin.Dir, "skill_text.txt");
+            if (File.Exists(path))
+                foreach (string line in File.ReadAllLines(path))
                 {
                     int tab = line.IndexOf('\t');
                     // Lines without a tab, or starting with one, are skipped; a name that repeats
@@ -301,11 +301,11 @@ internal static class SkillWheel
     private static bool SetAmount(ItemElement __instance, ItemDrop.ItemData item)
     {
         // Returning true lets vanilla handle every item that is not one of our element copies.
-        if (item == null || !Labels.TryGetValue(item, out string skill)) return true;
+        if (item == null || !Labels.TryGetValue(item, out string label)) return true;
         TMP_Text a = __instance.m_amount;
         // Styling runs only when the label differs, and this prefix always returns false for our
         // elements, so the vanilla amount text never replaces the label.
-        if (a != null && a.text != skill)
+        if (a != null && a.text != label)
         {
             a.gameObject.SetActive(true);
             // The text shrinks (and wraps) to fit its box.
@@ -331,7 +331,7 @@ internal static class SkillWheel
                 // size, a factor of about 0.77.
                 rect.localScale = Vector3.one / IconScale;  // the icon is scaled too
             }
-            a.text = skill;
+            a.text = label;
         }
         return false;
     }
@@ -424,20 +424,20 @@ internal static class SkillWheel
                 ? Settings.ItemChoice(me.SkillItem, "lanvevex.skill") : null;
             // Without a weapon key the only entry is Kick, and it shows as chosen.
             string chosen = wkey != null ? (pinned ?? Settings.SkillChoice(wkey)) : "Kick";
-            var guests = new List<string>();
+            var offered = new List<string>();
             if (bare)
                 // bare hands keep their own list
-                guests.AddRange(Settings.BareSkills);
+                offered.AddRange(Settings.BareSkills);
             else if (wkey != null)
             {
                 elements.Add(Toggle(held, Settings.PerWeaponSkills, "skills", Icon("_ashofwar"), radial));
-                guests.Add("Class default");
-                guests.Add("None");
+                offered.Add("Class default");
+                offered.Add("None");
                 // Only names with a skill table entry are offered, in skill_text.txt order.
-                guests.AddRange(Settings.SkillNames.Where(n => Lanvevex.Sim.ErData.SkillIndex(n) >= 0).OrderBy(Order));
+                offered.AddRange(Settings.SkillNames.Where(n => Lanvevex.Sim.ErData.SkillIndex(n) >= 0).OrderBy(Order));
             }
-            else guests.Add("Kick");
-            foreach (string g in guests)
+            else offered.Add("Kick");
+            foreach (string g in offered)
             {
                 // "Class default" resolves to the class skill, or to no skill when the class has
                 // none; "None" always means no skill.
@@ -598,11 +598,11 @@ internal static class SkillWheel
     private static void Construct(RadialBase radial, List<RadialMenuElement> list)
     {
         // The chosen element is the equipped one, never the per-weapon toggle.
-        int vanilla = list.FindIndex(e => e is ItemElement i && i.m_data != null && i.m_data.m_equipped
+        int chosen = list.FindIndex(e => e is ItemElement i && i.m_data != null && i.m_data.m_equipped
             && !(Labels.TryGetValue(i.m_data, out string l) && l.StartsWith("Per weapon")));  // NOT our own toggles
         // The start index is set only while it is still -1, so one already chosen for this open is
         // kept; the index is the list position plus one.
-        if (vanilla >= 0 && radial.StartItemIndex == -1) radial.StartItemIndex = vanilla + 1;
+        if (chosen >= 0 && radial.StartItemIndex == -1) radial.StartItemIndex = chosen + 1;
         radial.ConstructRadial(list);
     }
 }
