@@ -31,12 +31,12 @@ internal static class WeaponTooltip
         string mark = logo ? "<sprite name=\"lanvevex_aow\"> " : "";
         string full = logo && _logo ? "<sprite name=\"lanvevex_logo\"> " : "";
         // the skill's cost, its parentheses drawn tight
-        int c = ash != null ? ErData.SkillIndex(ash) : -1;
-        string annotate = c >= 0
-            ? " " + SkillWheel.Cost(c).Replace("( ", "(").Replace(" )", ")")
+        int skillIndex = ash != null ? ErData.SkillIndex(ash) : -1;
+        string cost = skillIndex >= 0
+            ? " " + SkillWheel.Cost(skillIndex).Replace("( ", "(").Replace(" )", ")")
             : "";
         __result += $"\n{full}Moveset: <color=orange>{moveset}</color>"
-                  + $"\n{mark}Skill: <color=orange>{ash ?? "No Skill"}</color>{annotate}";
+                  + $"\n{mark}Skill: <color=orange>{ash ?? "No Skill"}</color>{cost}";
     }
 
     /// <summary>
@@ -116,10 +116,10 @@ internal static class WeaponTooltip
             // Added as fallbacks of the default asset, the names resolve in any TextMeshPro text.
             dst.fallbackSpriteAssets ??= new List<TMP_SpriteAsset>();
             dst.fallbackSpriteAssets.Add(Asset(SpriteName, icon.texture));
-            var film = Logo();
-            if (film != null)
+            var logo = Logo();
+            if (logo != null)
             {
-                dst.fallbackSpriteAssets.Add(Asset(LogoName, film));
+                dst.fallbackSpriteAssets.Add(Asset(LogoName, logo));
                 _logo = true;
             }
             _ok = true;
