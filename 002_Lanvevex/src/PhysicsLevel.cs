@@ -142,7 +142,7 @@ public class PhysicsLevel: Lanvevex.Sim.ILevel
     }
 
     // a narrow probe's rise from here to there, for a body off its feet
-    bool Steep(Lanvevex.Sim.Vec3 pos, float x, float z)
+    bool NarrowRiseFits(Lanvevex.Sim.Vec3 pos, float x, float z)
     {
         float from = Cast(out _, out _, pos.X, pos.Z, 0.05f);
         float to = Cast(out _, out _, x, z, 0.05f);
@@ -241,7 +241,7 @@ public class PhysicsLevel: Lanvevex.Sim.ILevel
     {
         float rise = Ground(out _, out Collider c, x, z) - pos.Y;
         if (!onFoot)
-            return rise <= 0.35f || Steep(pos, x, z);
+            return rise <= 0.35f || NarrowRiseFits(pos, x, z);
         // A rise of up to 2 cm always passes.
         if (rise <= 0.02f)
             return true;
