@@ -85,7 +85,7 @@ static class InputDrawer
     {
         // The drawer works only on string entries; any other type throws InvalidCastException
         // here.
-        var value = (ConfigEntry<string>)entry;
+        var setting = (ConfigEntry<string>)entry;
         // The Escape patch is made on the first draw of any input row, not at load.
         if (!_escapePatched) PatchEscape();
 
@@ -101,7 +101,7 @@ static class InputDrawer
         {
             _listening = null;
             // Escape ends the capture with a null path, leaving the value unchanged.
-            if (path != null) value.Value = path;
+            if (path != null) setting.Value = path;
         }
 
         GUILayout.BeginHorizontal();
@@ -121,12 +121,12 @@ static class InputDrawer
             }
             if (GUILayout.Button("Default", GUILayout.ExpandWidth(false)))
             {
-                value.Value = (string)entry.DefaultValue;
+                setting.Value = (string)entry.DefaultValue;
                 GUIUtility.keyboardControl = 0;
             }
-            var typed = GUILayout.TextField(value.Value ?? "", GUILayout.ExpandWidth(true));
+            var typed = GUILayout.TextField(setting.Value ?? "", GUILayout.ExpandWidth(true));
             // Only an actual edit is written back to the entry.
-            if (typed != value.Value) value.Value = typed;
+            if (typed != setting.Value) setting.Value = typed;
         }
         GUILayout.EndHorizontal();
     }
