@@ -302,8 +302,7 @@ static class Patches
     // A body the controller is posing skips the game's own IK.
     static bool AnimatorIK(CharacterAnimEvent __instance)
     {
-        var character = AnimCharacter(__instance);
-        return !Controller.Posing(character);
+        return !Controller.Posing(AnimCharacter(__instance));
     }
 
     static bool RpcDamage(Character __instance, HitData hit, out float __state)
