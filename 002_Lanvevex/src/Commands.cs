@@ -403,8 +403,8 @@ namespace Lanvevex
                 case "weaponinfo":
                 {
                     // Builds the tooltip footer for the skill item in hand; `weaponinfo show` also shows it.
-                    var skill = Controller.Local?.SkillItem;
-                    var footer = skill != null ? Localization.instance.Localize(WeaponTooltip.Text(skill)) : "(bare hands)";
+                    var item = Controller.Local?.SkillItem;
+                    var footer = item != null ? Localization.instance.Localize(WeaponTooltip.Text(item)) : "(bare hands)";
                     Plugin.Report("weaponinfo: " + footer.Replace("\n", " | "));
                     if (a.Length > 1 && a[1] == "show") WeaponTooltip.Show(footer);
                     break;
@@ -506,10 +506,10 @@ namespace Lanvevex
                     }
                     else if (_frames?.Count > 0)
                     {
-                        var pe = 0;
-                        foreach (var ps in UnityEngine.Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None)) pe += ps.particleCount;
+                        var particlesNow = 0;
+                        foreach (var ps in UnityEngine.Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None)) particlesNow += ps.particleCount;
                         Plugin.Report($"frames: {_framesLabel} {_frames.Count} frames, mean {_frames.Average() * 1000:0.0} ms, worst {_frames.Max() * 1000:0.0} ms, " +
-                            $"over 25 ms {_frames.Count(t => t > 0.025f)}, peak particles {_peakParticles}, now {pe}, " +
+                            $"over 25 ms {_frames.Count(t => t > 0.025f)}, peak particles {_peakParticles}, now {particlesNow}, " +
                             $"gcs {GC.CollectionCount(0) - _gcFrom} (incremental {UnityEngine.Scripting.GarbageCollector.isIncremental})");
                         _frames = null;
                         // The peak restarts with the next run.
@@ -596,13 +596,13 @@ namespace Lanvevex
                         // The slope angle comes from the normal's vertical part. For example, n.y
                         // 0.5 gives acos 0.5 = 60°. Clamp01 keeps acos inside its domain when
                         // rounding pushes n.y past 1.
-                        var top = Mathf.Acos(Mathf.Clamp01(h.normal.y)) * Mathf.Rad2Deg;
-                        if (top < lo || top > hi) continue;
+                        var angle = Mathf.Acos(Mathf.Clamp01(h.normal.y)) * Mathf.Rad2Deg;
+                        if (angle < lo || angle > hi) continue;
                         // n × (n × up) equals n·n.y − up. Its horizontal part points along the
                         // normal's horizontal part, which is downhill, so its negation gives the
                         // uphill yaw.
                         var down = Vector3.Cross(h.normal, Vector3.Cross(h.normal, Vector3.up));
-                        found.Add((new Vector2(dx, dz).magnitude, $"{top:0}° at {h.point:F1} on {h.collider.name}, uphill yaw {Quaternion.LookRotation(new Vector3(-down.x, 0, -down.z)).eulerAngles.y:0}"));
+                        found.Add((new Vector2(dx, dz).magnitude, $"{angle:0}° at {h.point:F1} on {h.collider.name}, uphill yaw {Quaternion.LookRotation(new Vector3(-down.x, 0, -down.z)).eulerAngles.y:0}"));
                     }
                     Plugin.Report($"steep: {found.Count} points; " + string.Join(" | ", found.OrderBy(f => f.dist).Take(12).Select(f => f.desc)));
                     // Clusters to 5 metre cells so the report stays readable.
@@ -1183,11 +1183,11 @@ namespace Lanvevex
             var vp = Player.m_localPlayer;
             if (local?.Retargeter == null || !local.Active || vp == null) return;
             var points = new System.Collections.Generic.List<(string what, Vector3 at)>();
-            var l = local.Retargeter.Bones.Find(b => b.name == "LeftForeArm");
+            var forearm = local.Retargeter.Bones.Find(b => b.name == "LeftForeArm");
             var wristT = local.Retargeter.Bones.Find(b => b.name == "LeftHand");
-            if (l == null || wristT == null) return;
+            if (forearm == null || wristT == null) return;
             // The forearm point is halfway between the forearm bone and the hand.
-            points.Add(("forearm", Vector3.Lerp(l.position, wristT.position, 0.5f)));
+            points.Add(("forearm", Vector3.Lerp(forearm.position, wristT.position, 0.5f)));
             points.Add(("wrist", wristT.position));
             // Each direct child of the hand adds a point, and so does its first child, if any.
             foreach (Transform s in wristT)
@@ -1223,10 +1223,10 @@ namespace Lanvevex
                 // BakeMesh without useScale leaves out the renderer's scale. Position and rotation
                 // alone are therefore enough to bring the world points, through the inverse, into
                 // the baked vertices' space.
-                var w2l = Matrix4x4.TRS(mr.transform.position, mr.transform.rotation, Vector3.one);
+                var toWorld = Matrix4x4.TRS(mr.transform.position, mr.transform.rotation, Vector3.one);
                 foreach (var (what, world) in points)
                 {
-                    var p = w2l.inverse.MultiplyPoint3x4(world);
+                    var p = toWorld.inverse.MultiplyPoint3x4(world);
                     // Nearest torso vertex within 12 cm, and how far the point sits below the surface there: positive means embedded.
                     var bi = -1;
                     // The search starts at 12 cm squared, so only vertices within 0.12 m qualify.
@@ -1257,10 +1257,10 @@ namespace Lanvevex
                     }
                 }
             }
-            var ai = local.Sim;
+            var sim = local.Sim;
             // Each attack frame is its own key, right-aligned to three digits, so the table keeps
             // the worst depth per frame of each action.
-            var action = ai.State == StateKind.Act ? $"{ErData.Action(ai.Act.Id)?.Name ?? ai.Act.Id.ToString()} F{(int)ai.Act.F,3}" : ai.State.ToString();
+            var action = sim.State == StateKind.Act ? $"{ErData.Action(sim.Act.Id)?.Name ?? sim.Act.Id.ToString()} F{(int)sim.Act.F,3}" : sim.State.ToString();
             if (!_probe.TryGetValue(action, out var kv) || worst > kv.worst) _probe[action] = (worst, worstWhere);
             // A screenshot is taken only when the depth beats the last shot by over 0.5 cm, which
             // keeps a slowly growing depth from shooting every frame. Each shot overwrites the
