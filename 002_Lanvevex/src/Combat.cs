@@ -417,12 +417,12 @@ namespace Lanvevex
 
                 // The air attack's own window, swept by both blades when the attack it lands into swings both.
                 if (p.ActiveHitNow() is not { } throwHit) return;
-                var fallAtk = airAtk.Moveset.Attack(Sim.Player.LandingOf(airAtk));
-                // throwsOn is the landing attack's hit bitmask. x & (x - 1) is non-zero only when
+                var landingAttack = airAtk.Moveset.Attack(Sim.Player.LandingOf(airAtk));
+                // landingHits is the landing attack's hit bitmask. x & (x - 1) is non-zero only when
                 // more than one bit is set. Example: 0b101 & 0b100 = 0b100.
-                var throwsOn = (uint)(fallAtk != null ? (int)Sim.Player.SwingHits(fallAtk) : 0);
+                var landingHits = landingAttack != null ? Sim.Player.SwingHits(landingAttack) : 0u;
                 // The single | is deliberate, so both blades sweep even when the first one struck.
-                if (hand == Swinging.Both && right.Valid && left.Valid && (throwsOn & (throwsOn - 1)) != 0
+                if (hand == Swinging.Both && right.Valid && left.Valid && (landingHits & (landingHits - 1)) != 0
                         ? Window(vp, p, throwHit, 15, Swinging.Right, right, left, log) | Window(vp, p, throwHit, 16, Swinging.Left, right, left, log)
                         : Window(vp, p, throwHit, 15, hand, right, left, log))
                     p.MarkHit();
@@ -587,7 +587,7 @@ namespace Lanvevex
             // With no projectile at all, false lets the window sweep as a normal swing.
             if (attack?.m_attackProjectile == null) return false;
 
-            var name = ErData.Weapons[(int)SwingMoveset(p).Weapon].Name;
+            var name = ErData.Weapons[SwingMoveset(p).Weapon].Name;
             Vector3 origin, dir;
             if (AimAt.HasValue)
             {
@@ -1998,13 +1998,13 @@ namespace Lanvevex
             // For these prefabs only the longest mesh stays visible.
             if (prefab.transform.Find("attach_skin") != null)
                 foreach (var r in model.GetComponentsInChildren<Renderer>()) r.enabled = r.gameObject == longest.gameObject;
-            var m = longest.sharedMesh.bounds;
-            var s = m.size;
+            var bounds = longest.sharedMesh.bounds;
+            var s = bounds.size;
             var size = s.x >= s.y && s.x >= s.z ? new Vector3(s.x, 0f, 0f)
                 : s.y >= s.z ? new Vector3(0f, s.y, 0f) : new Vector3(0f, 0f, s.z);
             // a and z are the two ends of the mesh's longest axis, in the model's space.
-            a = model.transform.InverseTransformPoint(longest.transform.TransformPoint(m.center + size * 0.5f));
-            z = model.transform.InverseTransformPoint(longest.transform.TransformPoint(m.center - size * 0.5f));
+            a = model.transform.InverseTransformPoint(longest.transform.TransformPoint(bounds.center + size * 0.5f));
+            z = model.transform.InverseTransformPoint(longest.transform.TransformPoint(bounds.center - size * 0.5f));
             var delta = a.sqrMagnitude >= z.sqrMagnitude ? a - z : z - a;
             // Points the farther end along +Z.
             model.transform.localRotation = Quaternion.FromToRotation(delta, Vector3.forward);
@@ -2040,9 +2040,9 @@ namespace Lanvevex
             // The primary attack counts when it is an area attack. For clubs the secondary area
             // attack also counts.
             if (stock != null && stock.m_attackType == Attack.AttackType.Area) return stock;
-            var block = weapon?.m_shared.m_secondaryAttack;
-            return weapon != null && weapon.m_shared.m_skillType == Skills.SkillType.Clubs && block != null
-                && block.m_attackType == Attack.AttackType.Area ? block : null;
+            var secondary = weapon?.m_shared.m_secondaryAttack;
+            return weapon != null && weapon.m_shared.m_skillType == Skills.SkillType.Clubs && secondary != null
+                && secondary.m_attackType == Attack.AttackType.Area ? secondary : null;
         }
 
         /// <summary>Whether a weapon's secondary attack is a special run by a heavy attack.</summary>
@@ -2189,14 +2189,13 @@ namespace Lanvevex
 
         private static bool IsShockwave(EffectList list, ItemDrop.ItemData weapon, EffectList.EffectData e)
         {
-            var instantiates = list == weapon.m_shared.m_triggerEffect || list == AreaAttack(weapon)?.m_triggerEffect;
-            return instantiates && !IsSwing(e);
+            var fromTrigger = list == weapon.m_shared.m_triggerEffect || list == AreaAttack(weapon)?.m_triggerEffect;
+            return fromTrigger && !IsSwing(e);
         }
 
         private static bool IsSwing(EffectList.EffectData e)
         {
-            var n = e.m_prefab.name;
-            return n.IndexOf("swing", StringComparison.OrdinalIgnoreCase) >= 0;
+            return e.m_prefab.name.IndexOf("swing", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         private static EffectList Shockwave(EffectList list)
@@ -2239,7 +2238,7 @@ namespace Lanvevex
         {
             if (p.AirAttackState is AirAttack air) return air.Moveset;
             return p.State == StateKind.Act && p.Act.Id.IsAttack
-                ? (p.Act.Id.Moveset.Has(AttackKind.Light1) ? p.Act.Id.Moveset : new Moveset((int)p.Act.Id.Moveset.Weapon, false))
+                ? (p.Act.Id.Moveset.Has(AttackKind.Light1) ? p.Act.Id.Moveset : new Moveset(p.Act.Id.Moveset.Weapon, false))
                 : p.Moveset();
         }
 
