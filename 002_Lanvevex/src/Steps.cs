@@ -80,10 +80,10 @@ public class Steps
     public Started AfterTick(Sim.Player p)
     {
         var started = Started.None;
-        bool body = p.State == StateKind.Act;
+        bool acting = p.State == StateKind.Act;
         // An action starts on entering Act, on a new action id, or when the frame goes back,
         // which means the same action began again.
-        if (body && (_lastState != StateKind.Act || !p.Act.Id.Equals(_lastAct) || p.Act.F < _lastF))
+        if (acting && (_lastState != StateKind.Act || !p.Act.Id.Equals(_lastAct) || p.Act.F < _lastF))
         {
             switch (p.Act.Id.Tag)
             {
@@ -116,7 +116,7 @@ public class Steps
             }
         }
         _lastState = p.State;
-        if (body)
+        if (acting)
         {
             // These are kept only from Act ticks; on the way back in, the state check alone
             // starts the action.
@@ -154,8 +154,8 @@ public class Steps
             return;
 
         // speed alone said "step, not run" for the whole middle of the range — the body was running while the sounds were walking
-        bool r = Running(_vp);
-        bool w = Walking(_vp);
+        bool wasRunning = Running(_vp);
+        bool wasWalking = Walking(_vp);
         // Up to 0.3 above walking speed still counts as a walk, unless the player is sprinting.
         bool walk = !p.Sprinting && speed <= ErData.WALK_SPEED + 0.3f;
         (Running(_vp), Walking(_vp)) = (p.Sprinting, walk);
@@ -170,7 +170,7 @@ public class Steps
         }
         finally
         {
-            (Running(_vp), Walking(_vp)) = (r, w);
+            (Running(_vp), Walking(_vp)) = (wasRunning, wasWalking);
         }
     }
 }
