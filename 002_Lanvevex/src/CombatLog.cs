@@ -19,7 +19,7 @@ internal static class CombatLog
     // Set as close to an adrenaline write as we can; consumed by the next AdrenalineChanged.
     public static string AdrenalineReason;
 
-    private static bool _was;
+    private static bool _wasOn;
     private static GUIStyle _style;
 
     public static bool On => Settings.CombatLog != null && Settings.CombatLog.Value;
@@ -87,19 +87,19 @@ internal static class CombatLog
         {
             // Only the first frame after switching off clears the lists and totals; later frames
             // return at once.
-            if (_was)
+            if (_wasOn)
             {
                 Stamina.Clear();
                 Damage.Clear();
                 Adrenaline.Clear();
                 _staminaTotal = _damageTotal = _adrenalineTotal = 0;
-                _was = false;
+                _wasOn = false;
             }
 
             return;
         }
 
-        _was = true;
+        _wasOn = true;
         // GUI.skin is only usable inside OnGUI, so the style is built lazily here.
         _style ??= new GUIStyle(GUI.skin.box) { alignment = TextAnchor.UpperLeft, fontSize = 13, richText = true };
 
