@@ -154,7 +154,7 @@ namespace Lanvevex
     /// Puts the kept items back into hands the game's equip left empty.
     private static void EquipPostfix(Humanoid __instance, ItemDrop.ItemData item, bool __result, Kept __state)
     {
-      bool filed = false;
+      bool putBack = false;
       if (__state.Left != null)
       {
         // Restored only into an empty hand, and only when the game did not move the same item into
@@ -170,7 +170,7 @@ namespace Lanvevex
           __state.Left.m_equipped = __instance.IsItemEquiped(__state.Left);
           __state.Left.m_customData.Remove(LeftMark);
         }
-        filed = true;
+        putBack = true;
       }
       if (__state.Right != null)
       {
@@ -183,9 +183,9 @@ namespace Lanvevex
         {
           __state.Right.m_equipped = __instance.IsItemEquiped(__state.Right);
         }
-        filed = true;
+        putBack = true;
       }
-      if (filed)
+      if (putBack)
       {
         SetupEquipment?.Invoke(__instance, null);
       }
