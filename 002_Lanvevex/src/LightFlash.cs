@@ -6,7 +6,7 @@ namespace Lanvevex
     public class LightFlash : MonoBehaviour
     {
         private Light[] _lights;
-        private float[] _was;
+        private float[] _intensities;
         private float _at;
 
         public static void On(GameObject go, float delay)
@@ -16,7 +16,7 @@ namespace Lanvevex
             f._lights = go.GetComponentsInChildren<Light>(true);
             // Snapshot of each light's intensity when the flash is added; every frame scales these
             // values rather than the current ones, so the dip and fade never compound.
-            f._was = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(f._lights, l => l.intensity));
+            f._intensities = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(f._lights, l => l.intensity));
             f._at = Time.time + delay;
             f.LateUpdate();               // A burst starts the same frame it is spawned.
         }
@@ -41,7 +41,7 @@ namespace Lanvevex
             for (int i = 0; i < _lights.Length; i++)
             {
                 if (_lights[i] == null) continue;
-                _lights[i].intensity = _was[i] * mult;
+                _lights[i].intensity = _intensities[i] * mult;
                 _lights[i].enabled = mult > 0f;
             }
             // After the curve ends, the component stops updating.
