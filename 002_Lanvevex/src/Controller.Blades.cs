@@ -144,9 +144,9 @@ public partial class Controller : MonoBehaviour
         {
             var tip = TrailTip(trail);
             var over = tip != null ? Vector3.Dot(attach.InverseTransformPoint(tip.position), axis) - reach : 0f;
-            // A trail tip lying more than SwordGuard past the reach is moved back along the axis
+            // A trail tip lying more than 0.1 m past the reach is moved back along the axis
             // onto the reach.
-            if (over > SwordGuard)
+            if (over > 0.1f)
             {
                 tip.position -= attach.TransformVector(axis * over);
                 Plugin.Trace($"blade: {item?.m_shared.m_name} trail tip pulled in {over:0.00} m to the item's end");
@@ -382,9 +382,9 @@ public partial class Controller : MonoBehaviour
     void SplitPair()
     {
         var ps = _pairSplit;
-        // Samples are spaced SwordGuard seconds apart.
+        // Samples are spaced 0.1 s apart.
         if (ps == null || Time.time < ps.Next) return;
-        ps.Next = Time.time + SwordGuard;
+        ps.Next = Time.time + 0.1f;
         // If the form is gone, the split is abandoned rather than retried.
         if (ps.Instance == null) { _pairSplit = null; return; }
         var ra = _retarget.RightAttach; var la = _retarget.LeftAttach;
@@ -405,7 +405,7 @@ public partial class Controller : MonoBehaviour
             // that wrist's space, so it never shrinks.
             ps.DriftR[i] = Mathf.Max(ps.DriftR[i], (ra.InverseTransformPoint(now[i]) - ps.R0[i]).magnitude);
             ps.DriftL[i] = Mathf.Max(ps.DriftL[i], (la.InverseTransformPoint(now[i]) - ps.L0[i]).magnitude);
-            if (Mathf.Abs(ps.DriftR[i] - ps.DriftL[i]) > RaptorLiftFrom) moved++;
+            if (Mathf.Abs(ps.DriftR[i] - ps.DriftL[i]) > 0.05f) moved++;
         }
         // The split waits until at least 90% of the vertices have told the wrists apart; with 1000
         // vertices that is 900.
@@ -415,9 +415,9 @@ public partial class Controller : MonoBehaviour
         {
             // A vertex whose drift stayed smaller against the right wrist moved with it, so its
             // rest position in that wrist's space goes to the right blade. Vertices within
-            // RaptorLiftFrom of even go to neither hand.
-            if (ps.DriftL[i] - ps.DriftR[i] > RaptorLiftFrom) toR.Add(ps.R0[i]);
-            else if (ps.DriftR[i] - ps.DriftL[i] > RaptorLiftFrom) toL.Add(ps.L0[i]);
+            // 0.05 of even go to neither hand.
+            if (ps.DriftL[i] - ps.DriftR[i] > 0.05f) toR.Add(ps.R0[i]);
+            else if (ps.DriftR[i] - ps.DriftL[i] > 0.05f) toL.Add(ps.L0[i]);
         }
         var s = new SkinnedPair();
         s.AxisRight = FitBlade(toR, out s.OffsetRight, out s.RangeRight, out s.RadiusRight);

@@ -77,7 +77,7 @@ namespace Lanvevex {
       }
 
       // Tilting the stick ends feeding, and an encumbered or immobilised character can't jump or roll.
-      if (inp.Tilt() >= SwordGuard) _feedStart = -100f;
+      if (inp.Tilt() >= 0.1f) _feedStart = -100f;
       if (_vp.IsEncumbered() || StatusSpeed() <= 0f) {
         inp.Jump = default(Button);
         inp.Dodge = default(Button);
@@ -142,7 +142,7 @@ namespace Lanvevex {
           // When the reflected cost is missing or not a float, Valheim's plain dodge usage is
           // charged.
           Use("dodge", DodgeStamina?.Invoke(_vp, null) as float? ?? _vp.m_dodgeStaminaUsage);
-          _vp.RaiseSkill(Skills.SkillType.Dodge, SwordGuard);
+          _vp.RaiseSkill(Skills.SkillType.Dodge, 0.1f);
           break;
       }
       // This charges one tick's drain at 60 Hz.
@@ -164,7 +164,7 @@ namespace Lanvevex {
         Sim.Act.Id.Def().Hits.Length == 0;
       if ((!Sim.Regenerating || everywhere) && !paused) {
         // The timer is only ever raised here, never lowered.
-        RegenTimer(_vp) = Mathf.Max(RegenTimer(_vp), RaptorLiftFrom);
+        RegenTimer(_vp) = Mathf.Max(RegenTimer(_vp), 0.05f);
         if (!everywhere && Holding()) StanceRegen();
       }
     }
@@ -224,12 +224,12 @@ namespace Lanvevex {
         // When encumbered without stamina the character is held still. With stamina it moves at
         // Valheim's crouch speed.
         slow *= _vp.HaveStamina() ? _vp.m_crouchSpeed / ErData.RUN_SPEED : 0f;
-        if (Sim.State == StateKind.Ground && Sim.Speed > SwordGuard)
+        if (Sim.State == StateKind.Ground && Sim.Speed > 0.1f)
           _vp.UseStamina(_vp.m_encumberedStaminaDrain * (1f / 60f));
       }
       Sim.SprintScale = SprintScale() * slow;
       // Gear scales the run, but never below its floor; wading slows both.
-      Sim.MoveScale = Mathf.Max(1f + GearMovement(), SwordGuard) * slow;
+      Sim.MoveScale = Mathf.Max(1f + GearMovement(), 0.1f) * slow;
       // Wading is given the actual speed, so the sprint loses more than the run.
       Sim.SprintScale *= Wading(ErData.SPRINT_SPEED * Sim.SprintScale);
       Sim.MoveScale *= Wading(ErData.RUN_SPEED * Sim.MoveScale);
@@ -239,7 +239,7 @@ namespace Lanvevex {
       _vp.GetSEMan().ApplyStatusEffectJumpMods(ref jump);
       // This is h = v² / 2g. A launch of 8 under a gravity of 20 gives 64 / 40 = 1.6. The Max
       // keeps zero gravity from dividing by zero.
-      Sim.JumpHeight = jump.y * jump.y / (2f * Mathf.Max(-Physics.gravity.y, SwordGuard));
+      Sim.JumpHeight = jump.y * jump.y / (2f * Mathf.Max(-Physics.gravity.y, 0.1f));
     }
 
     /// How far below the liquid surface the character stands.
@@ -250,7 +250,7 @@ namespace Lanvevex {
     /// swim depth.
     /// </summary>
     bool Swimming() =>
-      Active ? LiquidDepth() > _vp.m_swimDepth + 0.3f
+      Active ? LiquidDepth() > _vp.m_swimDepth + SWIM_IN
         : _vp.IsSwimming() && (!_vp.IsOnGround() || LiquidDepth() > _vp.m_swimDepth - SWIM_OUT);
 
     /// The share of a speed kept while wading: the deeper the liquid against a third of the
@@ -261,7 +261,7 @@ namespace Lanvevex {
       float immersion = Mathf.Clamp01(depth / (_vp.GetCollider().height / 3f));
       // Depth beyond a third of the collider height counts as full immersion. A collider 1.8 tall
       // is fully immersed at 0.6.
-      return Mathf.Max(1f - speed * immersion * (_vp.InWater() ? RaptorLiftFrom : SwordGuard), SwordGuard);
+      return Mathf.Max(1f - speed * immersion * (_vp.InWater() ? 0.05f : 0.1f), 0.1f);
     }
 
     /// The share of speed deep snow takes, by Valheim's own deep-snow rule. Like Valheim, it also
@@ -363,7 +363,7 @@ namespace Lanvevex {
       float skill = 1f + _vp.GetSkillFactor(Skills.SkillType.Run) * 0.25f;
       float erRun = _vp.m_runSpeed / Mathf.Max(ErData.SPRINT_SPEED, 0.01f) * skill *
         Mathf.Max(1f + moves * 1.5f, 0f);
-      float floorMl = Mathf.Max(1f + moves, SwordGuard);
+      float floorMl = Mathf.Max(1f + moves, 0.1f);
       // The sprint never falls below 1.1 times the gear-scaled run.
       return Mathf.Max(erRun, ErData.RUN_SPEED * floorMl * 1.1f / Mathf.Max(ErData.SPRINT_SPEED, 0.01f));
     }
@@ -376,12 +376,12 @@ namespace Lanvevex {
       _sneakTimer += dt;
       if (_sneakTimer > 1f) {
         _sneakTimer = 0f;
-        _vp.RaiseSkill(Skills.SkillType.Sneak, BaseAI.InStealthRange(_vp) ? 1f : SwordGuard);
+        _vp.RaiseSkill(Skills.SkillType.Sneak, BaseAI.InStealthRange(_vp) ? 1f : 0.1f);
       }
     }
 
     public bool Sneaking => Active && Sim != null && Sim.Crouching &&
-      Sim.State == StateKind.Ground && Sim.Speed > SwordGuard;
+      Sim.State == StateKind.Ground && Sim.Speed > 0.1f;
 
     /// Marks the character as flung, so Valheim's own movement carries it until it moves on its own.
     public void Catapulted() => _catapulted = true;
@@ -405,7 +405,7 @@ namespace Lanvevex {
       // This is the roll's start time, taken as the clock minus its frames at 30 per second. A
       // start within tolerance of the last one is the same roll.
       float roll = _clock - Sim.Act.F / 30f;
-      if (Mathf.Abs(roll - _lastDodgeRoll) < RaptorLiftFrom) return false;
+      if (Mathf.Abs(roll - _lastDodgeRoll) < 0.05f) return false;
       _lastDodgeRoll = roll;
       return true;
     }
@@ -465,7 +465,7 @@ namespace Lanvevex {
       var hits = id.Def().Hits;
       // These cases pay their own stamina, even when it is zero. A hit starting under 6 frames
       // after the previous one also counts as a follow-on.
-      if (hits[i].Stamina > 0 || hits[i].Throw == 3 || SimPlayer.IsSkill(id) || SimPlayer.IsJumpLanding(id.Kind) || id.Kind.ToString().StartsWith("Paired") || (i > 0 && hits[i].From - hits[i - 1].From < 6)) return hits[i].Stamina;
+      if (hits[i].Stamina > 0 || hits[i].Throw == 3 || SimPlayer.IsSkill(id) || SimPlayer.IsJumpLanding(id.Kind) || id.Kind.ToString().StartsWith("Paired") || (i > 0 && hits[i].From - hits[i - 1].From < SameSwing)) return hits[i].Stamina;
       float chainHeavy = hits.Max(h => h.Stamina);
       // Without a cost of its own, the same attack in the other grip is tried, then the light attack.
       if (chainHeavy <= 0)

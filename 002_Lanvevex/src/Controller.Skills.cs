@@ -460,7 +460,7 @@ public partial class Controller : MonoBehaviour
                 float angle = Vector3.Angle(aim, to);
                 // The target must be within 6 m and 75 degrees. Distance dominates the score: 4 m
                 // at 0 degrees (4) beats 3 m at 40 degrees (5).
-                if (to.magnitude > 6f || angle > 75f) continue;
+                if (to.magnitude > AUTO_TARGET_RANGE || angle > 75f) continue;
                 float score = to.magnitude + angle * 0.05f;
                 if (score < bestScore)
                 {

@@ -21,7 +21,7 @@ public partial class Controller : MonoBehaviour
         Vector3 from = wristBone.parent != null ? wristBone.parent.position : wristBone.position;
         // The segment starts at the wrist's parent and reaches 0.3 m past the knuckles along
         // wrist→knuckle.
-        b.Move(from, knuckleBone.position + dir * 0.3f);
+        b.Move(from, knuckleBone.position + dir * FIST_REACH);
         b.Radius = 0f;
     }
 
@@ -258,7 +258,7 @@ public partial class Controller : MonoBehaviour
         }
         if (TakeRecenter())
         {
-            _vp.SetLookDir(transform.forward, SWIM_OUT);
+            _vp.SetLookDir(transform.forward, 0.2f);
             return;
         }
         AutoRotateCamera();
@@ -267,13 +267,13 @@ public partial class Controller : MonoBehaviour
     private void AutoRotateCamera()
     {
         if (!Settings.CameraAutoRotation.Value || !ZInput.IsGamepadActive() && !Commands.AsGamepad || Hud.InRadial() || InventoryGui.IsVisible() || Minimap.IsOpen()) return;
-        _autoRotateIdle = Mathf.Abs(ZInput.GetJoyRightStickX()) > SwordGuard ? 0f : _autoRotateIdle + Time.deltaTime;
+        _autoRotateIdle = Mathf.Abs(ZInput.GetJoyRightStickX()) > 0.1f ? 0f : _autoRotateIdle + Time.deltaTime;
         Vector3 velocity = (_tickTo - _tickFrom) / (1f / 60f);
         velocity.y = 0f;
         float speed = velocity.magnitude;
         // Rotation starts only after 3 s without right-stick input and at a ground speed of at
         // least 0.5 m/s.
-        if (_autoRotateIdle < 3f || speed < 0.5f) return;
+        if (_autoRotateIdle < AutoRotateHold || speed < 0.5f) return;
         Vector3 look = _vp.GetLookDir();
         look.y = 0f;
         if (look.sqrMagnitude < 0.0001f) return;
@@ -478,7 +478,7 @@ public partial class Controller : MonoBehaviour
             foreach (Combat.Blade blade in new[] { _rightBlade, _leftBlade })
             {
                 if (blade.Valid)
-                    Hitboxes.Capsule(blade.A, blade.B, Mathf.Max(blade.Radius, _combat.Live ? _combat.Radius : RaptorLiftFrom), color);
+                    Hitboxes.Capsule(blade.A, blade.B, Mathf.Max(blade.Radius, _combat.Live ? _combat.Radius : 0.05f), color);
             }
             if (_combat.Live)
             {
