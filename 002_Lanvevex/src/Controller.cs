@@ -254,17 +254,17 @@ public partial class Controller : MonoBehaviour
             }
         }
         RemoteParries(zdo);
-        int coat = zdo.GetInt(DataKey);
+        int dataHash = zdo.GetInt(DataKey);
         // The data hash is 0 until the owner has published. A mismatch is reported once per
         // controller.
-        if (coat != 0 && coat != Plugin.DataHash && !_warned)
+        if (dataHash != 0 && dataHash != Plugin.DataHash && !_warned)
         {
             _warned = true;
             Plugin.Report($"{_vp.GetPlayerName()} has a different Lanvevex data build: shown with Valheim's animation");
         }
         // A remote is posed only with a matching nonzero data hash and a state longer than one
         // byte. Exit publishes an empty array, so length 0 means the owner left the pose.
-        bool posed = Clips != null && ErData.Loaded && Plugin.DataHash != 0 && coat == Plugin.DataHash && _got is { Length: > 1 } && !_vp.IsDead()
+        bool posed = Clips != null && ErData.Loaded && Plugin.DataHash != 0 && dataHash == Plugin.DataHash && _got is { Length: > 1 } && !_vp.IsDead()
             && _animator != null && _animator.isInitialized && _animator.avatar != null && _animator.avatar.isValid;
 
         if (posed)
