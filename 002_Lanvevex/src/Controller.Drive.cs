@@ -88,9 +88,9 @@ namespace Lanvevex {
       Character target = LockTarget != null ? LockTarget : AutoTarget(inp);
       Vec3? toward = target != null ? Space.ToSim(target.transform.position) : ThrowFacing() ?? GuardFacing(inp);
       Sim.AimPitch = FreeAim(target);
-      bool wasWindup = Sim.State == StateKind.Act;
-      ActionId inFlight = Sim.Act.Id;
-      float windupF = Sim.Act.F;
+      bool wasActing = Sim.State == StateKind.Act;
+      ActionId actBefore = Sim.Act.Id;
+      float fBefore = Sim.Act.F;
       bool wasGliding = Sim.AirAttackState.HasValue;
       _wasAirF = Sim.AirAttackState.HasValue ? Sim.AirAttackState.Value.F : -1f;
       _level.NoSlide = Sim.Sprinting;
@@ -121,8 +121,8 @@ namespace Lanvevex {
       }
 
       // RaptorAir lifted us for the step; this puts us back down.
-      if (!wasGliding && Sim.AirAttackState is AirAttack gave && gave.Resumed)
-        Log.Add($"jump attack: off an edge at frame {gave.F:0}, back in the air");
+      if (!wasGliding && Sim.AirAttackState is AirAttack air && air.Resumed)
+        Log.Add($"jump attack: off an edge at frame {air.F:0}, back in the air");
       Ice(before);
       RaptorAir(false);
 
@@ -149,7 +149,7 @@ namespace Lanvevex {
       if (Sim.Sprinting && Sim.State == StateKind.Ground) RunStamina(1f / 60f);
       // The previous frame is passed only while the same attack carries on and its frame has not
       // gone back. Otherwise -1 charges every hit up to the current frame as a new attack.
-      ChargeAttacks(wasWindup && inFlight.Equals(Sim.Act.Id) && Sim.Act.F >= windupF ? windupF : -1f, wasGliding);
+      ChargeAttacks(wasActing && actBefore.Equals(Sim.Act.Id) && Sim.Act.F >= fBefore ? fBefore : -1f, wasGliding);
       PauseRegen();
       Sneak(1f / 60f);
       NoiseFor(Sim);
@@ -158,14 +158,14 @@ namespace Lanvevex {
     /// Regeneration pauses while the sim isn't regenerating or a guard, skill or jump is
     /// buffered -- but not in a jump strike without hits. A held stance regenerates on its own.
     void PauseRegen() {
-      bool everywhere = Sim.Buffer == Req.Left || Sim.Buffer == Req.Skill ||
+      bool buffered = Sim.Buffer == Req.Left || Sim.Buffer == Req.Skill ||
         Sim.Buffer == Req.Jump;
-      bool paused = Sim.State == StateKind.Act && SimPlayer.IsJumpLanding(Sim.Act.Id.Kind) &&
+      bool hitlessLanding = Sim.State == StateKind.Act && SimPlayer.IsJumpLanding(Sim.Act.Id.Kind) &&
         Sim.Act.Id.Def().Hits.Length == 0;
-      if ((!Sim.Regenerating || everywhere) && !paused) {
+      if ((!Sim.Regenerating || buffered) && !hitlessLanding) {
         // The timer is only ever raised here, never lowered.
         RegenTimer(_vp) = Mathf.Max(RegenTimer(_vp), 0.05f);
-        if (!everywhere && Holding()) StanceRegen();
+        if (!buffered && Holding()) StanceRegen();
       }
     }
 
@@ -181,10 +181,10 @@ namespace Lanvevex {
       // Regeneration grows as stamina empties. With a regen of 6, a multiplier of 1 and half
       // stamina, (6 + 0.5 * 6) * 0.8 = 7.2 per second, and one tick adds 1/60 of that.
       float gain = (_vp.m_staminaRegen + (1f - cur / max) * _vp.m_staminaRegen * _vp.m_staminaRegenTimeMultiplier) * 0.8f;
-      float gearless = 1f;
+      float statusFactor = 1f;
       // The factor starts at 1, so what comes back is the status effects' multiplier alone.
-      _vp.GetSEMan().ModifyStaminaRegen(ref gearless);
-      _vp.AddStamina(gain * gearless * (1f / 60f) * Game.m_staminaRegenRate);
+      _vp.GetSEMan().ModifyStaminaRegen(ref statusFactor);
+      _vp.AddStamina(gain * statusFactor * (1f / 60f) * Game.m_staminaRegenRate);
     }
 
     void UseAttack(string what, float stamina) {
@@ -212,11 +212,11 @@ namespace Lanvevex {
       // that cap becomes the fall-speed limit. Otherwise it is 0.
       var g = new Vector3(0f, -1000f, 0f);
       _vp.GetSEMan().ModifyWalkVelocity(ref g);
-      bool limbo = g.y > -999f;
-      Sim.MaxFallSpeed = limbo ? -g.y : 0f;
+      bool slowFall = g.y > -999f;
+      Sim.MaxFallSpeed = slowFall ? -g.y : 0f;
       bool dash = inp.Dodge.Held && Sim.DodgeHold >= 10f;
-      Sim.AirSpeed = limbo ? (dash ? ErData.SPRINT_SPEED : ErData.RUN_SPEED) : ErData.RUN_SPEED;
-      Sim.AirAccel = limbo ? 12f : 2.5f;
+      Sim.AirSpeed = slowFall ? (dash ? ErData.SPRINT_SPEED : ErData.RUN_SPEED) : ErData.RUN_SPEED;
+      Sim.AirAccel = slowFall ? 12f : 2.5f;
 
       // Status effects, deep snow and encumbrance scale the movement speeds.
       float slow = StatusSpeed() * (1f - DeepSnow());
@@ -304,9 +304,9 @@ namespace Lanvevex {
     /// On slippery ground, Valheim's slippery or skating control and braking carry a velocity
     /// that lags behind the one the step moved; the difference slides the character.
     void Ice(Vec3 before) {
-      var rose = Space.ToUnity(Sim.Pos) - Space.ToUnity(before);
+      var moved = Space.ToUnity(Sim.Pos) - Space.ToUnity(before);
       // This is the horizontal velocity the step produced, per second.
-      var credited = new Vector3(rose.x, 0f, rose.z) / (1f / 60f);
+      var credited = new Vector3(moved.x, 0f, moved.z) / (1f / 60f);
       var ground = _level.GroundCollider;
       if (Sim.Airborne() || Sim.AirAttackState.HasValue ||
           ground == null || ground.material == null || ground.material.dynamicFriction > 0f ||
@@ -363,9 +363,9 @@ namespace Lanvevex {
       float skill = 1f + _vp.GetSkillFactor(Skills.SkillType.Run) * 0.25f;
       float erRun = _vp.m_runSpeed / Mathf.Max(ErData.SPRINT_SPEED, 0.01f) * skill *
         Mathf.Max(1f + moves * 1.5f, 0f);
-      float floorMl = Mathf.Max(1f + moves, 0.1f);
+      float moveFloor = Mathf.Max(1f + moves, 0.1f);
       // The sprint never falls below 1.1 times the gear-scaled run.
-      return Mathf.Max(erRun, ErData.RUN_SPEED * floorMl * 1.1f / Mathf.Max(ErData.SPRINT_SPEED, 0.01f));
+      return Mathf.Max(erRun, ErData.RUN_SPEED * moveFloor * 1.1f / Mathf.Max(ErData.SPRINT_SPEED, 0.01f));
     }
 
     void Sneak(float dt) {
@@ -466,15 +466,15 @@ namespace Lanvevex {
       // These cases pay their own stamina, even when it is zero. A hit starting under 6 frames
       // after the previous one also counts as a follow-on.
       if (hits[i].Stamina > 0 || hits[i].Throw == 3 || SimPlayer.IsSkill(id) || SimPlayer.IsJumpLanding(id.Kind) || id.Kind.ToString().StartsWith("Paired") || (i > 0 && hits[i].From - hits[i - 1].From < SameSwing)) return hits[i].Stamina;
-      float chainHeavy = hits.Max(h => h.Stamina);
+      float largest = hits.Max(h => h.Stamina);
       // Without a cost of its own, the same attack in the other grip is tried, then the light attack.
-      if (chainHeavy <= 0)
-        if (new Moveset((int)id.Moveset.Weapon, !id.Moveset.TwoHand).Attack(id.Kind) is ActionDef atStance && atStance.Hits.Length > 0)
-          chainHeavy = atStance.Hits.Max(h => h.Stamina);
-      if (chainHeavy <= 0)
+      if (largest <= 0)
+        if (new Moveset((int)id.Moveset.Weapon, !id.Moveset.TwoHand).Attack(id.Kind) is ActionDef otherGrip && otherGrip.Hits.Length > 0)
+          largest = otherGrip.Hits.Max(h => h.Stamina);
+      if (largest <= 0)
         if (id.Moveset.Attack(AttackKind.Light1) is ActionDef atLight && atLight.Hits.Length > 0)
-          chainHeavy = atLight.Hits[0].Stamina;
-      return chainHeavy;
+          largest = atLight.Hits[0].Stamina;
+      return largest;
     }
 
     /// The cost on Valheim's scale: the weapon's own stamina in proportion to the light attack's
@@ -482,11 +482,11 @@ namespace Lanvevex {
     float AttackCost(Moveset m, ItemDrop.ItemData item, float erStamina) {
       var el = m.Has(AttackKind.Light1) ? m : new Moveset((int)m.Weapon, false);
       var erLight = el.Attack(AttackKind.Light1);
-      float hyStamina = erLight != null ? erLight.Hits.Sum(h => h.Stamina) : 0f;
-      float hyTotal = WeaponStamina(item);
+      float lightStamina = erLight != null ? erLight.Hits.Sum(h => h.Stamina) : 0f;
+      float weaponStamina = WeaponStamina(item);
       // The cost is taken in proportion to the light attack. If the light hits sum to 20, the
       // weapon's stamina is 10 and the hit costs 12, the result is 10 * 12 / 20 = 6.
-      return hyStamina > 0 && hyTotal > 0 ? hyTotal * erStamina / hyStamina
+      return lightStamina > 0 && weaponStamina > 0 ? weaponStamina * erStamina / lightStamina
         : erStamina * _vp.GetMaxStamina() / ErData.MAX_STAMINA;
     }
 
@@ -503,12 +503,12 @@ namespace Lanvevex {
         }
       }
       if (Sim.AirAttackState is AirAttack air && wasAir) {
-        int fist = SimPlayer.LaterBlow(air, out var afterFirst);
-        if (fist >= 0)
-          for (int i = fist; i < afterFirst.Hits.Length; i++)
-            if (afterFirst.Hits[i].From > _wasAirF && afterFirst.Hits[i].From <= air.F) {
+        int later = SimPlayer.LaterBlow(air, out var full);
+        if (later >= 0)
+          for (int i = later; i < full.Hits.Length; i++)
+            if (full.Hits[i].From > _wasAirF && full.Hits[i].From <= air.F) {
               var item = (Sim.Grip == Grip.TwoHandLeft ? Left : Right) ?? Unarmed;
-              UseAttack($"jump attack blow {i + 1} ({item?.m_shared.m_name})", AttackCost(air.Moveset, item, afterFirst.Hits[i].Stamina));
+              UseAttack($"jump attack blow {i + 1} ({item?.m_shared.m_name})", AttackCost(air.Moveset, item, full.Hits[i].Stamina));
             }
       }
       if (Sim.State != StateKind.Act || !Sim.Act.Id.IsAttack) return;
