@@ -148,8 +148,8 @@ public partial class Controller : MonoBehaviour
         if (item.m_dropPrefab != null
             && UniqueSkills.TryGetValue(item.m_dropPrefab.name, out string unique))
             return ErData.SkillIndex(unique);
-        string kb = MovesetClass(item);
-        int weaponClass = kb != null ? Weapon(kb) : -1;
+        string movesetClass = MovesetClass(item);
+        int weaponClass = movesetClass != null ? Weapon(movesetClass) : -1;
         return weaponClass >= 0 && weaponClass < ErData.DefaultSkills.Length
             ? ErData.DefaultSkills[weaponClass] : -1;
     }
@@ -209,8 +209,8 @@ public partial class Controller : MonoBehaviour
     {
         ItemDrop.ItemData item = SkillItem;
         if (item == null) return BareSkill(true);
-        string kb = MovesetClass(item);
-        int weaponClass = kb != null ? Weapon(kb) : -1;
+        string movesetClass = MovesetClass(item);
+        int weaponClass = movesetClass != null ? Weapon(movesetClass) : -1;
         return weaponClass >= 0 && weaponClass < ErData.DefaultSkills.Length
             ? ErData.DefaultSkills[weaponClass] : -1;
     }

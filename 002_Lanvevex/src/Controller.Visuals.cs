@@ -50,10 +50,10 @@ namespace Lanvevex
                     light.enabled = false;
                 }
                 _hiddenLights[item] = lights.ToArray();
-            } else if (_hiddenLights.TryGetValue(item, out Behaviour[] lights2)) {
+            } else if (_hiddenLights.TryGetValue(item, out Behaviour[] recorded)) {
                 _hiddenLights.Remove(item);
                 // Entries destroyed since the hide are skipped.
-                foreach (Behaviour light in lights2.Where(b => b != null)) {
+                foreach (Behaviour light in recorded.Where(b => b != null)) {
                     light.enabled = true;
                 }
             }
@@ -640,9 +640,9 @@ namespace Lanvevex
             // One font height in world units. At size 20 and scale 1, the icon is 38.4 wide and
             // spans 8 to 46.4, and the label starts at 50.4.
             float gap = _skillLabel.fontSize * _skillLabel.transform.lossyScale.y;
-            RectTransform icon_rt = (RectTransform)_skillIcon.transform;
-            icon_rt.sizeDelta = new Vector2(_skillLabel.fontSize * 1.92f, _skillLabel.fontSize * 1.92f);
-            icon_rt.position = at + Vector3.right * gap * 0.4f;
+            RectTransform iconRect = (RectTransform)_skillIcon.transform;
+            iconRect.sizeDelta = new Vector2(_skillLabel.fontSize * 1.92f, _skillLabel.fontSize * 1.92f);
+            iconRect.position = at + Vector3.right * gap * 0.4f;
             _skillLabel.transform.position = at + Vector3.right * gap * 2.52f;
         }
 
