@@ -18,11 +18,11 @@ public class Tornado : MonoBehaviour
     {
         var go = new GameObject("LanvevexTornado");
         go.transform.position = at;
-        var skip = go.AddComponent<Tornado>();
-        skip._follow = follow;
+        var tornado = go.AddComponent<Tornado>();
+        tornado._follow = follow;
         // Burns out life seconds after creation, in game time.
-        skip._end = Time.time + life;
-        skip._rises = rises;
+        tornado._end = Time.time + life;
+        tornado._rises = rises;
 
         // The two dark flame columns
         var column = Column(SkillFx.Particles(go.transform, "Black", new Color(0.03f, 0.008f, 0.008f, 0.75f),
@@ -63,13 +63,13 @@ public class Tornado : MonoBehaviour
         ApplyFireRing(go.transform, radius, puffs);
 
         // A warm light up the column
-        skip._light = new GameObject("Light").AddComponent<Light>();
-        skip._light.transform.SetParent(go.transform, false);
-        skip._light.transform.localPosition = Vector3.up * RiseSpeed;
-        skip._light.type = LightType.Point;
-        skip._light.color = new Color(1f, 0.95f, 0.9f);
-        skip._light.range = radius * 3f;
-        skip._light.intensity = RiseSpeed;
+        tornado._light = new GameObject("Light").AddComponent<Light>();
+        tornado._light.transform.SetParent(go.transform, false);
+        tornado._light.transform.localPosition = Vector3.up * RiseSpeed;
+        tornado._light.type = LightType.Point;
+        tornado._light.color = new Color(1f, 0.95f, 0.9f);
+        tornado._light.range = radius * 3f;
+        tornado._light.intensity = RiseSpeed;
     }
 
     /// <summary>The fire ring: a circle of short-lived flame just over the ground, a little
@@ -122,7 +122,7 @@ public class Tornado : MonoBehaviour
         // Speeds come from the lifetime already on the system, so that must be set first. With a 2
         // s lifetime and speed scale 1, Height 5 gives 3 to 4 m/s.
         float life = main.startLifetime.constantMax;
-        main.startSpeed = new ParticleSystem.MinMaxCurve(Height / life * Life * speedScale,
+        main.startSpeed = new ParticleSystem.MinMaxCurve(Height / life * SlowRise * speedScale,
             Height / life * 1.6f * speedScale);   // reaching the column's height within their life
         var shape = ps.shape;
         shape.enabled = true;
@@ -166,7 +166,7 @@ public class Tornado : MonoBehaviour
 
     const float Height = 5f;       // the columns' height over the ground
     const float RiseSpeed = 1.5f;
-    const float Life = 1.2f;
+    const float SlowRise = 1.2f;
     const float FireRingLift = 0.2f;  // the fire ring just over the ground
     const float VelocityScale = 0.035f;
 
