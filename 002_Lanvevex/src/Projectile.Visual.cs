@@ -154,16 +154,16 @@ public class Shot : MonoBehaviour
         if (_windPrefab == null) return;
         foreach (var spiral in new[] { false, true })
         {
-            var newsk = UnityEngine.Object.Instantiate(_windPrefab, s.transform, false);
-            newsk.name = spiral ? "Spiral" : "Ring";
+            var swirl = UnityEngine.Object.Instantiate(_windPrefab, s.transform, false);
+            swirl.name = spiral ? "Spiral" : "Ring";
             // Only the copy's own particle systems are kept; the loop below reads the root alone.
-            foreach (Transform child in newsk.transform) UnityEngine.Object.Destroy(child.gameObject);
-            newsk.transform.localPosition = Vector3.zero;
-            newsk.transform.localRotation = Quaternion.identity;
+            foreach (Transform child in swirl.transform) UnityEngine.Object.Destroy(child.gameObject);
+            swirl.transform.localPosition = Vector3.zero;
+            swirl.transform.localRotation = Quaternion.identity;
             // 0.3 / 3.5 is about 0.086 of the prefab's size, and Hierarchy scaling below makes the
             // particles follow it.
-            newsk.transform.localScale = Vector3.one * 0.3f / 3.5f;
-            foreach (var ps in newsk.GetComponents<ParticleSystem>())
+            swirl.transform.localScale = Vector3.one * 0.3f / 3.5f;
+            foreach (var ps in swirl.GetComponents<ParticleSystem>())
             {
                 var main = ps.main;
                 main.scalingMode = ParticleSystemScalingMode.Hierarchy;
@@ -196,7 +196,7 @@ public class Shot : MonoBehaviour
     static GameObject _windPrefab;
     static bool _windLooked;
 
-    public const float WindRadius = 0.3f;
+    public const float WakeLife = 0.3f;
 
     /// <summary>The vacuum slice: a bright crescent mesh turned across the flight, a short
     /// ribbon trail, a wake of particles and a point light; its box sweep strikes every
@@ -227,7 +227,7 @@ public class Shot : MonoBehaviour
         // Each ribbon segment spans 1.9 m, centred on the shot.
         s._ribbonHalf = 0.95f;
         s._wake = SkillFx.Particles(roll, "Wake", new Color(1f, 1f, 1f, 0.8f),
-            0.05f, WindRadius, 0.1f, true);
+            0.05f, WakeLife, 0.1f, true);
         var shape = s._wake.shape;
         shape.shapeType = ParticleSystemShapeType.SingleSidedEdge;   // along the cut
         shape.radius = 0.5f;
@@ -262,10 +262,10 @@ public class Shot : MonoBehaviour
                   half = CrescentHalfIn * bite;
             // Before scaling by CrescentSpan, mid-arc the inner edge lies at z 0.3 and the rim at
             // 0.02; times 0.6 that is 0.18 and 0.012.
-            Vector3 iin = new(Mathf.Sin(a), 0f, Mathf.Cos(a) - CrescentRadius),
+            Vector3 inner = new(Mathf.Sin(a), 0f, Mathf.Cos(a) - CrescentRadius),
                     rim = new(Mathf.Sin(a) * (1f - th), 0f, Mathf.Cos(a) - CrescentRadius - th);
-            verts.Add((iin + Vector3.up * half) * CrescentSpan);
-            verts.Add((iin - Vector3.up * half) * CrescentSpan);
+            verts.Add((inner + Vector3.up * half) * CrescentSpan);
+            verts.Add((inner - Vector3.up * half) * CrescentSpan);
             verts.Add((rim + Vector3.up * half) * CrescentSpan);
             verts.Add((rim - Vector3.up * half) * CrescentSpan);
             if (i > 0)
@@ -295,8 +295,8 @@ public class Shot : MonoBehaviour
         _age += dt;
         // 900 degrees a second about the copy's local x, and the copies keep spinning while the
         // shot fades.
-        foreach (var go in _spinning)
-            go.localRotation = Quaternion.AngleAxis(_age * 900f, Vector3.right);
+        foreach (var copy in _spinning)
+            copy.localRotation = Quaternion.AngleAxis(_age * 900f, Vector3.right);
         if (_gone > 0f)
         {
             // Struck or spent while the wake trails off, then gone
