@@ -1635,14 +1635,14 @@ public class SkillFx
             id.Def().MotionAt(id.Def().Total, out _, out _, out float phantomWalked);
             // The phantom aims to stop PhantomReach short of the target. Its lead is cut down to
             // that distance, but never below .3 m.
-            var phantomFrom = to.magnitude - PhantomReach;
-            _phantomAhead = Mathf.Clamp(phantomFrom, .3f, _phantomAhead);
+            var stopAt = to.magnitude - PhantomReach;
+            _phantomAhead = Mathf.Clamp(stopAt, .3f, _phantomAhead);
             // The action's walk is scaled so that the lead plus the scaled walk ends at that spot,
             // and never more than the full walk. With the full walk 3 m and lead 1.6: a target 6 m
             // away gives (4.6 - 1.6) / 3 = 1; one 3 m away gives 0, so the phantom stays at 1.6 m;
             // one 10 m away gives 2.33, clamped to 1.
             _phantomTravel = phantomWalked > .01f
-                ? Mathf.Clamp01((phantomFrom - _phantomAhead) / phantomWalked)
+                ? Mathf.Clamp01((stopAt - _phantomAhead) / phantomWalked)
                 : 1f; // no walk to follow: the lead is all there is
         }
         // The first height check starts from the caster's own height.
@@ -1691,17 +1691,17 @@ public class SkillFx
         // The phantom's pose and place run 16 frames ahead of the caster, with the motion held at
         // the action's end. Sideways motion is taken negated, and walk goes forward, both scaled
         // by the travel.
-        def.MotionAt(Mathf.Min(_phantomF, def.Total), out var movedSoFar, out _, out var walkedSoFar);
+        def.MotionAt(Mathf.Min(_phantomF, def.Total), out var leftSoFar, out _, out var walkedSoFar);
         _phantomPos = OnGround(
-            _phantomOrigin + _phantomRot * new Vector3(-movedSoFar * _phantomTravel, 0f, walkedSoFar * _phantomTravel + _phantomAhead), _phantomPos.y);
+            _phantomOrigin + _phantomRot * new Vector3(-leftSoFar * _phantomTravel, 0f, walkedSoFar * _phantomTravel + _phantomAhead), _phantomPos.y);
         // fades in at once, and out over the last frames of the action
-        var clear =
+        var opacity =
             Mathf.Clamp01((Time.time - _phantomAt) / .15f)
             * Mathf.Clamp01((def.Total - 8f - _phantomF) / 12f);
         // The fade-in takes .15 s. The fade-out runs over 12 frames ending 8 before the action's
         // end: with a total of 60 the phantom is full at frame 40, half at 46 and gone from 52, at
         // most .18 alpha.
-        _phantomMat!.color = new Color(1.05f, 1.1f, 1.2f, .18f * clear);
+        _phantomMat!.color = new Color(1.05f, 1.1f, 1.2f, .18f * opacity);
 
         var hits = def.Hits;
         var bladeOut = false;
@@ -1712,7 +1712,7 @@ public class SkillFx
                 continue;
             // The phantom's hits open and close 16 caster frames early, matching its lead.
             var at = hits[i].From - PhantomLead;
-            var dead = hits[i].To - PhantomLead;
+            var end = hits[i].To - PhantomLead;
             if (from < at && f >= at)
             {
                 // Each hit window starts a fresh list of struck targets and asks shoot for its own
@@ -1722,9 +1722,9 @@ public class SkillFx
             }
             // The ribbon shows from 3 frames before a hit to 4 frames after, a little wider than
             // the strike itself.
-            bladeOut |= f >= at - 3f && f <= dead + 4f;
+            bladeOut |= f >= at - 3f && f <= end + 4f;
             // The phantom's blade strikes whoever it passes through, once each
-            if (f >= at && f <= dead && _phantomStrike != null && PhantomBlade(right, out var a, out var b))
+            if (f >= at && f <= end && _phantomStrike != null && PhantomBlade(right, out var a, out var b))
                 for (int n = Physics.OverlapCapsuleNonAlloc(
                         a,
                         b,
@@ -1821,15 +1821,15 @@ public class SkillFx
         if (_phantomLocal == null || _phantomLocal.Length != _poseBones.Count)
             _phantomLocal = new Quaternion[_poseBones.Count];
         // When the caller gives no pose for this frame, the phantom keeps the body's copy.
-        if (!_pose(_phantomF, _phantomLocal, out var hips, out var tx, out var tl))
+        if (!_pose(_phantomF, _phantomLocal, out var hips, out var rightArm, out var leftArm))
             return;
         for (var i = 0; i < _poseBones.Count; i++)
             if (_poseBones[i] != null && _copyOf!.TryGetValue(_poseBones[i], out var to) && to != null)
                 to.localRotation = _phantomLocal[i];
         if (_rightAttach != null && _copyOf!.TryGetValue(_rightAttach, out var ta) && ta != null)
-            ta.localRotation = tx;
+            ta.localRotation = rightArm;
         if (_leftAttach != null && _copyOf!.TryGetValue(_leftAttach, out var tb) && tb != null)
-            tb.localRotation = tl;
+            tb.localRotation = leftArm;
         // The hip position comes in body space and is turned into the space of the hips' parent.
         if (_hips != null && _copyOf!.TryGetValue(_hips, out var th) && th != null && _hips.parent != null)
             th.localPosition = _hips.parent.InverseTransformPoint(_body.TransformPoint(hips));
