@@ -497,13 +497,13 @@ public class SkillFx
         var coating = CoatItem;
         // Blinkbolt variants in their second part, the Thunderbolt, and Black Flame Tornado force
         // their own coat onto the right weapon. They replace any coat set from outside.
-        var blin = full && (skill?.StartsWith("Blinkbolt:") ?? false)
+        var blinkSecond = full && (skill?.StartsWith("Blinkbolt:") ?? false)
             && p!.Act.Id.Kind == Lanvevex.Sim.AttackKind.Skill2;
         // The Black Flame Tornado first part takes on the black fire only from frame 33. Its other
         // kinds carry it throughout.
         var tornado = full && skill == "Black Flame Tornado"
             && (p!.Act.Id.Kind != Lanvevex.Sim.AttackKind.Skill1 || f >= BlackFlameFrom);
-        if (((full && skill == "Thunderbolt") || tornado || blin) && right?.Item != null)
+        if (((full && skill == "Thunderbolt") || tornado || blinkSecond) && right?.Item != null)
         {
             coat = tornado ? Combat.Element.BlackFire : Combat.Element.Lightning;
             coating = right.Item;
@@ -515,8 +515,8 @@ public class SkillFx
         if (full && skill == "Scattershot Throw")
         {
             // The copy stays until the first throw hit begins. With no throw hit there is no copy.
-            var last = Array.FindIndex(p!.Act.Id.Def().Hits, h => h.Throw == 3);
-            throwing = last >= 0 && f < p.Act.Id.Def().Hits[last].From;
+            var first = Array.FindIndex(p!.Act.Id.Def().Hits, h => h.Throw == 3);
+            throwing = first >= 0 && f < p.Act.Id.Def().Hits[first].From;
         }
 
         var blinkPair = full && skill == "Blinkbolt: Twinaxe"
@@ -580,9 +580,9 @@ public class SkillFx
             && right is { Valid: true }
         )
         {
-            var sims = p.Act.Id.Def().Hits;
+            var hits = p.Act.Id.Def().Hits;
             // The charge runs until the first hit's start. With no hits, it runs until frame 45.
-            var charge = sims.Length > 0 ? sims[0].From : 45f;
+            var charge = hits.Length > 0 ? hits[0].From : 45f;
             // raising goes from 0 to 1 between frame 16 and the charge frame, and is -1 outside
             // that span. With a charge at 45, frame 30.5 gives .5. A charge at or before 16 never
             // raises.
@@ -608,15 +608,15 @@ public class SkillFx
         // exists, and a phantom is ended above as soon as acting stops.
         Phantom(p!, skill, full, f, from, right, shoot);
 
-        var id = acting ? p!.Act.Id.Def() : null;
+        var def = acting ? p!.Act.Id.Def() : null;
         // The body blinks away during the invulnerable frames of the first chain part of any
         // Blinkbolt skill.
         Blink(
             full
                 && (skill?.StartsWith("Blinkbolt") ?? false)
                 && Lanvevex.Sim.Player.ChainPart(p!.Act.Id) == 1
-                && f >= id!.IframesFrom
-                && f < id.IframesTo
+                && f >= def!.IframesFrom
+                && f < def.IframesTo
         );
 
         // The Bloody Slash's trail along each blade while it strikes
@@ -1063,15 +1063,15 @@ public class SkillFx
             // Each row sits 1.25 m beyond the last, with a random .2 m either way.
             var reach = IceFirst + w * IceRow;
             var half = .3f + w * .35f; // bigger with reach, and a wider taper
-            // The middle crystal of each row, i == wisps / 2, is the one flagged in
+            // The middle crystal of each row, i == crystals / 2, is the one flagged in
             // IceCrystal.Make.
-            var wisps = 1 + w;
-            for (var i = 0; i < wisps; i++)
+            var crystals = 1 + w;
+            for (var i = 0; i < crystals; i++)
             {
                 // evenly along the row, with a little wobble to either side
-                var spread = wisps == 1
+                var spread = crystals == 1
                     ? 0f
-                    : Mathf.Lerp(-half, half, (float)i / (wisps - 1))
+                    : Mathf.Lerp(-half, half, (float)i / (crystals - 1))
                       + UnityEngine.Random.Range(-.15f, .15f);
                 var there = Combat.TerrainAt(
                     _body.position
@@ -1086,7 +1086,7 @@ public class SkillFx
                     Creatures,
                     QueryTriggerInteraction.Ignore
                 ))
-                    IceCrystal.Make(there, w * IceRowEvery, UnityEngine.Random.Range(.28f, .4f), i == wisps / 2);
+                    IceCrystal.Make(there, w * IceRowEvery, UnityEngine.Random.Range(.28f, .4f), i == crystals / 2);
             }
         }
     }
@@ -1991,7 +1991,7 @@ public class SkillFx
         // Shots aim forward, tipped by the aim's pitch. AimFrom goes straight at a live target
         // instead.
         var dir = Aimed(aim);
-        var off = Tip(right) + Vector3.up * RingLift;
+        var ringCentre = Tip(right) + Vector3.up * RingLift;
         switch (skill)
         {
             case "Storm Blade":
@@ -2008,7 +2008,7 @@ public class SkillFx
             case "Waves of Darkness":
             {
                 // three rings, each with its own sound
-                var dark = _body.GetComponent<Character>();
+                var self = _body.GetComponent<Character>();
                 // Three rings start at 0, .7 and 1.9 s, reaching 3, 4.25 and 5.5 m, each with its
                 // own sound.
                 float[] ringAt = [0f, .7f, 1.9f],
@@ -2016,8 +2016,8 @@ public class SkillFx
                 int[] ringSound = [440631, 440632, 440633];
                 for (var ring = 0; ring < 3; ring++)
                 {
-                    GroundRing.Make(off, ringReach[ring], Purple, ringAt[ring], .9f, false);
-                    ErSounds.PlayEffect(dark, ringSound[ring], ringAt[ring], 3f, off);
+                    GroundRing.Make(ringCentre, ringReach[ring], Purple, ringAt[ring], .9f, false);
+                    ErSounds.PlayEffect(self, ringSound[ring], ringAt[ring], 3f, ringCentre);
                 }
                 break;
             }
@@ -2096,12 +2096,12 @@ public class SkillFx
             case "Black Flame Tornado":
             {
                 // The heavy's hit at frame 2 makes a small tornado that carries the body.
-                var buddy = p.Act.Id.Kind == Lanvevex.Sim.AttackKind.SkillHeavy && h.From == 2f;
-                var grab = !buddy && Combat.Spinning(p, i);
+                var small = p.Act.Id.Kind == Lanvevex.Sim.AttackKind.SkillHeavy && h.From == 2f;
+                var grab = !small && Combat.Spinning(p, i);
                 var reach = Combat.TornadoRadius(right?.Item);
                 // A spinning hit holds the body for the hit's span divided by 30, e.g. 1.5 for 45
                 // frames; a tornado that does not grab lasts 2.
-                if (buddy)
+                if (small)
                     Tornado.Make(Combat.TornadoAt(_body), _body, reach, .45f, false, .45f, .35f);
                 else
                     Tornado.Make(
@@ -2202,13 +2202,13 @@ public class SkillFx
     {
         // A copy needs the item's drop prefab and a left attach point. It is rebuilt when the item
         // changes.
-        var typed = item?.m_dropPrefab != null && _leftAttach != null;
-        if (_leftCopy != null && (!typed || item != _leftCopyOf))
+        var copyable = item?.m_dropPrefab != null && _leftAttach != null;
+        if (_leftCopy != null && (!copyable || item != _leftCopyOf))
         {
             UnityEngine.Object.Destroy(_leftCopy);
             _leftCopy = null;
         }
-        if (!typed || _leftCopy != null)
+        if (!copyable || _leftCopy != null)
             return;
         var detached = ItemStand.GetAttachPrefab(item!.m_dropPrefab!);
         if (detached == null)
