@@ -362,8 +362,8 @@ public class SkillFx
             // wall-clock times from the frame it starts on. _f already holds that frame here. For
             // a start at frame 0 the span is now + 6/30 to now + 30/30, so .2 s to 1 s. For a
             // start at frame 3 it is .1 s to .9 s.
-            _braceFrom = Time.time + (BraceFrom - _f) / BraceTo;
-            _braceTo = Time.time + (BraceTo - _f) / BraceTo;
+            _braceFrom = Time.time + (BraceFrom - _f) / 30f;
+            _braceTo = Time.time + (BraceTo - _f) / 30f;
         }
         // Both ends start at -1, so before any Stamp the test fails and nothing is braced. Once
         // set, the window runs out on the clock even if the action stops early.
