@@ -1,6 +1,6 @@
 // The sim example: a Player against an aggressive Dummy in BlockLevel.Arena(), driven by a script.
 //
-//   dotnet run --project 001_LanvevexSim/Example -- [script] [data folder]
+//   dotnet run --project LanvevexSim/Example -- [script] [data folder]
 //
 // The script defaults to script.txt beside the program. Without a data folder the data is written
 // to a temporary folder first (tools/DataWriter).
