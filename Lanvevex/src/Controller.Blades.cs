@@ -306,7 +306,7 @@ public partial class Controller : MonoBehaviour
     {
         var want = p.Grip != Grip.OneHand
             && knife != null && _retarget.LeftAttach != null
-            && !Hands.IsPair(Right) && ErData.Weapons[(int)p.Moveset().Weapon].Category == 53;
+            && !Hands.IsPair(Right) && ErData.Weapons[p.Moveset().Weapon].Category == 53;
         var changed = false;
         // A changed source knife drops the copy, and a new one is built in the same call.
         if (_twin != null && (!want || _twinOf != knife)) { DropTwin(); changed = true; }

@@ -469,7 +469,7 @@ namespace Lanvevex {
       float largest = hits.Max(h => h.Stamina);
       // Without a cost of its own, the same attack in the other grip is tried, then the light attack.
       if (largest <= 0)
-        if (new Moveset((int)id.Moveset.Weapon, !id.Moveset.TwoHand).Attack(id.Kind) is ActionDef otherGrip && otherGrip.Hits.Length > 0)
+        if (new Moveset(id.Moveset.Weapon, !id.Moveset.TwoHand).Attack(id.Kind) is ActionDef otherGrip && otherGrip.Hits.Length > 0)
           largest = otherGrip.Hits.Max(h => h.Stamina);
       if (largest <= 0)
         if (id.Moveset.Attack(AttackKind.Light1) is ActionDef atLight && atLight.Hits.Length > 0)
@@ -480,7 +480,7 @@ namespace Lanvevex {
     /// The cost on Valheim's scale: the weapon's own stamina in proportion to the light attack's
     /// total, or else scaled by the maximum stamina.
     float AttackCost(Moveset m, ItemDrop.ItemData item, float erStamina) {
-      var el = m.Has(AttackKind.Light1) ? m : new Moveset((int)m.Weapon, false);
+      var el = m.Has(AttackKind.Light1) ? m : new Moveset(m.Weapon, false);
       var erLight = el.Attack(AttackKind.Light1);
       float lightStamina = erLight != null ? erLight.Hits.Sum(h => h.Stamina) : 0f;
       float weaponStamina = WeaponStamina(item);
